@@ -1,0 +1,211 @@
+using Cyrivia.Core.Domain.Storage;
+using Cyrivia.Core.FileProcessor.Helper;
+using Cyrivia.Core.FileProcessor.Interface;
+using Adobe = Cyrivia.Core.FileProcessor.Service.Adobe;
+using Common = Cyrivia.Core.FileProcessor.Service.Common;
+
+namespace Cyrivia.Core.FileProcessor.Service
+{
+    /// <summary>
+    /// Sends vector drawings and PDFs to a converter by extension; converter metadata is kept.
+    /// </summary>
+    public class Vector : IFileConvertor
+    {
+        private readonly FileSource fileSource;
+        private readonly string fileType;
+        private readonly List<FileSourceConverted> filesConverted;
+
+        public Vector(FileSource fileSource)
+        {
+            this.fileSource = fileSource;
+            fileType = FileType.GetFileExtention(fileSource.FileSourceName);
+            filesConverted = [];
+        }
+
+        private void GetFiles(List<FileSourceConverted> files)
+        {
+            foreach (var f in files)
+                filesConverted.Add(new FileSourceConverted
+                {
+                    FileIndex = f.FileIndex,
+                    FilePath = f.FilePath,
+                    FileName = f.FileName,
+                    Id = Guid.NewGuid(),
+                    Metadata = f.Metadata
+                });
+        }
+
+        /// <summary>
+        /// The method names and converters are crossed: this one uses Illustrators, but ToJpg calls
+        /// it for pdf files.
+        /// </summary>
+        private void ConvertPdfToJpeg()
+        {
+            var q = new Adobe.Illustrators(fileSource);
+            q.ToJpg();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+        /// <summary>
+        /// This one uses Pdfs, but ToJpg calls it for ai files.
+        /// </summary>
+        private void ConvertAiToJpeg()
+        {
+            var q = new Common.Pdfs(fileSource);
+            q.ToJpg();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+        private void ConvertEpsToJpeg()
+        {
+            var q = new Common.Epss(fileSource);
+            q.ToJpg();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+        private void ConvertSvgToJpeg()
+        {
+            var q = new Adobe.Svgs(fileSource);
+            q.ToJpg();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+
+        private void ConvertPdfToPdf()
+        {
+            var q = new Common.Pdfs(fileSource);
+            q.ToPdf();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+        private void ConvertAiToPdf()
+        {
+            var q = new Adobe.Illustrators(fileSource);
+            q.ToPdf();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+        private void ConvertEpsToPdf()
+        {
+            var q = new Common.Epss(fileSource);
+            q.ToPdf();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+        private void ConvertSvgToPdf()
+        {
+            var q = new Adobe.Svgs(fileSource);
+            q.ToPdf();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+
+        private void ConvertPdfToPreview()
+        {
+            var q = new Common.Pdfs(fileSource);
+            q.ToPreview();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+        private void ConvertAiToPreivew()
+        {
+            var q = new Adobe.Illustrators(fileSource);
+            q.ToPreview();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+        private void ConvertEpsToPreview()
+        {
+            var q = new Common.Epss(fileSource);
+            q.ToPreview();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+        private void ConvertSvgToPreview()
+        {
+            var q = new Adobe.Svgs(fileSource);
+            q.ToPreview();
+            GetFiles(q.Data().FilesConverted);
+        }
+
+        public FileSource Data()
+        {
+            return new FileSource
+            {
+                Id = fileSource.Id,
+                FileSourcePath = fileSource.FileSourcePath,
+                FileSourceName = fileSource.FileSourceName,
+                FileTargetPath = fileSource.FileTargetPath,
+                FileTargetName = fileSource.FileTargetName,
+                FilesConverted = filesConverted
+            };
+        }
+
+        public void ToJpg()
+        {
+            switch (fileType)
+            {
+                case "ai":
+                    ConvertAiToJpeg();
+                    break;
+                case "eps":
+                // PostScript goes through the same converter as EPS.
+                case "ps":
+                    ConvertEpsToJpeg();
+                    break;
+                case "svg":
+                    ConvertSvgToJpeg();
+                    break;
+                case "pdf":
+                    ConvertPdfToJpeg();
+                    break;
+                default:
+                    throw new ArgumentException($"Can't load file type: {fileType.ToUpper()}");
+            }
+        }
+
+        public void ToPdf()
+        {
+            switch (fileType)
+            {
+                case "ai":
+                    ConvertAiToPdf();
+                    break;
+                case "eps":
+                case "ps":
+                    ConvertEpsToPdf();
+                    break;
+                case "svg":
+                    ConvertSvgToPdf();
+                    break;
+                case "pdf":
+                    ConvertPdfToPdf();
+                    break;
+                default:
+                    throw new ArgumentException($"Can't load file type: {fileType.ToUpper()}");
+            }
+        }
+
+        public void ToPreview()
+        {
+            switch (fileType)
+            {
+                case "ai":
+                    ConvertAiToPreivew();
+                    break;
+                case "eps":
+                case "ps":
+                    ConvertEpsToPreview();
+                    break;
+                case "svg":
+                    ConvertSvgToPreview();
+                    break;
+                case "pdf":
+                    ConvertPdfToPreview();
+                    break;
+                default:
+                    throw new ArgumentException($"Can't load file type: {fileType.ToUpper()}");
+            }
+        }
+    }
+}
