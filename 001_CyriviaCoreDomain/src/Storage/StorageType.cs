@@ -6,6 +6,7 @@ namespace Cyrivia.Core.Domain.Storage
     public enum StorageType
     {
         FileSystem,
-        AzureBlob
+        AzureBlob,
+        Cdn
     }
 }

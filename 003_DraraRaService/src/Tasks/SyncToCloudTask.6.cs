@@ -107,7 +107,7 @@ namespace DraraRa.Service.Tasks
                             var preview = new FilePreview
                             {
                                 Id = fileId,
-                                StorageType = StorageType.Blob,
+                                StorageType = StorageType.AzureBlob,
                                 Container = "preview",
                                 Origin = $"storage/{companyId}/{fileId}/1/{ToStorageFilename(Path.GetFileName(filePath))}",
                                 ClientId = companyId,

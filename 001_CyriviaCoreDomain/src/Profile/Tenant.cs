@@ -1,4 +1,4 @@
-namespace DraraRa.Service.Model.Profile
+namespace Cyrivia.Core.Domain.Profile
 {
     /// <summary>
     /// Tenant details as returned in a user profile.

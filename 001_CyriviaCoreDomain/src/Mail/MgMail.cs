@@ -1,0 +1,9 @@
+namespace Cyrivia.Core.Domain.Mail
+{
+    /// <summary>
+    /// Base mail fields.
+    /// </summary>
+    public class MgMail
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Cyrivia.Core.Domain.Stream
+{
+    /// <summary>
+    /// Author of a stream post or like.
+    /// </summary>
+    public class StreamUser
+    {
+    }
+}
