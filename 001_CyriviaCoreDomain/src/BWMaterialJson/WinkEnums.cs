@@ -16,6 +16,7 @@ namespace BWMaterialJson
     public enum DiffuseBlendMode
     {
         Multiply,
+        Normal,
         Overlay,
         Recolor
     }

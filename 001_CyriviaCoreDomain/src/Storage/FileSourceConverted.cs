@@ -37,7 +37,7 @@ namespace Cyrivia.Core.Domain.Storage
         }
 
         /// <summary>
-        /// Combines the stored casing, unlike FilePath and FileName, which are lowered on read.
+        /// Combines FilePath and FileName.
         /// </summary>
         public string FullFilePath => Path.Combine(filePath, fileName);
 
@@ -45,8 +45,8 @@ namespace Cyrivia.Core.Domain.Storage
         {
             get
             {
-                // Throws if the path was never set; callers always get lower case.
-                return filePath.ToLower();
+                // Throws if the path was never set.
+                return filePath.ToString();
             }
             set
             {
@@ -58,7 +58,7 @@ namespace Cyrivia.Core.Domain.Storage
         {
             get
             {
-                return fileName.ToLower();
+                return fileName.ToString();
             }
             set
             {

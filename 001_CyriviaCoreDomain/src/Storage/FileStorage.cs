@@ -55,7 +55,7 @@ namespace Cyrivia.Core.Domain.Storage
         {
             get
             {
-                return fileSource.ToLower();
+                return fileSource.ToString();
             }
             set
             {

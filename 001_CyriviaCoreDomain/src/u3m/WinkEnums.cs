@@ -1,3 +1,5 @@
+using System.Runtime.Serialization;
+
 namespace u3m
 {
     /// <summary>
@@ -8,11 +10,13 @@ namespace u3m
         MirrorX,
         MirrorXy,
         MirrorY,
-        Normal
+        Normal,
+        Repeat
     }
 
     public enum Schema
     {
+        [EnumMember(Value = "1.0")]
         The10
     }
 
@@ -32,6 +36,7 @@ namespace u3m
         Min,
         Multiply,
         Overlay,
-        Subtract
+        Subtract,
+        Texture
     }
 }

@@ -89,12 +89,11 @@ namespace Cyrivia.Core.FileProcessor.Helper
 
         public static void EnsureFolderExists(string target)
         {
-            // An existing target folder is deleted recursively with all its contents and then
-            // recreated empty, so the target must never be a folder holding other data.
+            // An existing target folder is kept with its contents, since converters share it
+            // with their sources and with earlier outputs.
             var outputFileInfo = new DirectoryInfo(target);
             if (outputFileInfo.Exists)
             {
-                outputFileInfo.Delete(true);
                 outputFileInfo.Create();
             }
             else

@@ -10,6 +10,7 @@ using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using File = System.IO.File;
 
 namespace Cyrivia.Core.FileProcessor.Service
 {
@@ -632,7 +633,7 @@ namespace Cyrivia.Core.FileProcessor.Service
                         {
                             if (!string.IsNullOrEmpty(mat?.Material?.Front?.Basecolor?.Texture?.Image?.Path))
                             {
-                                var previewPath = Path.Combine(u3mFolder, mat.Material.Front.Basecolor.Texture.Image.Path);
+                                var previewPath = Path.Combine(u3mFolder, String.Join(Path.DirectorySeparatorChar.ToString(), mat.Material.Front.Basecolor.Texture.Image.Path.Split('/', '\\')));
                                 preview = Convert(previewPath, fileIndex, "preview.jpg");
                             }
                         }
@@ -649,7 +650,7 @@ namespace Cyrivia.Core.FileProcessor.Service
                     // Support files references + freedom files
                     var image_dependency = u3m.Serialize.ToJson(mat, path1 =>
                     {
-                        var fnn = Path.Combine(u3mFolder, path1.TrimStart('/', '\\'));
+                        var fnn = Path.Combine(u3mFolder, String.Join(Path.DirectorySeparatorChar.ToString(), path1.TrimStart('/', '\\').Split('/', '\\')));
                         var filec = Convert(fnn, fileIndex);
 
                         if (filec is not null)

@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using u3m;
-using u3m.Converter;
 using Cyrivia.Core.Domain.Storage;
-using Cyrivia.Core.FileConverter;
 using Cyrivia.Core.FileProcessor;
 using Image = u3m.Image;
 

@@ -29,8 +29,6 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
             // The constructor fails fast with ArgumentException when the source is missing, before
             // the target folder is touched.
             FileType.CheckFileExits(fileSource.FullFileSourcePath);
-            // EnsureFolderExists deletes and recreates an existing target folder, so every earlier
-            // output in it is lost when a converter is built.
             FileType.EnsureFolderExists(fileSource.FileTargetPath);
         }
 

@@ -28,8 +28,7 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
         {
             this.fileSource = fileSource;
             filesConverted = new List<FileSourceConverted>();
-            // Construction throws when the source is missing and wipes and recreates the target
-            // folder.
+            // Construction throws when the source is missing and creates the target folder.
             FileType.CheckFileExits(fileSource.FullFileSourcePath);
             FileType.EnsureFolderExists(fileSource.FileTargetPath);
         }
