@@ -21,7 +21,6 @@ using DraraRa.Service.Helpers;
 using DraraRa.Service.Services;
 using DraraRa.Service.Tasks;
 using Newtonsoft.Json;
-using Cyrivia.Core.Domain.Helpers;
 using System.IO;
 using System.Diagnostics;
 using System.Threading.Tasks;

@@ -90,7 +90,7 @@ namespace DraraRa.Service.Controllers
         private void AddCompaniesToSettingsFile(string userId)
         {
             var filePath = Path.Combine(Program.appDataPath, ".config", "settings.json");
-            var json = File.ReadAllText(filePath);
+            var json = System.IO.File.ReadAllText(filePath);
             var jsonObj = JObject.Parse(json, new JsonLoadSettings() { CommentHandling = CommentHandling.Load });
             //yield update if someone use an old version of .config/settings.json file
             if (string.IsNullOrEmpty(jsonObj.Value<string>("CompanyDomain")))

@@ -3,12 +3,13 @@ using System.IO;
 using System.Collections.Generic;
 using DraraRa.Service.Helpers;
 using DraraRa.Service.Model.Pagination;
-using DraraRa.Service.Model.SyncFiles;
+using DraraRa.Service.Model.FileDownload;
 using Microsoft.AspNetCore.Mvc;
 using RestSharp;
 using System.Linq;
 using System.Net.Http;
 using DraraRa.Service.Services;
+using Microsoft.Extensions.Configuration;
 
 namespace DraraRa.Service.Controllers
 {
@@ -16,31 +17,35 @@ namespace DraraRa.Service.Controllers
     [ApiController]
     public class FilesController : ControllerBase
     {
-        [HttpGet("List")]
-        public ActionResult<IEnumerable<SyncFile>> List()
+        private readonly IConfiguration configuration;
+        private readonly DownloadDbService service;
+
+        public FilesController(IConfiguration configuration, DownloadDbService service)
         {
-            lock (PersistentDBContext.Lock)
+            this.configuration = configuration;
+            this.service = service;
+        }
+
+        private string UserId => new Settings(configuration) { user = new Model.User { Id = Guid.Empty.ToString() } }.Get("currentUserId") ?? Guid.Empty.ToString();
+
+        [HttpGet("List")]
+        public ActionResult<IEnumerable<MaterialRecord>> List()
+        {
+            var userId = UserId;
+            return service.GetMaterialRecords(userId).Select(x =>
             {
-                using var context = new PersistentDBContext();
-                return context.Files.ToList().Select(x =>
-                {
-                    x.Tags = context.Tags.Where(t => t.MaterialId == x.Id)
-                        .Select(n => n.TagName).ToList();
-                    return x;
-                }).OrderByDescending(x=>x.ModifiedDate).ToList();
-            }
+                x.Tags = service.GetTagsByMaterialId(x.Id, userId)
+                    .Select(n => n.TagName).ToList();
+                return x;
+            }).OrderByDescending(x=>x.ModifiedDate).ToList();
         }
 
         [HttpPost("List")]
-        public ActionResult<IEnumerable<SyncFile>> List([FromBody] Pagination pagination)
+        public ActionResult<IEnumerable<MaterialRecord>> List([FromBody] Pagination pagination)
         {
-            lock (PersistentDBContext.Lock)
-            {
-                using var context = new PersistentDBContext();
-                return context.Files
-                    .Skip(pagination.Skip)
-                    .Take(pagination.Take).ToList();
-            }
+            return service.GetMaterialRecords(UserId)
+                .Skip(pagination.Skip)
+                .Take(pagination.Take).ToList();
         }
 
         [HttpGet("ListFiles")]

@@ -660,7 +660,7 @@ namespace DraraRa.Service.Controllers
                         {
                             additionalMetadata [ "fileinfo" ] = info.ToString ();
                         }
-                        BackgroundJob.Enqueue<Tasks.SyncToCloudTask> ( @_ => @_.Upload3DFile ( dbrecordId, UserId, filePath, "Style", uploadId, ignoreExceptions: true, TimeSpan.FromDays(1), noVersion: true, additionalMetadata: additionalMetadata ) );
+                        BackgroundJob.Enqueue<Tasks.SyncToCloudTask> ( @_ => @_.Upload3DFile ( dbrecordId, UserId, filePath, "Style", uploadId, notifyFrontend: true, TimeSpan.FromDays(1), deleteSourceFileDir: true, additionalMetadata: additionalMetadata ) );
                     break;
                 }
                 case TaskType.Universal:
@@ -699,7 +699,7 @@ namespace DraraRa.Service.Controllers
                             FileSize = new FileInfo ( filePath ).Length,
                         } );
                         var uploadId = ( ( string ) parameters [ "headerId" ] ).Split ( '_' ) [ 0 ];
-                        BackgroundJob.Enqueue<Tasks.SyncToCloudTask> ( @_ => @_.Upload3DBlock ( dbrecordId, UserId, filePath, "Block", uploadId, ignoreExceptions: true, TimeSpan.FromDays(1), noVersion: true ) );
+                        BackgroundJob.Enqueue<Tasks.SyncToCloudTask> ( @_ => @_.Upload3DBlock ( dbrecordId, UserId, filePath, "Block", uploadId, notifyFrontend: true, TimeSpan.FromDays(1), deleteSourceFileDir: true ) );
                     }
                     break;
 
@@ -730,7 +730,7 @@ namespace DraraRa.Service.Controllers
                             inputJson = JsonConvert.DeserializeObject<Dictionary<string, string>> ( System.IO.File.ReadAllText ( filePathMetaFiles ) );
                         }
 
-                        BackgroundJob.Enqueue<Tasks.CloTask> ( @_ => @_.UploadCloViseTurntable ( dbrecordId, UserId, filePath, "Style", inputJson, System.IO.File.ReadAllText(cloViseJson) ,ignoreExceptions: true, TimeSpan.FromDays(1), noVersion: true ) );
+                        BackgroundJob.Enqueue<Tasks.CloTask> ( @_ => @_.UploadCloViseTurntable ( dbrecordId, UserId, filePath, "Style", inputJson, System.IO.File.ReadAllText(cloViseJson) ,notifyFrontend: true, TimeSpan.FromDays(1), deleteSourceFileDir: true ) );
                     }
                     break;
 
@@ -865,7 +865,7 @@ namespace DraraRa.Service.Controllers
             {
                 additionalMetadata [ "versionName" ] = versionAddElement.ToString ();
             }
-            BackgroundJob.Enqueue<Tasks.CloTask> ( @_ => @_.UploadCloTurntable ( dbrecordId, UserId, filePath, "Style", uploadId, ignoreExceptions: true, TimeSpan.FromDays(1), noVersion: true, additionalMetadata: additionalMetadata ) );
+            BackgroundJob.Enqueue<Tasks.CloTask> ( @_ => @_.UploadCloTurntable ( dbrecordId, UserId, filePath, "Style", uploadId, notifyFrontend: true, TimeSpan.FromDays(1), deleteSourceFileDir: true, additionalMetadata: additionalMetadata ) );
 
             return Ok ();
         }

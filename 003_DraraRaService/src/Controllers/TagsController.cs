@@ -2,10 +2,12 @@ using System.Collections.Generic;
 using System.Linq;
 using DraraRa.Service.Helpers;
 using DraraRa.Service.Model.Pagination;
-using DraraRa.Service.Model.SyncFiles;
+using DraraRa.Service.Model.FileDownload;
 using DraraRa.Service.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using DraraRa.Service.Services;
+using Hangfire;
+using Microsoft.Extensions.Configuration;
 
 namespace DraraRa.Service.Controllers
 {
@@ -13,17 +15,23 @@ namespace DraraRa.Service.Controllers
     [ApiController]
     public class TagsController : ControllerBase
     {
+        private readonly IConfiguration configuration;
+        private readonly DownloadDbService service;
+
+        public TagsController(IConfiguration configuration, DownloadDbService service)
+        {
+            this.configuration = configuration;
+            this.service = service;
+        }
+
+        private string UserId => new Settings(configuration) { user = new Model.User { Id = Guid.Empty.ToString() } }.Get("currentUserId") ?? Guid.Empty.ToString();
 
         [HttpGet("List")]
         public ActionResult<IEnumerable<Tag>> List()
         {
-            var company = SettingsService.companyName;
+            var company = configuration.GetValue<string>("CompanyDomain");
             var comparer = new TagClassComparer();
-            lock (PersistentDBContext.Lock)
-            {
-                using var context = new PersistentDBContext();
-                return context.Tags.Where(_=>_.Company == company).ToList().Distinct(comparer).OrderBy(tag=>tag.TagName).ToList();
-            }
+            return service.GetTags(UserId, company).Distinct(comparer).OrderBy(tag=>tag.TagName).ToList();
         }
 
 
@@ -44,7 +52,7 @@ namespace DraraRa.Service.Controllers
         [ActionName("Delete")]
         public IActionResult Delete(string tag)
         {
-            BgJob.dlClient.Enqueue<SyncMaterials>(_ => _.DeleteTagFiles(tag));
+            BackgroundJob.Enqueue<Sync3DMaterials>(_ => _.DeleteTagFiles(UserId, tag));
             return Ok();
         }
     }

@@ -73,7 +73,7 @@ public static class Auth
     public static string RefreshAccessToken(string authEndpointUrl, 
         string clientId, string clientSecret, string refreshToken, bool useCached = true)
     {
-        ILogger logger = Log.Logger;
+        Serilog.ILogger logger = Log.Logger;
         logger.Debug("Refreshing access token");
 
         if (useCached)

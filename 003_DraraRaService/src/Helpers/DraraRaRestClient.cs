@@ -14,6 +14,10 @@ public class DraraRaRestClient : RestClient
     public int RequestRetryCount = 5;
     public int BackoffRate = 1100;
 
+    public DraraRaRestClient(string baseUrl) : this(baseUrl, null)
+    {
+    }
+
     public DraraRaRestClient(string baseUrl, ILogger logger) 
         : base(new RestClientOptions(baseUrl), configureSerialization: s => s.UseNewtonsoftJson(), useClientFactory: false)
     {

@@ -10,7 +10,7 @@ namespace DraraRa.Service.Helpers
         /// Given a job id, the new job runs only after that job succeeds. Given a null or empty id,
         /// it is queued at once. Returns the new job's id, so calls can be chained.
         /// </summary>
-        public static String EnqueueOrContinue<T>(String jobId, System.Linq.Expressions.Expression<Func<T, Task>> methodCall)
+        public static String EnqueueOrContinue<T>(this String jobId, System.Linq.Expressions.Expression<Func<T, Task>> methodCall)
         {
             if (!String.IsNullOrEmpty(jobId))
             {

@@ -221,6 +221,24 @@ public class DownloadDbService
     /// Reads every currentUserId setting. Values that don't parse become Guid.Empty rather than
     /// being skipped, and duplicates are kept.
     /// </summary>
+    public IEnumerable<Tag> GetTags(string userId, string company)
+    {
+        using (var connection = GetConnection)
+        {
+            connection.Open();
+            return connection.Query<Tag>("SELECT * FROM Tags WHERE UserId = @userId AND Company = @company", new { userId = userId, company = company });
+        }
+    }
+
+    public IEnumerable<MaterialRecord> GetMaterialRecords(string userId)
+    {
+        using (var connection = GetConnection)
+        {
+            connection.Open();
+            return connection.Query<MaterialRecord>("SELECT * FROM MaterialDownloads WHERE UserId = @userId", new { userId = userId });
+        }
+    }
+
     public IEnumerable<Guid> GetLoggedInUsers()
     {
         using (var connection = GetConnection)

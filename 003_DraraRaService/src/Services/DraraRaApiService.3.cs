@@ -24,9 +24,7 @@ using CsvHelper.Configuration;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
-using DraraRa.Service.Data;
 using System.Linq;
-using DraraRa.Service.Model.Color;
 
 namespace DraraRa.Service.Services
 {
@@ -37,7 +35,7 @@ namespace DraraRa.Service.Services
         /// Returns (false, null) when the user has no usable token, authorisation fails or the
         /// request fails; (true, null) when the record has no header.
         /// </summary>
-        public (bool, DraraRaMaterial) GetOne(string materialId, string userId)
+        public (bool success, DraraRaMaterial material) GetOne(string materialId, string userId)
         {
             Settings settings = new Settings(_configuration);
             settings.user = new User() { Id = userId };
@@ -97,13 +95,13 @@ namespace DraraRa.Service.Services
                 HeaderName = header["headerName"].ToString(),
                 HeaderNumber = header["headerNumber"].ToString(),
                 Preview = header["headerData"]["mainImage"]?["preview"]?.ToString(),
-                Tags = new List<FileDownload.Tag>()
+                Tags = new List<Model.FileDownload.Tag>()
             };
 
 
             foreach (var tag in header["tags"] ?? new object[] { })
             {
-                draraRaMaterial.Tags.Add(new FileDownload.Tag()
+                draraRaMaterial.Tags.Add(new Model.FileDownload.Tag()
                 {
                     TagId = tag["id"].ToString(),
                     TagName = tag["name"].ToString(),

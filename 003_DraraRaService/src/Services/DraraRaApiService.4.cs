@@ -8,16 +8,12 @@ using DraraRa.Service.Model.FileDownload;
 using System.Net.Http;
 using CsvHelper;
 using System.IdentityModel.Tokens.Jwt;
-using DraraRa.Service.Model.Api;
 using DraraRa.Service.Helpers;
-using DraraRa.Service.Repo;
-using DraraRa.Service.Services.Sockets;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using Newtonsoft.Json.Linq;
 using RestSharp;
-using Cyrivia.Core.Domain.File;
 using static System.String;
 
 namespace DraraRa.Service.Services

@@ -1,4 +1,3 @@
-using DraraRa.Service.Api.Controllers.Sync;
 using DraraRa.Service.Helpers;
 using DraraRa.Service.Services.Communication;
 using Hangfire;
@@ -121,7 +120,7 @@ namespace DraraRa.Service.Services
             var request = new RestRequest($"api/{draraRaTenant}/Sync/OffloadJob", Method.Post);
             // Logs the full URL and the serialized job before sending, so a failed call can be
             // matched to its payload.
-            _logger.LogInformation("Calling {url} with payload {payload}.", request.BuildUri(client).ToString(), JsonConvert.SerializeObject(job));
+            _logger.LogInformation("Calling {url} with payload {payload}.", client.BuildUri(request).ToString(), JsonConvert.SerializeObject(job));
             request.AddJsonBody(job);
             request.AddHeader("Authorization", "Bearer " + accessToken);
             request.RequestFormat = DataFormat.Json;

@@ -185,7 +185,7 @@ public class ServerUpload
             var clientId = identityServerSection.GetValue<string>("ClientId");
             var clientSecret = identityServerSection.GetValue<string>("ClientSecret");
 
-            var accessToken = Auth.RefreshAccessToken(authority, clientId, clientSecret, refreshToken, forceRefresh: true);
+            var accessToken = Auth.RefreshAccessToken(authority, clientId, clientSecret, refreshToken, useCached: false);
 
             if (accessToken == null)
             {
@@ -329,7 +329,7 @@ public class ServerUpload
             var clientId = identityServerSection.GetValue<string>("ClientId");
             var clientSecret = identityServerSection.GetValue<string>("ClientSecret");
 
-            var accessToken = Auth.RefreshAccessToken(authority, clientId, clientSecret, refreshToken, forceRefresh: true);
+            var accessToken = Auth.RefreshAccessToken(authority, clientId, clientSecret, refreshToken, useCached: false);
 
             if (accessToken == null)
             {
@@ -406,7 +406,7 @@ public class ServerUpload
             var clientId = identityServerSection.GetValue<string>("ClientId");
             var clientSecret = identityServerSection.GetValue<string>("ClientSecret");
 
-            var accessToken = Auth.RefreshAccessToken(authority, clientId, clientSecret, refreshToken, forceRefresh: true);
+            var accessToken = Auth.RefreshAccessToken(authority, clientId, clientSecret, refreshToken, useCached: false);
 
             if (accessToken == null)
             {
@@ -477,7 +477,7 @@ public class ServerUpload
             var clientId = identityServerSection.GetValue<string>("ClientId");
             var clientSecret = identityServerSection.GetValue<string>("ClientSecret");
 
-            var accessToken = Auth.RefreshAccessToken(authority, clientId, clientSecret, refreshToken, forceRefresh: true);
+            var accessToken = Auth.RefreshAccessToken(authority, clientId, clientSecret, refreshToken, useCached: false);
 
             if (accessToken == null)
             {

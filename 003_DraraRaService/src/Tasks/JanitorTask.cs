@@ -88,7 +88,7 @@ namespace DraraRa.Service.Tasks
         [SetExpirationTime(10)]
         public async Task ProcessDeleteQueue()
         {
-            List<File> rows = myDbService.GetFilesToCleanup();
+            List<File> rows = myDbService.GetFilesToCleanup().ToList();
             foreach (File file in rows)
             {
                 FileAttributes attr;

@@ -20,6 +20,7 @@ using Cyrivia.Core.Domain;
 using Cyrivia.Core.Domain.Profile;
 using Cyrivia.Core.GtlfGlb;
 using Cyrivia.WebP;
+using Communication = DraraRa.Service.Services.Communication;
 
 namespace DraraRa.Service.Tasks
 {
@@ -646,7 +647,7 @@ namespace DraraRa.Service.Tasks
                 // below only marks that it has been enqueued.
                 var job = _uploadService.UploadAll(new[]
                 {
-                    _uploadService.UploadOrigin(Guid.Empty, userId, absolutFilePath, imageId, fileVersion, fileName: storageFileName)
+                    _uploadService.UploadOrigin(Guid.Empty, userId, absolutFilePath, imageId, fileVersion, storageFileName: storageFileName)
                 }, jobId);
                 _logger.LogInformation("ORIGIN upload completed: {ctx}", logCtx);
 

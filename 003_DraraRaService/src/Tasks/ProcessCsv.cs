@@ -1,10 +1,8 @@
 using System.Globalization;
 using System.Net;
 using System.Runtime.InteropServices;
-using DraraRa.Service.Domain.Constants;
 using DraraRa.Service.Helpers;
 using DraraRa.Service.Helpers.Extensions;
-using DraraRa.Service.Helpers.Types;
 using DraraRa.Service.Model.FileUpload;
 using DraraRa.Service.Services;
 using CsvHelper;

@@ -19,6 +19,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Cyrivia.Core.Domain.Storage;
 using Cyrivia.Core.FileProcessor;
+using Directory = System.IO.Directory;
+using UploadFormats = DraraRa.Service.Helpers.UploadFormats;
 
 namespace DraraRa.Service.Tasks
 {

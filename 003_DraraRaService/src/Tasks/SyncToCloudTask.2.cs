@@ -1,4 +1,3 @@
-using DraraRa.Service.Exceptions;
 using DraraRa.Service.Helpers;
 using DraraRa.Service.Model;
 using DraraRa.Service.Services;
@@ -14,7 +13,6 @@ using System.Dynamic;
 using System.IO.Compression;
 using System.Net;
 using Cyrivia.Core.Domain;
-using Cyrivia.Core.Domain.Registry;
 using Cyrivia.Core.Domain.Storage;
 using Directory = System.IO.Directory;
 using File = System.IO.File;
@@ -93,7 +91,7 @@ namespace DraraRa.Service.Tasks
                 _logger.LogError(ex, "Error during Image upload CALLBACK call for {ctx}", ctx);
                 // Before rethrowing, the record is marked FAILED at 100 percent, and the full
                 // exception text is kept as the status message.
-                await UpdateStatus(dbrecordId: dbrecordId, "FAILED", percentage: 100, userId: user.Id, message: $"Error while calling DraraRa attributes update. {ex}");
+                await UpdateStatus(uploadId: dbrecordId, "FAILED", percent: 100, userId: user.Id, description: $"Error while calling DraraRa attributes update. {ex}");
                 // Rethrowing with "throw ex" resets the stack trace. The trace that was logged
                 // just above is the complete one.
                 throw ex;
@@ -169,7 +167,7 @@ namespace DraraRa.Service.Tasks
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error during TURNTABLE CALLBACK call for {ctx}", ctx);
-                await UpdateStatus(dbrecordId: dbrecordId, "FAILED", percentage: 100, userId: user.Id, message: $"Error while calling DraraRa turntable update. {ex}");
+                await UpdateStatus(uploadId: dbrecordId, "FAILED", percent: 100, userId: user.Id, description: $"Error while calling DraraRa turntable update. {ex}");
                 throw ex;
             }
         }

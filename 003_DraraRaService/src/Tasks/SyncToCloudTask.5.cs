@@ -1,9 +1,7 @@
 using System.IO.Compression;
 using System.Text.RegularExpressions;
-using DraraRa.Service.Exceptions;
 using DraraRa.Service.Helpers;
 using DraraRa.Service.Helpers.Extensions;
-using DraraRa.Service.Middleware.Versioning;
 using DraraRa.Service.Services;
 using DraraRa.Service.Services.Communication;
 using Dapper;
@@ -19,14 +17,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
 using TusDotNetClient;
-using Cyrivia.Core.Domain.Features;
 using Cyrivia.Core.Domain.Profile;
 using Cyrivia.Core.Domain.Storage;
-using Cyrivia.Core.FileProcessor.Inventor;
-using Cyrivia.Core.FileProcessor.OBJ;
-using Cyrivia.Core.FileProcessor.STEP;
-using static DraraRa.Service.Middleware.Logging.RequestLoggerMiddleware;
 using Path = System.IO.Path;
+using UploadFormats = DraraRa.Service.Helpers.UploadFormats;
 
 namespace DraraRa.Service.Tasks
 {
@@ -208,7 +202,7 @@ namespace DraraRa.Service.Tasks
                     } // Browzwear end
                     else if (Path.GetExtension(filePath).ToLower() == ".zprj" &&
                              UploadFormats.CLO.GenerateTurntable(Path.Combine(Path.GetDirectoryName(filePath), "Turntable"),
-                                 filePath, metadata: null, ttZipPath, this._logger))
+                                 filePath, ttOutPath: null, ttZipPath, this._logger))
                     {
                         // turntable archive generated from the CLO file
                     } else // in case if neither Browzwear nor CLO SW
@@ -280,7 +274,7 @@ namespace DraraRa.Service.Tasks
                 (List<FilePreview> previews, string header) previews = updateTrunTable &&
                                          !System.IO.File.Exists(ttZipPath)
                     ? ConvertFile(userId, newFileId, companyId, filePath,
-                        Path.Combine(workingPath, "previews"))
+                        Path.Combine(workingPath, "previews"), 1)
                     : (null, null);
 
                 string techpackZipPath = null;
@@ -313,7 +307,7 @@ namespace DraraRa.Service.Tasks
 
                     var (techpackPreviews, techpackHeader) = ConvertFile(userId, newFileId, companyId,
                         techpackZipPath,
-                        Path.Combine(workingPath, "previews", "techpack"));
+                        Path.Combine(workingPath, "previews", "techpack"), 1);
 
                     // Techpack previews, when there are any, replace the previews from the
                     // original file. Origin is cleared on them.
@@ -342,13 +336,13 @@ namespace DraraRa.Service.Tasks
                     // queue original and preview images for upload
                     if (!System.IO.File.Exists(ttZipPath) || !string.IsNullOrEmpty(techpackZipPath))
                     {
-                        queue.Enqueue(uploadService.UploadOrigin(dbrecordId, userId, filePath, newFileId));
+                        queue.Enqueue(uploadService.UploadOrigin(dbrecordId, userId, filePath, newFileId, 1));
 
                         var metadataPath = Path.Combine(Path.GetDirectoryName(filePath), ".config",
                             Path.GetFileName(filePath) + ".json");
                         if (System.IO.File.Exists(metadataPath))
                         {
-                            queue.Enqueue(uploadService.UploadOrigin(dbrecordId, userId, metadataPath, newFileId));
+                            queue.Enqueue(uploadService.UploadOrigin(dbrecordId, userId, metadataPath, newFileId, 1));
                         }
 
                         foreach (var file in previews.previews)
@@ -377,7 +371,7 @@ namespace DraraRa.Service.Tasks
                         var ttFileId = Guid.NewGuid();
 
                         var ttPreviewsResult = ConvertFile(userId, ttFileId, companyId, ttZipPath,
-                            Path.Combine(workingPath, "previews", "turntable"));
+                            Path.Combine(workingPath, "previews", "turntable"), 1);
 
                         var ttPreviews =
                             new Dictionary<string, List<FilePreview>>();
@@ -412,13 +406,13 @@ namespace DraraRa.Service.Tasks
                             }
                         }
 
-                        queue.Enqueue(uploadService.UploadOrigin(dbrecordId, userId, ttZipPath, ttFileId));
+                        queue.Enqueue(uploadService.UploadOrigin(dbrecordId, userId, ttZipPath, ttFileId, 1));
 
                         // The override source is uploaded under the same file id as the zip, next
                         // to it.
                         if (!string.IsNullOrEmpty(overrideFileSource))
                         {
-                            queue.Enqueue(uploadService.UploadOrigin(dbrecordId, userId, overrideFileSource, ttFileId));
+                            queue.Enqueue(uploadService.UploadOrigin(dbrecordId, userId, overrideFileSource, ttFileId, 1));
                         }
 
                         foreach (var colorway in ttPreviews.Keys)

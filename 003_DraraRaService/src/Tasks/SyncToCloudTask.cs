@@ -10,6 +10,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Cyrivia.Core.Domain.Storage;
 using Cyrivia.Core.FileProcessor;
+using User = DraraRa.Service.Model.User;
 
 namespace DraraRa.Service.Tasks
 {
@@ -43,7 +44,7 @@ namespace DraraRa.Service.Tasks
         public async Task UploadAttributesFile(Guid dbrecordId, string userId, string filePath, string masterFolder, string? headerId = null, bool notifyFrontend = false, TimeSpan? deleteIn = null, bool deleteSourceFileDir = false, List<Dictionary<string, object>>? alreadyConvertedFilePreviews = null)
         {
 
-            UploadAttributesFileToCloud(dbrecordId, userId, filePath, masterFolder, headerId, notifyFrontend, deleteIn, deleteSourceFileDir, alreadyConvertedFilePreviews);
+            await SyncAttributes(dbrecordId, userId, masterFolder, notifyFrontend, deleteSourceFileDir, filePath, deleteIn, headerId, alreadyConvertedFilePreviews);
 
         }
 
@@ -53,7 +54,7 @@ namespace DraraRa.Service.Tasks
         public async Task Upload3DFile(Guid dbrecordId, string userId, string filePath, string masterFolder, string? headerId, bool notifyFrontend = false, TimeSpan? deleteIn = null, bool deleteSourceFileDir = false, Dictionary<string, string>? additionalMetadata = null)
         {
 
-            Upload3DFileToCloud(dbrecordId, userId, filePath, masterFolder, headerId, notifyFrontend, deleteIn, deleteSourceFileDir, additionalMetadata);
+            await Start(filePath, dbrecordId, masterFolder, notifyFrontend, userId, deleteSourceFileDir, deleteIn, headerId, additionalMetadata);
 
         }
 
@@ -61,7 +62,7 @@ namespace DraraRa.Service.Tasks
         public async Task Upload3DBlock(Guid dbrecordId, string userId, string filePath, string masterFolder, string? headerId, bool notifyFrontend = false, TimeSpan? deleteIn = null, bool deleteSourceFileDir = false)
         {
 
-            Upload3DBlockToCloud(dbrecordId, userId, filePath, masterFolder, headerId, notifyFrontend, deleteIn, deleteSourceFileDir);
+            await Sync3DBlock(userId, filePath, masterFolder, notifyFrontend, headerId, deleteIn, deleteSourceFileDir, dbrecordId);
         }
 
 
@@ -162,7 +163,7 @@ namespace DraraRa.Service.Tasks
                                         index = index + bytesRead;
                                     }
 
-                                    PipeMessages.SendMessage($"PART_UPLOAD: Uploading {Path.GetFileName(filePath)}. Uploading part {fileIndex + 1} of {nParts}", 10 + ((fileIndex / fileSizeMB) * 100));
+                                    NamedPipes.SendMessage($"PART_UPLOAD: Uploading {Path.GetFileName(filePath)}. Uploading part {fileIndex + 1} of {nParts}");
 
                                     // upload the part to papi
                                     //callback on the uploader to push the chunk to cloud.
@@ -201,6 +202,24 @@ namespace DraraRa.Service.Tasks
                     Console.WriteLine($"deleted {filePath} and {tmpDir + dbrecordId}");
                 }
             }
+        }
+
+        /// <summary>
+        /// All parts of a chunked upload are queued: the record and the desktop user are told.
+        /// </summary>
+        private async Task NotifyFrontend(Guid dbrecordId, string userId, string filePath)
+        {
+            await UpdateStatus(dbrecordId, "UPLOADING", 10, userId, $"All parts of {Path.GetFileName(filePath)} are queued for upload");
+            NamedPipes.SendMessage($"Uploading {Path.GetFileName(filePath)} to DraraRa.");
+        }
+
+        /// <summary>
+        /// Sends a file small enough for one part as it is.
+        /// </summary>
+        private async Task UpDateFile(string fileName, Guid dbrecordId, string userId, string filePath)
+        {
+            await UploadPart(dbrecordId, userId, filePath);
+            await UpdateStatus(dbrecordId, "UPLOADING", 100, userId, $"Sent {Path.GetFileName(fileName)}");
         }
 
         /// <summary>
@@ -267,16 +286,8 @@ namespace DraraRa.Service.Tasks
 
         public async Task<(bool, string, string)> CheckIfMaterialOrStyleExists(string name, string userId, string masterFolder)
         {
-            var github = new Github(_configuration);
-
-            string repositoryName = ExternalFileSystemMapper.GetUserFolder(userId, masterFolder);
-
-            // The name is appended to the user's folder inside masterFolder, and the check is only
-            // whether that local directory exists.
-            repositoryName = Path.Combine(repositoryName + Path.DirectorySeparatorChar + name);
-            var directoryExists = Directory.Exists(repositoryName) ? true : false;
-
-            return (directoryExists, await github.CheckIfGitHubUserRepositoryExists(userId), masterFolder);
+            // The header lookup of this product: GET Sync/Header/CheckIfExists by name.
+            return await SyncFtp(Guid.Empty, userId, null, name, masterFolder);
         }
 
         /// <summary>

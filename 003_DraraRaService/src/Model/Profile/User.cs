@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Cyrivia.Core.Domain.Profile;
 
 namespace DraraRa.Service.Model.Profile
 {

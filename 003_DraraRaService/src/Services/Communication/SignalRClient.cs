@@ -6,9 +6,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using DraraRa.Service.Model.Communication;
 using DraraRa.Service.Model.Communication.Sync;
-using DraraRa.Service.Model.Search;
-using DraraRa.Service.Services.Database.Communication;
-using DraraRa.Service.Services.Sync;
 using DraraRa.Service.Tasks;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -23,9 +20,6 @@ using System;
 using DraraRa.Service.Model.Task;
 using Serilog.Core;
 using System.IO.Pipes;
-using DraraRa.Service.Model.Database.MutationsOff;
-using DraraRa.Service.Model.Database.ClientDatabase;
-using Cyrivia.Core.Domain.MegaHub;
 
 namespace DraraRa.Service.Services.Communication
 {
@@ -318,7 +312,7 @@ namespace DraraRa.Service.Services.Communication
             var appSettingsPath = Path.Combine(Program.appDataPath, ".config", "settings.json");
             // Comments are loaded too, so the existing file, which may hold the company list
             // comment, parses without error.
-            JObject settingsJson = JObject.Parse(File.ReadAllText(appSettingsPath), new JsonLoadSettings { CommentHandling = CommentHandling.Load });
+            JObject settingsJson = JObject.Parse(System.IO.File.ReadAllText(appSettingsPath), new JsonLoadSettings { CommentHandling = CommentHandling.Load });
 
             if (settingsJson["CompanyDomain"]?.ToString() == domain)
                 return;
