@@ -18,10 +18,9 @@ namespace Aspose.Cells
         private static readonly XNamespace Style = "urn:oasis:names:tc:opendocument:xmlns:style:1.0";
         private static readonly XNamespace Table = "urn:oasis:names:tc:opendocument:xmlns:table:1.0";
 
-        private readonly OfficeRenderer renderer = new OfficeRenderer();
         private readonly string file;
         private readonly XDocument flat;
-        private IReadOnlyList<string> sheetPdfs;
+        private IReadOnlyList<OfficeRenderer> sheetPdfs;
 
         /// <summary>
         /// Loads the workbook; a file LibreOffice cannot open throws here.
@@ -29,26 +28,26 @@ namespace Aspose.Cells
         public Workbook(string file)
         {
             this.file = file;
-            flat = XDocument.Load(renderer.Convert("fods", file)[0], LoadOptions.PreserveWhitespace);
+            using (var fods = new MemoryStream(OfficeRenderer.Convert("fods", file)[0]))
+                flat = XDocument.Load(fods, LoadOptions.PreserveWhitespace);
             Worksheets = new WorksheetCollection();
             for (var i = 0; i < Sheets(flat).Count; i++) Worksheets.Add(new Worksheet(this, i));
         }
 
-        internal OfficeRenderer Renderer => renderer;
-
         public WorksheetCollection Worksheets { get; }
 
-        public void Save(string fileName, SaveFormat saveFormat) => File.Copy(renderer.Convert("pdf", file)[0], fileName, true);
+        public void Save(string fileName, SaveFormat saveFormat) => File.WriteAllBytes(fileName, OfficeRenderer.Convert("pdf", file)[0]);
 
         /// <summary>
         /// The PDF of each sheet alone: every sheet gets a table style of its own, shown for the
         /// one sheet and hidden for the others (hidden sheets are not printed). All copies are
         /// printed in one LibreOffice run.
         /// </summary>
-        internal string SheetPdf(int index)
+        internal OfficeRenderer SheetPdf(int index)
         {
             if (sheetPdfs == null)
             {
+                using var folder = new OfficeRenderer.TempFolder();
                 var copies = new List<string>();
                 for (var i = 0; i < Worksheets.Count; i++)
                 {
@@ -70,11 +69,11 @@ namespace Aspose.Cells
                         styles.Add(shown);
                         sheets[j].SetAttributeValue(Table + "style-name", "aspose_sheet_" + j);
                     }
-                    var path = Path.Combine(renderer.Folder, $"sheet_{i}.fods");
+                    var path = Path.Combine(folder.Path, $"sheet_{i}.fods");
                     copy.Save(path, SaveOptions.DisableFormatting);
                     copies.Add(path);
                 }
-                sheetPdfs = renderer.Convert("pdf", copies.ToArray());
+                sheetPdfs = OfficeRenderer.Convert("pdf", copies.ToArray()).Select(pdf => new OfficeRenderer(pdf)).ToList();
             }
             return sheetPdfs[index];
         }
@@ -122,23 +121,21 @@ namespace Aspose.Cells.Rendering
     /// </summary>
     public class SheetRender
     {
-        private readonly Worksheet worksheet;
         private readonly ImageOrPrintOptions options;
-        private readonly string pdf;
+        private readonly OfficeRenderer pdf;
 
         public SheetRender(Worksheet worksheet, ImageOrPrintOptions options)
         {
-            this.worksheet = worksheet;
             this.options = options;
             pdf = worksheet.Workbook.SheetPdf(worksheet.Index);
-            PageCount = OfficeRenderer.PageCount(pdf);
+            PageCount = pdf.PageCount;
         }
 
         public int PageCount { get; }
 
         public void ToImage(int pageIndex, string fileName)
         {
-            using var image = worksheet.Workbook.Renderer.Image(pdf, pageIndex, options.HorizontalResolution);
+            using var image = pdf.Image(pageIndex, options.HorizontalResolution);
             if (options.VerticalResolution != options.HorizontalResolution)
                 image.Resize(new MagickGeometry(image.Width, (uint)Math.Round((double)image.Height * options.VerticalResolution / options.HorizontalResolution)) { IgnoreAspectRatio = true });
             image.Write(fileName, MagickFormat.Jpeg);

@@ -9,35 +9,43 @@ using ImageMagick;
 namespace Aspose
 {
     /// <summary>
-    /// A work folder of its own for one document; deleted on Dispose or when collected.
+    /// A PDF made from an Office document, kept in memory with the pages rendered so far; work
+    /// files live in temporary folders only while a step runs.
     /// </summary>
-    internal sealed class OfficeRenderer : IDisposable
+    internal sealed class OfficeRenderer
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromMinutes(2);
         private static readonly PdfConverter Converter = new PdfConverter();
 
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "aspose-office-" + Guid.NewGuid().ToString("N"));
-        private readonly Dictionary<(string, int), IReadOnlyList<string>> renders = new();
+        private readonly Dictionary<int, IReadOnlyList<byte[]>> renders = new();
 
-        internal OfficeRenderer()
+        internal OfficeRenderer(byte[] pdf)
         {
-            Directory.CreateDirectory(folder);
+            Pdf = pdf;
+            using var folder = new TempFolder();
+            var result = Converter.ExtractMetadataAsync(folder.Write("document.pdf", pdf)).GetAwaiter().GetResult();
+            if (!result.Success)
+                throw new InvalidDataException($"Cannot open the PDF LibreOffice made: {result.Error}");
+            PageCount = result.PageCount;
         }
 
-        ~OfficeRenderer() => Dispose();
+        /// <summary>
+        /// Loads the document; a file LibreOffice cannot open throws.
+        /// </summary>
+        internal static OfficeRenderer FromDocument(string source) => new OfficeRenderer(Convert("pdf", source)[0]);
 
-        internal string Folder => folder;
+        internal byte[] Pdf { get; }
+        internal int PageCount { get; }
 
         /// <summary>
         /// Converts the sources with one soffice run (a profile folder of its own, killed after the
         /// timeout) and returns the outputs in the order of the sources. A source LibreOffice
         /// cannot load throws.
         /// </summary>
-        internal IReadOnlyList<string> Convert(string format, params string[] sources)
+        internal static IReadOnlyList<byte[]> Convert(string format, params string[] sources)
         {
-            var run = Guid.NewGuid().ToString("N");
-            var outDir = Directory.CreateDirectory(Path.Combine(folder, "out-" + run)).FullName;
-            var profile = Path.Combine(folder, "profile-" + run);
+            using var folder = new TempFolder();
+            var outDir = Directory.CreateDirectory(Path.Combine(folder.Path, "out")).FullName;
             var startInfo = new ProcessStartInfo("soffice")
             {
                 UseShellExecute = false,
@@ -45,12 +53,12 @@ namespace Aspose
                 RedirectStandardError = true,
                 RedirectStandardInput = true
             };
-            foreach (var arg in new[] { "-env:UserInstallation=" + new Uri(profile).AbsoluteUri, "--headless", "--norestore",
-                         "--convert-to", format, "--outdir", outDir })
+            foreach (var arg in new[] { "-env:UserInstallation=" + new Uri(Path.Combine(folder.Path, "profile")).AbsoluteUri,
+                         "--headless", "--norestore", "--convert-to", format, "--outdir", outDir })
                 startInfo.ArgumentList.Add(arg);
             foreach (var source in sources) startInfo.ArgumentList.Add(Path.GetFullPath(source));
 
-            string error;
+            string messages;
             using (var process = Process.Start(startInfo))
             {
                 process.StandardInput.Close();
@@ -62,68 +70,57 @@ namespace Aspose
                     process.WaitForExit();
                     throw new TimeoutException($"LibreOffice did not convert {string.Join(", ", sources.Select(Path.GetFileName))} within {Timeout}.");
                 }
-                error = (stderr.Result + stdout.Result).Trim();
+                messages = (stderr.Result + stdout.Result).Trim();
             }
-            if (Directory.Exists(profile)) Directory.Delete(profile, true);
 
             var extension = "." + format.Split(':')[0];
-            var outputs = sources.Select(s => Path.Combine(outDir, Path.GetFileNameWithoutExtension(s) + extension)).ToList();
-            var missing = outputs.FindIndex(o => !File.Exists(o));
-            if (missing >= 0)
-                throw new InvalidDataException($"LibreOffice cannot load {Path.GetFileName(sources[missing])}: {error}");
-            return outputs;
-        }
-
-        internal static int PageCount(string pdf)
-        {
-            var result = Converter.ExtractMetadataAsync(pdf).GetAwaiter().GetResult();
-            if (!result.Success)
-                throw new InvalidDataException($"Cannot open {pdf}: {result.Error}");
-            return result.PageCount;
+            return sources.Select(source =>
+            {
+                var output = Path.Combine(outDir, Path.GetFileNameWithoutExtension(source) + extension);
+                return File.Exists(output)
+                    ? File.ReadAllBytes(output)
+                    : throw new InvalidDataException($"LibreOffice cannot load {Path.GetFileName(source)}: {messages}");
+            }).ToList();
         }
 
         /// <summary>
-        /// PNG of the zero-based page at the given resolution, full size; all pages are rendered
+        /// The zero-based page on white at the given resolution, full size; all pages are rendered
         /// once per resolution.
         /// </summary>
-        internal string Render(string pdf, int page, int dpi)
+        internal MagickImage Image(int page, int dpi)
         {
-            if (!renders.TryGetValue((pdf, dpi), out var files))
+            if (!renders.TryGetValue(dpi, out var pages))
             {
-                var target = Directory.CreateDirectory(Path.Combine(folder, $"render-{Guid.NewGuid():N}")).FullName;
-                var result = Converter.ConvertAsync(pdf, Path.Combine(target, "page_{n}.png"),
+                using var folder = new TempFolder();
+                var result = Converter.ConvertAsync(folder.Write("document.pdf", Pdf), Path.Combine(folder.Path, "page_{n}.png"),
                     new PdfConversionOptions { Dpi = dpi, MaxWidth = 0 }).GetAwaiter().GetResult();
                 if (!result.Success)
-                    throw new InvalidDataException($"Cannot render {pdf}: {result.Error}");
-                renders[(pdf, dpi)] = files = result.OutputFiles;
+                    throw new InvalidDataException($"Cannot render the PDF LibreOffice made: {result.Error}");
+                renders[dpi] = pages = result.OutputFiles.Select(File.ReadAllBytes).ToList();
             }
-            return page >= 0 && page < files.Count
-                ? files[page]
-                : throw new ArgumentOutOfRangeException(nameof(page), $"Page {page} does not exist (0..{files.Count - 1}).");
-        }
+            if (page < 0 || page >= pages.Count)
+                throw new ArgumentOutOfRangeException(nameof(page), $"Page {page} does not exist (0..{pages.Count - 1}).");
 
-        /// <summary>
-        /// The rendered page on white, at the given resolution.
-        /// </summary>
-        internal MagickImage Image(string pdf, int page, int dpi)
-        {
-            var image = new MagickImage(Render(pdf, page, dpi));
+            var image = new MagickImage(pages[page]);
             image.BackgroundColor = MagickColors.White;
             image.Alpha(AlphaOption.Remove);
             image.Density = new Density(dpi, dpi);
             return image;
         }
 
-        public void Dispose()
+        internal sealed class TempFolder : IDisposable
         {
-            try
+            internal string Path { get; } =
+                Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "aspose-office-" + Guid.NewGuid().ToString("N"))).FullName;
+
+            internal string Write(string name, byte[] content)
             {
-                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+                var file = System.IO.Path.Combine(Path, name);
+                File.WriteAllBytes(file, content);
+                return file;
             }
-            catch (IOException)
-            {
-            }
-            GC.SuppressFinalize(this);
+
+            public void Dispose() => Directory.Delete(Path, true);
         }
     }
 }

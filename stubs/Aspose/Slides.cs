@@ -9,26 +9,25 @@ namespace Aspose.Slides
 {
     public class Presentation : IDisposable
     {
-        private readonly OfficeRenderer renderer = new OfficeRenderer();
-
         /// <summary>
         /// Loads the presentation; a file LibreOffice cannot open throws here.
         /// </summary>
         public Presentation(string file)
         {
-            Pdf = renderer.Convert("pdf", file)[0];
+            Renderer = OfficeRenderer.FromDocument(file);
             Slides = new SlideCollection();
-            for (var i = 0; i < OfficeRenderer.PageCount(Pdf); i++) Slides.Add(new Slide(this, i));
+            for (var i = 0; i < Renderer.PageCount; i++) Slides.Add(new Slide(this, i));
         }
 
-        internal OfficeRenderer Renderer => renderer;
-        internal string Pdf { get; }
+        internal OfficeRenderer Renderer { get; }
 
         public SlideCollection Slides { get; }
 
-        public void Save(string fname, Export.SaveFormat format) => File.Copy(Pdf, fname, true);
+        public void Save(string fname, Export.SaveFormat format) => File.WriteAllBytes(fname, Renderer.Pdf);
 
-        public void Dispose() => renderer.Dispose();
+        public void Dispose()
+        {
+        }
     }
 
     public class SlideCollection : List<Slide>
@@ -51,7 +50,7 @@ namespace Aspose.Slides
         /// </summary>
         public Bitmap GetThumbnail(float scaleX, float scaleY)
         {
-            using var image = presentation.Renderer.Image(presentation.Pdf, index, (int)Math.Round(72 * scaleX));
+            using var image = presentation.Renderer.Image(index, (int)Math.Round(72 * scaleX));
             if (scaleY != scaleX)
                 image.Resize(new MagickGeometry(image.Width, (uint)Math.Round(image.Height * scaleY / scaleX)) { IgnoreAspectRatio = true });
             // Bitmap keeps reading from its stream, so the stream stays with it.

@@ -13,16 +13,15 @@ namespace Aspose.Words
 
     public class Document
     {
-        private readonly OfficeRenderer renderer = new OfficeRenderer();
-        private readonly string pdf;
+        private readonly OfficeRenderer renderer;
 
         /// <summary>
         /// Loads the document; a file LibreOffice cannot open throws here.
         /// </summary>
         public Document(string fileName)
         {
-            pdf = renderer.Convert("pdf", fileName)[0];
-            PageCount = OfficeRenderer.PageCount(pdf);
+            renderer = OfficeRenderer.FromDocument(fileName);
+            PageCount = renderer.PageCount;
         }
 
         public int PageCount { get; }
@@ -31,7 +30,7 @@ namespace Aspose.Words
         {
             if (saveFormat != SaveFormat.Pdf)
                 throw new NotSupportedException($"Saving as {saveFormat} needs ImageSaveOptions here.");
-            File.Copy(pdf, fileName, true);
+            File.WriteAllBytes(fileName, renderer.Pdf);
         }
 
         /// <summary>
@@ -41,7 +40,7 @@ namespace Aspose.Words
         {
             if (saveOptions.SaveFormat != SaveFormat.Jpeg)
                 throw new NotSupportedException($"Saving as {saveOptions.SaveFormat} is not offered here.");
-            using var image = renderer.Image(pdf, saveOptions.PageSet?.Page ?? 0, (int)Math.Round(saveOptions.Resolution));
+            using var image = renderer.Image(saveOptions.PageSet?.Page ?? 0, (int)Math.Round(saveOptions.Resolution));
             image.Quality = (uint)saveOptions.JpegQuality;
             image.Write(fileName, MagickFormat.Jpeg);
         }
