@@ -12,6 +12,8 @@ namespace Cyrivia.Core.Domain.Storage
         public Dictionary<string, string> Metadata { get; set; }
         public string PageName { get; set; }
         public int Total { get; set; }
-        public string FileId { get; set; }
+        private string fileId;
+        /// <summary>Id of the stored file as text; the previews made outside Save give only Id.</summary>
+        public string FileId { get => fileId ?? Id.ToString(); set => fileId = value; }
     }
 }

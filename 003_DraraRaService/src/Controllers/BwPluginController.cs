@@ -26,6 +26,8 @@ namespace DraraRa.Service.Controllers;
 [Route("api/bw")]
 [Route("api/v{version:apiVersion}/bw")]
 [ApiController]
+[ApiVersion("1.0")]
+[ApiVersion("2.0")]
 [AllowAnonymous]
 public class BwPluginController : ControllerBase
 {
@@ -113,7 +115,7 @@ public class BwPluginController : ControllerBase
         {
             // file
             var filePath = f.CheckIfFileExistsAndReturnAbsolutePath();
-            if (string.IsNullOrEmpty(filePath) || filePath.GetUploadTaskTypeFromPath(userSettings.Value.WorkDir, out _) != TaskType.StyleRecord)
+            if (string.IsNullOrEmpty(filePath) || filePath.GetUploadTaskTypeFromPath(userSettings.Value.WorkDir, out _) != TaskType.App3DDevelopmemt)
             {
                 return new JsonResult(libraries);
             }
@@ -395,7 +397,7 @@ public class BwPluginController : ControllerBase
     public IActionResult GetColors([FromQuery] string f, ApiVersion version, [FromQuery] bool noCache = false, [FromQuery] string? n = null, [FromQuery] string? h = null, [FromQuery] string? v = null)
     {
         var filePath = f.CheckIfFileExistsAndReturnAbsolutePath();
-        if (string.IsNullOrEmpty(filePath) || filePath.GetUploadTaskTypeFromPath(userSettings.Value.WorkDir, out _) != TaskType.StyleRecord)
+        if (string.IsNullOrEmpty(filePath) || filePath.GetUploadTaskTypeFromPath(userSettings.Value.WorkDir, out _) != TaskType.App3DDevelopmemt)
         {
             return new JsonResult(Array.Empty<object>());
         }
@@ -486,7 +488,7 @@ public class BwPluginController : ControllerBase
             return NotFound();
         }
         var taskType = filePath.GetUploadTaskTypeFromPath(settings.WorkDir, out Dictionary<string, object> relativePath);
-        if (taskType == TaskType.StyleRecord)
+        if (taskType == TaskType.App3DDevelopmemt)
         {
             uploadDbService.AddRecord(this.UserId, new Model.FileUpload.FileUpload()
             {
@@ -539,7 +541,7 @@ public class BwPluginController : ControllerBase
             taskType = TaskType.App3DDevelopmemt;
         }
 
-        if (taskType == TaskType.StyleRecord)
+        if (taskType == TaskType.App3DDevelopmemt)
         {
             headerId = !string.IsNullOrEmpty(headerId) ? headerId : ((string)relativePath["headerId"]).Split('_')[0];
             var header_path = Path.Combine(Path.GetDirectoryName(filePath), ".config", headerId + ".header");
@@ -632,7 +634,7 @@ public class BwPluginController : ControllerBase
     {
         // file
         var filePath = f.CheckIfFileExistsAndReturnAbsolutePath();
-        if (string.IsNullOrEmpty(filePath) || filePath.GetUploadTaskTypeFromPath(userSettings.Value.WorkDir, out _) != TaskType.StyleRecord)
+        if (string.IsNullOrEmpty(filePath) || filePath.GetUploadTaskTypeFromPath(userSettings.Value.WorkDir, out _) != TaskType.App3DDevelopmemt)
         {
             return new JsonResult(new { input = (string)null, meta = (string)null, enable = false });
         }

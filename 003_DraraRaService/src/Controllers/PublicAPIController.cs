@@ -84,7 +84,7 @@ namespace DraraRa.Service.Controllers
             {
                 try
                 {
-                    var _params = path.Children().Children()["parameters"];
+                    var _params = path.Children().Children().Children()["parameters"];
                     var allParams = _params.FirstOrDefault().Value<JArray>();
                     for (int i = 0; i < allParams.Count; i++)
                     {

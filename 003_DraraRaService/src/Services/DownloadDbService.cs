@@ -217,10 +217,6 @@ public class DownloadDbService
         }
     }
 
-    /// <summary>
-    /// Reads every currentUserId setting. Values that don't parse become Guid.Empty rather than
-    /// being skipped, and duplicates are kept.
-    /// </summary>
     public IEnumerable<Tag> GetTags(string userId, string company)
     {
         using (var connection = GetConnection)
@@ -239,6 +235,10 @@ public class DownloadDbService
         }
     }
 
+    /// <summary>
+    /// Reads every currentUserId setting. Values that don't parse become Guid.Empty rather than
+    /// being skipped, and duplicates are kept.
+    /// </summary>
     public IEnumerable<Guid> GetLoggedInUsers()
     {
         using (var connection = GetConnection)

@@ -213,6 +213,9 @@ namespace DraraRa.Service.Services
                     isGroupMaterial = col["isGroupMaterial"],
                     browzwearType = col["browzwearType"],
                     materialColorId = col["materialColorId"],
+                    // The plug-in routes read every entry of materials by these names.
+                    id = bom["materialId"],
+                    materialColorwayId = col["materialColorId"],
                     colorName = col["colorName"],
                     origin = col["origin"],
                     preview = col["preview"],

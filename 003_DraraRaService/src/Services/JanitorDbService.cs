@@ -25,6 +25,9 @@ namespace DraraRa.Service.Services
         /// </summary>
         private DbConnection GetConnection => new SQLiteConnection(SqliteHelper.GetConnectionString());
 
+        // The snake_case columns reach File only through TagMap, registered once.
+        static JanitorDbService() => FluentMapper.Initialize(config => config.AddMap(new TagMap()));
+
         /// <summary>
         /// Creates the queue table on first use, so every other method can assume it exists.
         /// </summary>

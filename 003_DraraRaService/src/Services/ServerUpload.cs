@@ -107,7 +107,7 @@ public class ServerUpload
                     case FileUploadParams<(string context, Guid versionId, int originVersion)> originUpload:
                         // Each job is chained onto the previous job id, so files upload one after
                         // another in the order given, and a failed job stops the ones after it.
-                        jobId = HangfireHelper.EnqueueOrContinue<ServerUpload>(jobId, _ => _.UploadOrigin(originUpload.JobName, originUpload.FileName, originUpload.DBRecordId, originUpload.UserId, Path.GetFileName(originUpload.FileName), originUpload.Context.versionId, originUpload.Context.originVersion, loadedBytes, totalBytes));
+                        jobId = HangfireHelper.EnqueueOrContinue<ServerUpload>(jobId, _ => _.UploadOrigin(originUpload.JobName, originUpload.FileName, originUpload.DBRecordId, originUpload.UserId, Path.GetFileName(originUpload.UploadPath), originUpload.Context.versionId, originUpload.Context.originVersion, loadedBytes, totalBytes));
                         break;
                     case FileUploadParams<FilePreview> previewUpload:
                         jobId = HangfireHelper.EnqueueOrContinue<ServerUpload>(jobId, _ => _.UploadPreview(previewUpload.JobName, previewUpload.DBRecordId, previewUpload.UserId, previewUpload.FileName, previewUpload.Context.FileName, Guid.Parse(previewUpload.Context.FileId), previewUpload.Context.FileVersion, previewUpload.Context.FileIndex, loadedBytes, totalBytes));
@@ -119,7 +119,7 @@ public class ServerUpload
 
                 // Check if origin was uploaded
                 if (p is FileUploadParams<(string context, Guid versionId, int originVersion)> originCheck)
-                    jobId = HangfireHelper.EnqueueOrContinue<ServerUpload>(jobId, _ => _.CheckIfOriginWasUploaded(originCheck.Context.versionId.ToString(), Path.GetFileName(originCheck.FileName), originCheck.DBRecordId, originCheck.UserId, originCheck.JobName));
+                    jobId = HangfireHelper.EnqueueOrContinue<ServerUpload>(jobId, _ => _.CheckIfOriginWasUploaded(originCheck.Context.versionId.ToString(), Path.GetFileName(originCheck.UploadPath), originCheck.DBRecordId, originCheck.UserId, originCheck.JobName));
             }
             else
             {

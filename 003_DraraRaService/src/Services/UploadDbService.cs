@@ -118,7 +118,7 @@ namespace DraraRa.Service.Services
                 "VALUES (@Id, @UserId, @FileName, @StartedOn, @CompletedOn, @Status, @Description, @PercentDone, @FileSize, @OriginFileSize) ",
                 new
                 {
-                    userId,
+                    UserId = userId,
                     Id = fileUpload.Id,
                     fileUpload.FileName,
                     fileUpload.StartedOn,

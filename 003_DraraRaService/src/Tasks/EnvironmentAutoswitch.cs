@@ -29,6 +29,8 @@ namespace DraraRa.Service.Tasks
 
         public void AutoSwitchEnvironment()
         {
+            // after a login CompanyDomain has just been written into settings.json: read it before its reload
+            (configuration as IConfigurationRoot)?.Reload();
             var currentUserSettings = new Settings(configuration) { user = new User { Id = Guid.Empty.ToString() } };
             var userId = currentUserSettings.Get("currentUserId");
             if (string.IsNullOrEmpty(userId) || userId == Guid.Empty.ToString())

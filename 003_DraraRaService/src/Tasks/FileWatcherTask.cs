@@ -11,8 +11,9 @@ namespace DraraRa.Service.Tasks
 {
     /// <summary>
     /// Watches {WorkDir}/Upload for the current user. A CSV file in a subfolder is imported into the
-    /// master folder the subfolder names (e.g. Upload/Style/headers.csv); every other file goes up
-    /// through SyncToCloudTask.Queue and is deleted afterwards.
+    /// master folder the subfolder names (e.g. Upload/Style/headers.csv, its colorway images in
+    /// Upload/Style/Images); a file directly in Upload goes up through SyncToCloudTask.Queue and is
+    /// deleted afterwards.
     /// </summary>
     public class FileWatcherTask
     {
@@ -67,8 +68,15 @@ namespace DraraRa.Service.Tasks
                     continue;
                 }
 
-                var dbrecordId = Guid.NewGuid();
                 var folder = Path.GetDirectoryName(Path.GetRelativePath(path, file));
+                var isCsv = string.Equals(Path.GetExtension(file), ".csv", StringComparison.OrdinalIgnoreCase);
+                // Other files below a master folder (its Images folder) are read by the CSV import.
+                if (!string.IsNullOrEmpty(folder) && !isCsv)
+                {
+                    continue;
+                }
+
+                var dbrecordId = Guid.NewGuid();
                 uploadDbService.AddRecord(userId, new Model.FileUpload.FileUpload
                 {
                     Id = dbrecordId,
@@ -80,7 +88,7 @@ namespace DraraRa.Service.Tasks
                     FileSize = new FileInfo(file).Length,
                 });
 
-                if (!string.IsNullOrEmpty(folder) && string.Equals(Path.GetExtension(file), ".csv", StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(folder))
                 {
                     var masterFolder = folder.Split(Path.DirectorySeparatorChar)[0];
                     logger.LogInformation("Upload folder: importing {file} into {masterFolder}", file, masterFolder);

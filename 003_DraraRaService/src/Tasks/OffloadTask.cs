@@ -551,6 +551,7 @@ namespace DraraRa.Service.Tasks
                                 Path.GetFileNameWithoutExtension(file) + ".webp");
                             using Stream output = File.Open(newWebpLocation, FileMode.Create);
                             using Stream input = File.Open(file, FileMode.Open);
+                            simpleEncoder.Encode(input, output, 80);
                         }
 
                         // Frames must have integer names such as "0.webp" or "1.webp". They are

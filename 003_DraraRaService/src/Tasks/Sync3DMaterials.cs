@@ -258,7 +258,7 @@ namespace DraraRa.Service.Tasks
             {
                 if (file.BrowzwearCompatible || file.IsU3m)
                 {
-                    var dir = CombineWithin(settings.WorkDir, file.HeaderId);
+                    var dir = CombineWithin(settings.WorkDir, file.Company, file.HeaderId);
                     if (Directory.Exists(dir))
                         Directory.Delete(dir, true);
                 }
@@ -299,7 +299,7 @@ namespace DraraRa.Service.Tasks
                     string dir = null;
                     if (file?.BrowzwearCompatible == true || file?.IsU3m == true)
                     {
-                        dir = CombineWithin(settings.WorkDir, file.HeaderId);
+                        dir = CombineWithin(settings.WorkDir, file.Company, file.HeaderId);
                         if (Directory.Exists(dir))
                             Directory.Delete(dir, true);
                     }
@@ -458,6 +458,77 @@ namespace DraraRa.Service.Tasks
                     "lastSyncModifiedDate",
                     result.ToString("o", CultureInfo.InvariantCulture)
                 );
+            }
+        }
+
+        /// <summary>
+        /// Entry point. It requeues failed material jobs, skips the run while the previous chain is
+        /// still active, and otherwise queues either a full sync or an incremental one.
+        /// </summary>
+        public async Task Sync(string userId)
+        {
+            var settings = new Settings(configuration) { user = new User { Id = userId } };
+
+            // The old driver requeued every failed job of its own download storage; the storage is
+            // shared now, so only this mirror's jobs are requeued.
+            foreach (var item in JobStorage.Current.GetMonitoringApi().FailedJobs(0, 1000000))
+                if (item.Value.Job?.Type == typeof(Sync3DMaterials) || item.Value.Job?.Type == typeof(DownloadFile))
+                    BackgroundJob.Requeue(item.Key);
+
+            // Any state other than Succeeded or Deleted (such as Enqueued, Processing or Awaiting)
+            // means the last chain is still pending.
+            var jobId = settings.Get("syncJobId");
+            if (!string.IsNullOrEmpty(jobId))
+            {
+                using var conn = JobStorage.Current.GetConnection();
+                var state = conn.GetStateData(jobId);
+                if (!string.IsNullOrEmpty(state?.Name) && !new[] { "Succeeded", "Deleted" }.Contains(state.Name))
+                    return;
+            }
+
+            var syncFolder = Path.Combine(settings.WorkDir, "Sync");
+            var lastUpdateStr = settings.Get("lastSyncModifiedDate");
+            // With no sync folder or no readable last-sync time, every item that has an origin is
+            // fetched in full.
+            if (!Directory.Exists(syncFolder) || string.IsNullOrEmpty(lastUpdateStr) || !DateTime.TryParse(lastUpdateStr, out var lastUpdate))
+            {
+                var items = await service.GetItemsToSyncAsync(userId);
+                try
+                {
+                    // Each SyncOne is chained after the previous one, so the materials sync one at
+                    // a time and a failure stops the rest of the chain.
+                    string job = null;
+                    foreach (var item in items.Where(i => !string.IsNullOrEmpty(i.Origin)))
+                        job = string.IsNullOrEmpty(job)
+                            ? BackgroundJob.Enqueue<Sync3DMaterials>(s => s.SyncOne(userId, item.HeaderId, "UPDATE_FILE"))
+                            : BackgroundJob.ContinueJobWith<Sync3DMaterials>(job, s => s.SyncOne(userId, item.HeaderId, "UPDATE_FILE"), JobContinuationOptions.OnlyOnSucceededState);
+
+                    // With nothing to sync job is null and this throws, so the time is not stored.
+                    job = BackgroundJob.ContinueJobWith<Sync3DMaterials>(job, s => s.UpdateSyncTime(DateTime.UtcNow.ToString("o"), userId), JobContinuationOptions.OnlyOnSucceededState);
+                    settings.Set("syncJobId", job);
+                }
+                catch (Exception)
+                {
+                }
+            }
+            else
+            {
+                // Incremental sync asks only for changes since the stored time, sent in UTC.
+                var changes = service.GetChangeList(lastUpdate.ToUniversalTime(), userId);
+                if (changes.changes.Keys.Any())
+                {
+                    string job = null;
+                    foreach (var change in changes.changes)
+                        job = string.IsNullOrEmpty(job)
+                            ? BackgroundJob.Enqueue<Sync3DMaterials>(s => s.SyncOne(userId, change.Key, change.Value))
+                            : BackgroundJob.ContinueJobWith<Sync3DMaterials>(job, s => s.SyncOne(userId, change.Key, change.Value), JobContinuationOptions.OnlyOnSucceededState);
+
+                    job = BackgroundJob.ContinueJobWith<Sync3DMaterials>(job, s => s.UpdateSyncTime(changes.changesUpTo, userId), JobContinuationOptions.OnlyOnSucceededState);
+                    // The chain ends by calling Sync again, which loops until no changes are left;
+                    // the stored job id points at this tail, so the check above sees a running loop.
+                    job = BackgroundJob.ContinueJobWith<Sync3DMaterials>(job, s => s.Sync(userId), JobContinuationOptions.OnlyOnSucceededState);
+                    settings.Set("syncJobId", job);
+                }
             }
         }
     }

@@ -1,13 +1,20 @@
 // Cyrivia.WebP is a library of the same code base that is not in the repository; only the members
 // the service calls, handing the work to Magick.NET.
 using System.Collections.Generic;
+using System.IO;
 using ImageMagick;
 
 namespace Cyrivia.WebP
 {
-    /// <summary>WebP encoder; the service only constructs it.</summary>
     public class SimpleEncoder
     {
+        /// <summary>Writes the image read from <paramref name="from"/> to <paramref name="to"/> as WebP.</summary>
+        public void Encode(Stream from, Stream to, float quality)
+        {
+            using var image = new MagickImage(from);
+            image.Quality = (uint)quality;
+            image.Write(to, MagickFormat.WebP);
+        }
     }
 
     public class SimpleMux

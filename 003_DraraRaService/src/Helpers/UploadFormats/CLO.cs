@@ -25,7 +25,7 @@ namespace DraraRa.Service.Helpers.UploadFormats
 
             // This filter is case-sensitive, so ".PNG" files are skipped even though the later
             // match ignores case.
-            var all = Directory.GetFiles(ttFolderPath).Where(f => Regex.IsMatch(f, pattern));
+            var all = Directory.GetFiles(ttFolderPath).Where(f => Regex.IsMatch(Path.GetFileName(f), pattern));
 
             bool colorwaysFound = false;
 
@@ -61,7 +61,7 @@ namespace DraraRa.Service.Helpers.UploadFormats
                     foreach (var f in all)
                     {
 
-                        var match = Regex.Match(f, pattern, RegexOptions.IgnoreCase);
+                        var match = Regex.Match(Path.GetFileName(f), pattern, RegexOptions.IgnoreCase);
                         var cwfname = match.Groups[1].Value;
                         // A missing index becomes 0, so an unnumbered file and one numbered "_0"
                         // share the same target name.

@@ -113,6 +113,11 @@ namespace DraraRa.Service.Services.Communication
                         case "notify":
                             NamedPipes.SendMessage(msg.Data["message"]);
                             break;
+                        case "sync":
+                            // The tagged-material mirror is kept per user.
+                            foreach (var user in users)
+                                BackgroundJob.Enqueue<Sync3DMaterials>(x => x.Sync(user.ToString()));
+                            break;
                         case "customOpen":
                             var activeUsers = _settings.GetActiveUsers();
                             // Empty-GUID entries are excluded so a placeholder active user can
