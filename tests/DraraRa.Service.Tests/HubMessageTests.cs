@@ -46,13 +46,18 @@ public class HubMessageTests
                 return folder;
             await Task.Delay(100);
         }
-        throw new TimeoutException("no folder opened under " + parent + string.Join("\n", Directory.GetFiles(Path.Combine(s.Service.AppData, ".logs")).Select(f => f + ":" + new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd())));//DEBUG
+        throw new TimeoutException("no folder opened under " + parent);
     }
 
     private static async Task<string> WaitForFileAsync(string path)
     {
-        for (var i = 0; i < 300 && !File.Exists(path); i++) await Task.Delay(100);
-        return File.ReadAllText(path);
+        for (var i = 0; i < 300; i++)
+        {
+            try { if (File.Exists(path) && File.ReadAllText(path) is { Length: > 0 } text) return text; }
+            catch (IOException) { } // still being written
+            await Task.Delay(100);
+        }
+        return null;
     }
 
     private static string Config(string folder, string name) => File.ReadAllText(Path.Combine(folder, ".config", name));
@@ -65,6 +70,20 @@ public class HubMessageTests
         await SendAsync(s, new JsonObject { ["MethodName"] = "notify", ["Data"] = new JsonObject { ["message"] = "Hello from the cloud" } });
 
         Assert.Equal("{\"type\":\"notification\",\"message\":\"Hello from the cloud\"}", await s.ReadMessageAsync("Hello from the cloud"));
+    }
+
+    [Fact]
+    public async Task CompanyDomain_Of_Users_Tenant_Switches_Settings_Other_Is_Dropped()
+    {
+        await using var s = await StartAsync();
+
+        await SendAsync(s, new JsonObject { ["MethodName"] = "notify", ["CompanyDomain"] = "acme-outlet", ["Data"] = new JsonObject { ["message"] = "outlet" } });
+        Assert.NotNull(await s.ReadMessageAsync("outlet"));
+        Assert.Contains("\"CompanyDomain\": \"acme-outlet\"/* Available Companies: acme, acme-outlet */", File.ReadAllText(s.SettingsFile));
+
+        await SendAsync(s, new JsonObject { ["MethodName"] = "notify", ["CompanyDomain"] = "globex", ["Data"] = new JsonObject { ["message"] = "globex" } });
+        await SendAsync(s, new JsonObject { ["MethodName"] = "notify", ["Data"] = new JsonObject { ["message"] = "plain" } });
+        Assert.Contains("plain", await s.ReadMessageAsync("\"type\":\"notification\"")); // the next notification after "outlet" is "plain"
     }
 
     [Fact]
@@ -139,7 +158,19 @@ public class HubMessageTests
         var folder = await OpenedFolderAsync(s, "Edit", "Trail Jacket", "Attributes");
         Assert.Equal(new[] { "trail-jacket.jpg" }, Directory.GetFiles(folder).Select(Path.GetFileName));
         Assert.Contains("\"MasterFolder\":\"Style\"", Config(folder, StyleId + ".header"));
+
+        // saved again, the file goes back up through api/sync/sync (header edit): origin, preview, callback
+        var file = Path.Combine(folder, "trail-jacket.jpg");
+        File.WriteAllBytes(file, File.ReadAllBytes(file));
+        using var sync = await s.Client.PostAsync("api/sync/sync?f=" + Uri.EscapeDataString(file), new StringContent("{}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, sync.StatusCode);
+        for (var i = 0; i < 300 && await RequestsAsync(s, "Style/MetadataImageUploadCallback") == 0; i++) await Task.Delay(100);
+        Assert.Equal(1, await RequestsAsync(s, "Sync/UploadOrigin"));
+        Assert.Equal(1, await RequestsAsync(s, "Style/MetadataImageUploadCallback"));
     }
+
+    private static async Task<int> RequestsAsync(LoggedInService s, string path) =>
+        JsonNode.Parse(await s.StandInClient.GetStringAsync("test/requests?contains=" + Uri.EscapeDataString(path)))!.AsArray().Count;
 
     [Fact]
     public async Task CustomOpen_Fetches_Files_Before_And_After_Opening_With_Progress()
