@@ -283,10 +283,13 @@ public class UploadTests
         await using var s = await StartAsync();
         var upload = Work(s, "Upload");
         Png(Path.Combine(upload, "Style", "Images", "red.png"));
+        await using (var blue = File.OpenRead(Png(Work(s, "blue.png"), "blue")))
+            await s.Store.PutFileAsync("storage/csv/blue.png", blue, "test", null);
         Text(Path.Combine(upload, "Style", "styles.csv"),
             "[folder],header_number,header_name,description,active,color_number,color_name,image\n" +
             "Spring 2025,ST-9,Nine,from csv,Yes,C1,Red,red.png\n" +
-            "Spring 2025,ST-9,Nine,from csv,Yes,C2,Blue,\n");
+            $"Spring 2025,ST-9,Nine,from csv,Yes,C2,Blue,{s.Store.FileUrl("storage/csv/blue.png")}\n" +
+            "Spring 2025,ST-9,Nine,from csv,Yes,C3,Green,\n");
         var big = Path.Combine(upload, "big.bin");
         File.WriteAllBytes(big, Enumerable.Repeat((byte)7, 6 * 1024 * 1024).ToArray());
 
@@ -298,8 +301,10 @@ public class UploadTests
         var header = Company(s)["headers"]!["Style"]!.AsArray().Single(h => (string)h!["headerNumber"]! == "ST-9")!;
         Assert.Equal("Nine", (string)header["headerName"]!);
         var colorways = header["colorways"]!.AsArray();
-        Assert.Equal(["C1", "C2"], colorways.Select(c => (string)c!["colorNumber"]!));
+        Assert.Equal(["C1", "C2", "C3"], colorways.Select(c => (string)c!["colorNumber"]!));
         Assert.NotNull((string)colorways[0]!["image"]);
+        Assert.EndsWith("/blue.png", (string)colorways[1]!["image"]!);
+        Assert.False(File.Exists(Path.Combine(upload, "Style", "styles.failed.csv")));
         Assert.False(File.Exists(Path.Combine(upload, "Style", "styles.csv")));
         await UntilAsync(() => !File.Exists(Path.Combine(upload, "Style", "Images", "red.png")), "imported image removed");
     }

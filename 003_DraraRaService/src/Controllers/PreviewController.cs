@@ -1,6 +1,7 @@
 using DraraRa.Service.Helpers;
 using DraraRa.Service.Services;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using System.IO;
@@ -12,16 +13,18 @@ namespace DraraRa.Service.Controllers
     public class PreviewController : Controller
     {
         private readonly Settings settings;
+        private readonly IConfiguration configuration;
 
-        public PreviewController(Settings settings)
+        public PreviewController(Settings settings, IConfiguration configuration)
         {
             this.settings = settings;
+            this.configuration = configuration;
         }
 
         [Route("{id}")]
         public IActionResult Index(string id)
         {
-          return this.PhysicalFile(Path.Combine(settings.WorkDir,id,"preview.jpg"), "image/jpeg");
+          return this.PhysicalFile(Path.Combine(settings.WorkDir,configuration.GetValue<string>("CompanyDomain"),id,"preview.jpg"), "image/jpeg");
         }
     }
 

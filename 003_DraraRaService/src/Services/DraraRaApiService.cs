@@ -216,6 +216,9 @@ namespace DraraRa.Service.Services
                     // The plug-in routes read every entry of materials by these names.
                     id = bom["materialId"],
                     materialColorwayId = col["materialColorId"],
+                    headerName = bom["materialName"],
+                    headerNumber = bom["materialNumber"],
+                    materialColorwayName = col["colorName"],
                     colorName = col["colorName"],
                     origin = col["origin"],
                     preview = col["preview"],

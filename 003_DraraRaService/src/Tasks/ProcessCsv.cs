@@ -447,7 +447,7 @@ public class ProcessCsv(IConfiguration configuration,
                                 await downloadResponse.Content.CopyToAsync(fileStream);
                             }
 
-                            request.AddFile("file", tempFile, contentType: Path.GetFileName(imageUrl.LocalPath));
+                            request.AddFile("file", File.ReadAllBytes(tempFile), Path.GetFileName(imageUrl.LocalPath));
                             var restResponse = await client.ExecuteAsync(request);
                             var r = CheckForError(restResponse);
                             var result = r.Map(r => (r, (string?)null));

@@ -20,6 +20,9 @@ using System;
 using DraraRa.Service.Model.Task;
 using Serilog.Core;
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
+using DraraRa.Service.Helpers;
+using Directory = System.IO.Directory;
 
 namespace DraraRa.Service.Services.Communication
 {
@@ -209,6 +212,51 @@ namespace DraraRa.Service.Services.Communication
                                 _logger.LogInformation("SignalR message User ID is not found {userid}", userId);
 
                             break;
+                        case "open_filemanager":
+                            try
+                            {
+                                var globalSettings = new Settings(configuration) { user = new Model.User { Id = Guid.Empty.ToString() } };
+                                //check local sync server address, if not then don't do anything.
+                                var currentSyncServer = globalSettings.Get("SyncServerAddress");
+                                // A missing or malformed sync server address means this client takes
+                                // no part in shared storage, so the message is ignored.
+                                if (currentSyncServer == null || !Uri.IsWellFormedUriString(currentSyncServer, UriKind.RelativeOrAbsolute))
+                                    return;
+                                //check if current sync server
+                                var currentSyncServerHost = new Uri(currentSyncServer).Host;
+                                // Only the client whose configured sync server host matches the one
+                                // named in the message acts on it.
+                                if (msg.Data["syncServer"] != currentSyncServerHost)
+                                    return;
+                                //local path
+                                var sharedStoragePath = globalSettings.Get("SyncServerSharedStorage");
+                                string folder = null;
+                                if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+                                {
+                                    if (sharedStoragePath?.StartsWith("smb://") == true)
+                                    {
+                                        folder = sharedStoragePath;
+                                    }
+                                    else
+                                    {
+                                        folder = Path.GetFullPath(Path.Combine(sharedStoragePath, msg.Data["relativePath"]));
+                                        // Rejects relative paths such as "../x" that resolve outside
+                                        // the shared storage root.
+                                        if (!IsUnderFolder(sharedStoragePath, folder))
+                                            return;
+                                    }
+                                } else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
+                                    folder = folder = Path.GetFullPath(Path.Combine(sharedStoragePath, msg.Data["relativePath"]));
+                                    if (!IsUnderFolder(sharedStoragePath, folder))
+                                        return;
+                                } else {
+                                    // Platforms other than macOS and Windows are not handled.
+                                    return;
+                                }
+                                BackgroundJob.Enqueue(() => OSHelper.OpenPathInFileManager(folder));
+                            }
+                            catch { }
+                            break;
                     }
                 }
                 catch (Exception e)
@@ -216,6 +264,24 @@ namespace DraraRa.Service.Services.Communication
                     _logger.LogError(e, $"Error while processing SignalR message");
                 }
             });
+        }
+
+        /// <summary>
+        /// Both paths get a trailing separator before the prefix test, so "C:\share" does not match
+        /// "C:\shared\x"; for example root "C:\share\" and target "C:\share\a\" match. An empty
+        /// base falls back to the working directory.
+        /// </summary>
+        private static bool IsUnderFolder(string baseFolder, string fullPath)
+        {
+            var separators = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
+            var root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? Directory.GetCurrentDirectory() : baseFolder)
+                .TrimEnd(separators) + Path.DirectorySeparatorChar;
+            var target = fullPath.TrimEnd(separators) + Path.DirectorySeparatorChar;
+            // Windows paths are case-insensitive, other platforms compare exactly.
+            var comparison = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
+                ? StringComparison.OrdinalIgnoreCase
+                : StringComparison.Ordinal;
+            return target.StartsWith(root, comparison);
         }
 
         public string GenerateAccessToken()
