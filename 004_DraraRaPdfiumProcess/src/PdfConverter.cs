@@ -156,7 +156,7 @@ public class PdfConverter
 
         // ArgumentList hands each entry to the process as its own argument, so paths with spaces
         // need no quoting.
-        var args = new List<string> { "--input", inputPath };
+        var args = new List<string> { "--input", Path.GetFullPath(inputPath) };
         if (options.MetadataOnly)
         {
             args.Add("--metadata-only");
@@ -164,7 +164,7 @@ public class PdfConverter
         else
         {
             args.Add("--output");
-            args.Add(outputPathTemplate);
+            args.Add(Path.GetFullPath(outputPathTemplate));
             args.Add("--dpi");
             args.Add($"{options.Dpi}");
             args.Add("--max-width");
@@ -182,8 +182,8 @@ public class PdfConverter
             args.Add($"{options.MetadataPage}");
         }
 
-        // The temp directory becomes the working directory, so a relative input path or output
-        // template resolves against it and not against the caller's current directory.
+        // The temp directory becomes the working directory; the input path and output template
+        // were made full above, so relative ones resolve against the caller's current directory.
         var workingDir = Path.GetTempPath();
 
         var startInfo = new ProcessStartInfo

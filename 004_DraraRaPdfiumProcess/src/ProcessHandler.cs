@@ -25,7 +25,7 @@ public class ProcessHandler : IDisposable
         _stopwatch = Stopwatch.StartNew();
 
         // Output events run on thread-pool threads, and the StringBuilders are read only after the
-        // process exits and a short delay.
+        // process exits and both output streams have ended.
         _process.OutputDataReceived += (_, e) =>
         {
             if (e.Data != null) _stdout.AppendLine(e.Data);
@@ -117,10 +117,9 @@ public class ProcessHandler : IDisposable
         }
         _stopwatch.Stop();
 
-        // WaitForExitAsync with a token does not wait for the end-of-stream events, so the last
-        // lines of output could be lost without this delay. The delay is not guaranteed to be long
-        // enough.
-        await Task.Delay(50); // Allow buffered output events to complete
+        // WaitForExitAsync with a token does not wait for the end-of-stream events; WaitForExit()
+        // without a timeout does, so no output event runs while the buffers are read.
+        _process.WaitForExit();
 
         var stdoutStr = _stdout.ToString();
         var stderrStr = _stderr.ToString();

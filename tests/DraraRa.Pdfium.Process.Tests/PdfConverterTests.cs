@@ -49,6 +49,21 @@ public class PdfConverterTests : IDisposable
     }
 
     [Fact]
+    public async Task ConvertAsync_RelativePaths_ResolveAgainstTheCurrentDirectory()
+    {
+        var folder = Path.GetRelativePath(Directory.GetCurrentDirectory(), Directory.CreateDirectory("pdfium-relative-" + Guid.NewGuid().ToString("N")).FullName);
+        try
+        {
+            File.Copy(_pdf, Path.Combine(folder, "in.pdf"));
+            var result = await new PdfConverter().ConvertAsync(Path.Combine(folder, "in.pdf"), Path.Combine(folder, "page_{n}.png"), new PdfConversionOptions { Dpi = 72 });
+
+            Assert.True(result.Success, result.Error);
+            Assert.Equal(["page_1.png", "page_2.png"], Directory.GetFiles(folder, "*.png").Select(Path.GetFileName).Order());
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public async Task ExtractMetadataAsync_OnePage_GivesOnlyThatPagesTags()
     {
         var result = await new PdfConverter().ExtractMetadataAsync(_pdf, 1);

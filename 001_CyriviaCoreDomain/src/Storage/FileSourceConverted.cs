@@ -26,9 +26,9 @@ namespace Cyrivia.Core.Domain.Storage
         {
             get
             {
-                // A fresh empty dictionary is returned while the field is null, so entries added
-                // through this getter are lost.
-                return _metadata ?? new Dictionary<string, string>();
+                // An empty dictionary is stored on first read, so entries added through this
+                // getter are kept.
+                return _metadata ??= new Dictionary<string, string>();
             }
             set
             {
