@@ -121,7 +121,7 @@ namespace DraraRa.Service
                              Log.Logger = CreateLogger("login");
                              var identity_server = Program.Configuration.GetSection("IdentityServer");
                              var redirect_uri = Program.Configuration.GetValue<string>("SelfAddress") + "/Auth/Callback";
-                             var url = $"{identity_server.GetValue<string>("Authority")}/connect/authorize?client_id={identity_server.GetValue<string>("ClientId")}&redirect_uri={redirect_uri}&response_type=code&scope=openid+profile+email+roles+offline_access+DraraRaPublicApi&state=";
+                             var url = $"{identity_server.GetValue<string>("Authority")}/connect/authorize?client_id={identity_server.GetValue<string>("ClientId")}&redirect_uri={redirect_uri}&response_type=code&scope=openid+profile+email+roles+offline_access+DraraRaPublicApi&state={Auth.LoginState(Program.Configuration)}";
                              OSHelper.OpenUrlInBrowser(url);
 
                              Environment.Exit(0);

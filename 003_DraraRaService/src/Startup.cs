@@ -222,13 +222,15 @@ namespace DraraRa.Service
                 Console.WriteLine("Could not clean up Edit folder");
             }
 
-            app.UseStaticFiles(new StaticFileOptions
+            // The user's own files (uploads, edits, syncs) are not served.
+            app.UseWhen(context => !new[] { "Upload", "Edit", "Syncs" }.Any(folder => context.Request.Path.StartsWithSegments("/assets/" + folder, StringComparison.OrdinalIgnoreCase)),
+                assets => assets.UseStaticFiles(new StaticFileOptions
             {
                 ServeUnknownFileTypes = true, // serve extensionless file
                 DefaultContentType = "application/octet-stream", // default: text/plain
                 FileProvider = new PhysicalFileProvider(settings.WorkDir),
                 RequestPath = "/assets"
-            }); // default: disabled
+            })); // default: disabled
 
            
             RecurringJob.AddOrUpdate<Tasks.FileWatcherTask>("FileWatcher", _ => _.Watch(Path.Combine(settings.WorkDir, "Upload")), "*/5 * * * * *");
@@ -256,6 +258,8 @@ namespace DraraRa.Service
 
         public class AILogger : Hangfire.Logging.ILog
         {
+            // One telemetry logger per key for the whole process, not one per message.
+            private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, ILogger> loggers = new();
             private string Key { get; set; }
             public string Name { get; set; }
             public AILogger(string key)
@@ -268,7 +272,7 @@ namespace DraraRa.Service
                 {
                     return logLevel >= Hangfire.Logging.LogLevel.Warn;
                 }
-                var logger = GetAILogger(Key);
+                var logger = loggers.GetOrAdd(Key, GetAILogger);
 
 
                 logger.LogError($"{logLevel}: {Name} {messageFunc.Invoke()} {exception}");

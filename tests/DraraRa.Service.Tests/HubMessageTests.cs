@@ -73,7 +73,7 @@ public class HubMessageTests
     }
 
     [Fact]
-    public async Task CompanyDomain_Of_Users_Tenant_Switches_Settings_Other_Is_Dropped()
+    public async Task CompanyDomain_Of_Users_Tenant_Switches_Settings_Other_Leaves_Them()
     {
         await using var s = await StartAsync();
 
@@ -81,9 +81,10 @@ public class HubMessageTests
         Assert.NotNull(await s.ReadMessageAsync("outlet"));
         Assert.Contains("\"CompanyDomain\": \"acme-outlet\"/* Available Companies: acme, acme-outlet */", File.ReadAllText(s.SettingsFile));
 
+        // a domain that is not one of the user's: the settings stay, the message is still handled
         await SendAsync(s, new JsonObject { ["MethodName"] = "notify", ["CompanyDomain"] = "globex", ["Data"] = new JsonObject { ["message"] = "globex" } });
-        await SendAsync(s, new JsonObject { ["MethodName"] = "notify", ["Data"] = new JsonObject { ["message"] = "plain" } });
-        Assert.Contains("plain", await s.ReadMessageAsync("\"type\":\"notification\"")); // the next notification after "outlet" is "plain"
+        Assert.Contains("globex", await s.ReadMessageAsync("\"type\":\"notification\""));
+        Assert.Contains("\"CompanyDomain\": \"acme-outlet\"", File.ReadAllText(s.SettingsFile));
     }
 
     [Fact]

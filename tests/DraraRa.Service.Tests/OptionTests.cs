@@ -43,7 +43,7 @@ public class OptionTests
     {
         using var service = new ServiceProcess();
         Assert.Equal(0, service.Run("--login"));
-        Assert.Equal("https://auth.example/ids/connect/authorize?client_id=YOUR_CLIENT_ID&redirect_uri=https://127.0.0.1:55862/Auth/Callback&response_type=code&scope=openid+profile+email+roles+offline_access+DraraRaPublicApi&state=", service.Opened());
+        Assert.Matches("^https://auth\\.example/ids/connect/authorize\\?client_id=YOUR_CLIENT_ID&redirect_uri=https://127\\.0\\.0\\.1:55862/Auth/Callback&response_type=code&scope=openid\\+profile\\+email\\+roles\\+offline_access\\+DraraRaPublicApi&state=[0-9A-F]{32}$", service.Opened());
     }
 
     [Fact]

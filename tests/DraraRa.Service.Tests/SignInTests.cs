@@ -62,8 +62,15 @@ public class SignInTests
     {
         await using var s = await LoggedInService.StartAsync(login: false);
         Assert.Equal(HttpStatusCode.Forbidden, (await s.Client.GetAsync("Auth/Callback?state=x")).StatusCode);
+        // --login's authorize URL carries the state the callback expects; a valid code sent back with another state is refused
+        Assert.Equal(0, s.Service.Run("--login"));
+        var authorize = s.Service.Opened();
+        var state = System.Web.HttpUtility.ParseQueryString(new Uri(authorize).Query)["state"];
+        using var forged = await s.StandInClient.GetAsync(authorize.Replace("state=" + state, "state=forged"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await s.Client.GetAsync(forged.Headers.Location)).StatusCode);
+        Assert.Null(Stored(s, Guid.Empty.ToString(), "currentUserId"));
         // a code the identity server does not know: no token, 403 with an error text
-        using var unknown = await s.Client.GetAsync("Auth/Callback?code=unknown&state=");
+        using var unknown = await s.Client.GetAsync($"Auth/Callback?code=unknown&state={state}");
         Assert.Equal(HttpStatusCode.Forbidden, unknown.StatusCode);
         Assert.Contains("Error happened during authorization", await unknown.Content.ReadAsStringAsync());
         using var logout = await s.Client.GetAsync("Logout");
@@ -137,6 +144,7 @@ public class SignInTests
         await using var s = await LoggedInService.StartAsync();
         var swagger = JsonNode.Parse(await s.Client.GetStringAsync("publicapi"))!;
         Assert.Equal("DraraRa Sync Public API", (string)swagger["info"]!["title"]);
+        Assert.Equal(swagger.ToJsonString(), JsonNode.Parse(await s.Client.GetStringAsync("api/PublicAPI"))!.ToJsonString());
         Assert.Empty(swagger["components"]!["securitySchemes"]!.AsObject());
         var paths = swagger["paths"]!.AsObject();
         Assert.Contains("/papi/Sync/GetLastUserLocation", paths.Select(p => p.Key));

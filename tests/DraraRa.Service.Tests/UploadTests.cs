@@ -27,7 +27,12 @@ public class UploadTests
     private static string Setting(LoggedInService s, string key) =>
         (string)JsonNode.Parse(File.ReadAllText(s.SettingsFile), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip })![key]!;
     private static string Work(LoggedInService s, params string[] parts) => Path.Combine([s.WorkDir, .. parts]);
-    private static string Converting(LoggedInService s, string id) => Path.Combine(Setting(s, "TempDirectory"), ".convert", UserId, id);
+    /// <summary>Whether a run's working folder for the header ({TempDir}/.convert/{user}/{header}_{record}) is still there.</summary>
+    private static bool Converting(LoggedInService s, string id)
+    {
+        var root = Path.Combine(Setting(s, "TempDirectory"), ".convert", UserId);
+        return Directory.Exists(root) && Directory.EnumerateDirectories(root, id + "_*").Any();
+    }
     private static string F(string path) => "f=" + Uri.EscapeDataString(path);
 
     private static string Png(string path, string color = "red", int size = 8)
@@ -116,6 +121,15 @@ public class UploadTests
         Png(Path.Combine(blockDir, "Previews", "1.png"));
         var block = Text(Path.Combine(blockDir, "block.zprj"), "clo block");
         Assert.Equal(HttpStatusCode.OK, (await s.Client.GetAsync($"api/sync/sync?{F(block)}")).StatusCode);
+        // the same block at once from another folder, with CLO-named previews: an unnumbered and a "_0" image of one colorway are one Red/0.png
+        var cloBlockDir = Work(s, "Edit", "Basic Tee Block", "Block3D", Block + "_1700000001");
+        Png(Path.Combine(cloBlockDir, "Previews", "tee_Red.png"));
+        Png(Path.Combine(cloBlockDir, "Previews", "tee_Red_0.png"));
+        var cloBlock = Text(Path.Combine(cloBlockDir, "tee.zprj"), "clo block");
+        Assert.Equal(HttpStatusCode.OK, (await s.Client.GetAsync($"api/sync/sync?{F(cloBlock)}")).StatusCode);
+        // and without a Previews folder: nothing to send, yet the run finishes and cleans up
+        var bareBlock = Text(Path.Combine(Work(s, "Edit", "Basic Tee Block", "Block3D", Block + "_1700000002"), "bare.zprj"), "clo block");
+        Assert.Equal(HttpStatusCode.OK, (await s.Client.GetAsync($"api/sync/sync?{F(bareBlock)}")).StatusCode);
         // HeaderEdit: the master folder from .config/{header}.header; the file's preview through the file processor
         var attributesDir = Work(s, "Edit", "Denim Blue", "Attributes", Material + "_1700000000");
         Text(Path.Combine(attributesDir, ".config", Material + ".header"), "{\"HeaderName\":\"Denim Blue\",\"MasterFolder\":\"Material\"}");
@@ -154,12 +168,15 @@ public class UploadTests
         Assert.Equal(zip.Replace("__turntable.zip", "jacket.bw"), (string)frames[0]!["fileSource"]!);
         Assert.True(IsStored(s, $"preview/{CompanyId}/{frames[3]!["id"]}/1/3/4.png"));
         Assert.Equal("{\"note\":\"hi\"}", (string)JsonNode.Parse((string)turntable["body"]!["metadata"]!)!["fileinfo"]!);
-        await UntilAsync(() => !Directory.Exists(Converting(s, Style)), "3D working folder removed");
+        await UntilAsync(() => !Converting(s, Style), "3D working folder removed");
 
         await DoneAsync(s, "block.zprj", "DELETING");
-        var blockCallback = Callback(s, "Block/3DBlockUploadCallback")!;
-        var blockImage = blockCallback["body"]!["files"]![0]!;
-        Assert.True(IsStored(s, $"preview/{CompanyId}/{blockImage["id"]}/1/0/1.png"));
+        JsonNode BlockImage(string name) => Company(s)["callbacks"]!.AsArray().Where(c => (string)c!["path"]! == "Block/3DBlockUploadCallback")
+            .Select(c => c!["body"]!["files"]!).Single(f => (string)f[0]!["fileName"]! == name && f.AsArray().Count == 1)[0]!;
+        Assert.True(IsStored(s, $"preview/{CompanyId}/{BlockImage("1.png")["id"]}/1/0/1.png"));
+        await DoneAsync(s, "tee.zprj", "DELETING");
+        Assert.True(IsStored(s, $"preview/{CompanyId}/{BlockImage("0.png")["id"]}/1/0/0.png"));
+        await DoneAsync(s, "bare.zprj", "DELETING");
 
         await DoneAsync(s, "spec.png", "CLEANUP");
         var attributesCallback = Callback(s, "Material/MetadataImageUploadCallback")!;
@@ -201,7 +218,7 @@ public class UploadTests
         var tus = s.Store.Snapshot()["tusUploads"]!.AsArray().Select(u => (string)u!["storedAs"]!).ToList();
         Assert.Contains((string)frames[0]!["origin"]!, tus);
         Assert.Contains($"preview/{CompanyId}/{frames[0]!["id"]}/1/0/1.png", tus);
-        await UntilAsync(() => !Directory.Exists(Converting(s, Style)), "working folder removed");
+        await UntilAsync(() => !Converting(s, Style), "working folder removed");
     }
 
     [Fact]
@@ -213,7 +230,7 @@ public class UploadTests
         Assert.Equal(HttpStatusCode.OK, (await s.Client.GetAsync($"api/bw/sync-back/{Style}_1700000009/jacket.bw")).StatusCode);
         await DoneAsync(s, "jacket.bw", "DELETING");
         Assert.Single(Company(s)["callbacks"]!.AsArray());
-        await UntilAsync(() => !Directory.Exists(Converting(s, Style)), "working folder removed");
+        await UntilAsync(() => !Converting(s, Style), "working folder removed");
 
         var style = BrowzwearStyle(Work(s, "Edit", "Trail Jacket", "3D", Style + "_1700000000"));
         File.Move(style, style = Path.Combine(Path.GetDirectoryName(style)!, "coat.bw"));
@@ -252,26 +269,26 @@ public class UploadTests
         Png(Path.Combine(dir, "Turntable", "Blue", "2.png"), "blue");
         Text(Path.Combine(dir, "Turntable", "Blue", "blue.glb"), "glb");
         var file = Text(Path.Combine(dir, "coat.zprj"), "clo style");
-        Assert.Equal(HttpStatusCode.OK, (await s.Client.PostAsJsonAsync($"api/sync/sync-clo?{F(file)}", new { createNewVersion = true, versionName = "v3" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await s.Client.PostAsJsonAsync($"api/sync/sync-clo?{F(file)}", new { createNewVersion = true, versionName = "v3 & co=1" })).StatusCode);
 
         await DoneAsync(s, "coat.zprj", "DELETING");
         var callback = Callback(s, "Style/TurntableUploadCallback")!;
-        Assert.Equal("v3", (string)callback["query"]!["versionName"]!);
+        Assert.Equal("v3 & co=1", (string)callback["query"]!["versionName"]!);
         var blue = callback["body"]!["files"]!["blue"]!.AsArray();
         Assert.Equal(["generic", "generic", "glb"], blue.Select(p => (string)p!["metadata"]!["turntable"]!));
         Assert.True(IsStored(s, (string)blue[0]!["fileSource"]!));
         Assert.True(IsStored(s, (string)blue[0]!["origin"]!));
         Assert.True(IsStored(s, (string)blue[2]!["origin"]!));
         Assert.True(IsStored(s, $"preview/{CompanyId}/{blue[1]!["id"]}/1/1/2.png"));
-        await UntilAsync(() => !Directory.Exists(Converting(s, Style)), "working folder removed");
+        await UntilAsync(() => !Converting(s, Style), "working folder removed");
     }
 
     [Fact]
-    public async Task JustPush_UploadsTheFileAndItsInfoYetAnswersNotFound()
+    public async Task JustPush_UploadsTheFileAndItsInfoAndAnswersOk()
     {
         await using var s = await StartAsync();
         var file = BrowzwearStyle(Work(s, "Edit", "Trail Jacket", "3D", Style + "_1700000000"));
-        Assert.Equal(HttpStatusCode.NotFound, (await s.Client.PostAsJsonAsync($"api/sync/justpush/bwfile?{F(file)}", new { colorways = new[] { "Red" } })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await s.Client.PostAsJsonAsync($"api/sync/justpush/bwfile?{F(file)}", new { colorways = new[] { "Red" } })).StatusCode);
         await UntilAsync(() => Stored(s, "storage/").Any(p => p.EndsWith("/jacket.bw.json")), "pushed info");
         var info = Stored(s, "storage/").Single(p => p.EndsWith("/jacket.bw.json"));
         Assert.True(IsStored(s, info.Replace("jacket.bw.json", "jacket.bw")));
@@ -290,6 +307,10 @@ public class UploadTests
             "Spring 2025,ST-9,Nine,from csv,Yes,C1,Red,red.png\n" +
             $"Spring 2025,ST-9,Nine,from csv,Yes,C2,Blue,{s.Store.FileUrl("storage/csv/blue.png")}\n" +
             "Spring 2025,ST-9,Nine,from csv,Yes,C3,Green,\n");
+        // an image outside the CSV's upload folder is not read: its row goes to a .failed.csv
+        var outside = Png(Path.Combine(s.Home, "outside.png"));
+        Text(Path.Combine(upload, "Style", "other.csv"), "[folder],header_number,header_name,description,active,color_number,color_name,image\n" +
+            $"Spring 2025,ST-10,Ten,from csv,Yes,C1,Red,{outside}\n");
         var big = Path.Combine(upload, "big.bin");
         File.WriteAllBytes(big, Enumerable.Repeat((byte)7, 6 * 1024 * 1024).ToArray());
 
@@ -307,5 +328,10 @@ public class UploadTests
         Assert.False(File.Exists(Path.Combine(upload, "Style", "styles.failed.csv")));
         Assert.False(File.Exists(Path.Combine(upload, "Style", "styles.csv")));
         await UntilAsync(() => !File.Exists(Path.Combine(upload, "Style", "Images", "red.png")), "imported image removed");
+
+        await UntilAsync(() => File.Exists(Path.Combine(upload, "Style", "other.failed.csv")), "other.failed.csv");
+        Assert.Contains("Colorway image not found", File.ReadAllText(Path.Combine(upload, "Style", "other.failed.csv")));
+        Assert.Null(Company(s)["headers"]!["Style"]!.AsArray().Single(h => (string)h!["headerNumber"]! == "ST-10")!["colorways"]![0]!["image"]);
+        Assert.True(File.Exists(outside));
     }
 }

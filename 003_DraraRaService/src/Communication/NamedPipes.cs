@@ -13,9 +13,10 @@ namespace DraraRa.Service.Communication
         public static void RunAppListener()
         {
             incomingCommands.Connect();
-            while (true)
+            // Commands are length-prefixed, one read each; the loop ends when the app disconnects.
+            Command cmd;
+            while ((cmd = Serializer.DeserializeWithLengthPrefix<Command>(incomingCommands, PrefixStyle.Base128)) != null)
             {
-                var cmd = Serializer.Deserialize<Command>(incomingCommands);
             }
         }
 
@@ -27,7 +28,7 @@ namespace DraraRa.Service.Communication
             if (!myPipe.IsConnected)
                 myPipe.WaitForConnection();
             
-            Serializer.Serialize(myPipe, new Command());
+            Serializer.SerializeWithLengthPrefix(myPipe, cmd, PrefixStyle.Base128);
         }
         
         private static NamedPipeServerStream myPipe = new NamedPipeServerStream("drarara_service", PipeDirection.InOut);

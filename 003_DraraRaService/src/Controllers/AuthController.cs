@@ -30,6 +30,9 @@ namespace DraraRa.Service.Controllers
         public IActionResult Callback([FromQuery] string code, [FromQuery] string state)
         {
             if (string.IsNullOrEmpty(code)) return new ForbidResult();
+            // Only a callback carrying the state of an authorize URL this service handed out is taken.
+            var currentUserSettings = new Services.Settings(_configuration) { user = new User { Id = Guid.Empty.ToString() } };
+            if (string.IsNullOrEmpty(state) || state != currentUserSettings.Get("login_state")) return new ForbidResult();
 
             var identity = _configuration.GetSection("IdentityServer");
             var responce = Auth.GetRefreshToken(
@@ -58,8 +61,8 @@ namespace DraraRa.Service.Controllers
 
             var settings = new Services.Settings(_configuration) { user = new User { Id = user.Id } };
             settings.Set("refresh_token", responce);
-            var currentUserSettings = new Services.Settings(_configuration) { user = new User { Id = Guid.Empty.ToString() } };
             currentUserSettings.Set("currentUserId", user.Id);
+            currentUserSettings.Set("login_state", "");
             AddCompaniesToSettingsFile(user.Id);
 
             BackgroundJob.Enqueue<SignalrTask>(x => x.JoinGroups());

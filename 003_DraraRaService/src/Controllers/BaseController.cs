@@ -38,7 +38,7 @@ namespace DraraRa.Service.Controllers
             {
                 var identity = configuration.GetSection("IdentityServer");
                 var redirect = configuration.GetValue<string>("SelfAddress") + "/Auth/Callback";
-                var authorityUrl = $"{identity.GetValue<string>("Authority")}/connect/authorize?client_id={identity.GetValue<string>("ClientId")}&redirect_uri={redirect}&response_type=code&scope=openid+profile+email+roles+offline_access+DraraRaPublicApi&state={(context.Controller as BaseController).CurrentUser.Id}";
+                var authorityUrl = $"{identity.GetValue<string>("Authority")}/connect/authorize?client_id={identity.GetValue<string>("ClientId")}&redirect_uri={redirect}&response_type=code&scope=openid+profile+email+roles+offline_access+DraraRaPublicApi&state={Auth.LoginState(configuration)}";
                 context.Result = (context.Controller as BaseController).StatusCode(403, new
                 {
                     result = authorityUrl

@@ -156,6 +156,9 @@ public class BwPluginController : ControllerBase
                 var split = input.Substring(input.IndexOf("Edit")).Split(Path.AltDirectorySeparatorChar).ToList();
                 split.Insert(0, userSettings.Value.WorkDir);
                 var filePath = Path.Combine(split.ToArray());
+                // The tag names a folder below the work directory and nothing outside it.
+                if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(userSettings.Value.WorkDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                    return new JsonResult(Array.Empty<object>());
                 var versionInfo = Directory.GetFiles(Path.Combine(filePath, ".config"), "*.version", SearchOption.TopDirectoryOnly).FirstOrDefault();
                 var headerInfo = Directory.GetFiles(Path.Combine(filePath, ".config"), "*.header", SearchOption.TopDirectoryOnly).FirstOrDefault();
                 if (headerInfo == null)
@@ -219,6 +222,9 @@ public class BwPluginController : ControllerBase
                 var split = input.Substring(input.IndexOf("Edit")).Split(Path.AltDirectorySeparatorChar).ToList();
                 split.Insert(0, userSettings.Value.WorkDir);
                 var filePath = Path.Combine(split.ToArray());
+                // The tag names a folder below the work directory and nothing outside it.
+                if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(userSettings.Value.WorkDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                    return new JsonResult(Array.Empty<object>());
                 var versionInfo = Directory.GetFiles(Path.Combine(filePath, ".config"), "*.version", SearchOption.TopDirectoryOnly).FirstOrDefault();
                 var headerInfo = Directory.GetFiles(Path.Combine(filePath, ".config"), "*.header", SearchOption.TopDirectoryOnly).FirstOrDefault();
                 if (headerInfo == null)
@@ -233,7 +239,8 @@ public class BwPluginController : ControllerBase
             var data = GetCached3DMaterials(UserId, headerId, versionId);
             if (data != null)
             {
-                var materials = data["materials"] as JArray;
+                // A copy, so the stitches are not merged into the cached materials.
+                var materials = (data["materials"] as JArray)?.DeepClone() as JArray;
                 var stitches = data["stitches"] as JArray;
 
                 materials.Merge(stitches);

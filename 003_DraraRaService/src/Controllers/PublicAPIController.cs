@@ -10,8 +10,6 @@ using System.Net.Http.Json;
 
 namespace DraraRa.Service.Controllers
 {
-    [Route("api/[controller]")]
-    [ApiController]
     public class Parameter
     {
         public string? @in { get; set; }
@@ -27,6 +25,9 @@ namespace DraraRa.Service.Controllers
         public string? @required { get; set; }
     }
 
+    [Route("api/[controller]")]
+    [Route("[controller]")]
+    [ApiController]
     public class PublicAPIController : ControllerBase
     {
         private readonly IConfiguration configuration;
@@ -85,7 +86,8 @@ namespace DraraRa.Service.Controllers
                 try
                 {
                     var _params = path.Children().Children().Children()["parameters"];
-                    var allParams = _params.FirstOrDefault().Value<JArray>();
+                    // Each operation of the path (get, post, ...) has its own parameter list.
+                    foreach (var allParams in _params.Select(p => p.Value<JArray>()).ToList())
                     for (int i = 0; i < allParams.Count; i++)
                     {
                         var name = allParams[(i)]["name"].Value<string>();

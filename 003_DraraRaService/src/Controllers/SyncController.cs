@@ -143,7 +143,7 @@ namespace DraraRa.Service.Controllers
                 return NotFound ();
             }
 
-            return NotFound ();
+            return Ok ();
         }
 
         [HttpPost]

@@ -48,7 +48,7 @@ namespace DraraRa.Service.Controllers
             }
         }
 
-        [HttpGet("{tag}")]
+        [HttpDelete("{tag}")]
         [ActionName("Delete")]
         public IActionResult Delete(string tag)
         {

@@ -22,6 +22,8 @@ namespace DraraRa.Service.Handlers
         private readonly RequestDelegate _next;
         private readonly IConfiguration config;
         private readonly Settings companySettings;
+        // One client for every proxied request, so sockets are reused and not left behind.
+        private static readonly HttpClient httpClient = new HttpClient();
 
         /// <summary>
         /// Built per access with the current user id, so stored values are read for whoever is
@@ -80,8 +82,6 @@ namespace DraraRa.Service.Handlers
 
         private async Task<HttpResponseMessage> _doRequest(HttpContext context, string accessToken)
         {
-            // A new HttpClient is created per request.
-            var httpClient = new HttpClient();
             var logger = Log.Logger;
             var requestMessage = ProxyHandler.CreateProxyHttpRequest(context, new Uri(settings.PAPIUrl), accessToken, config.GetValue<string>("CompanyDomain"));
             logger.Debug("Sending request to " + requestMessage.RequestUri.ToString());

@@ -36,6 +36,19 @@ public static class Auth
 
 
     /// <summary>
+    /// The state sent with every authorize URL and checked by /Auth/Callback: a random value kept
+    /// in the global settings rows until a login completes, so a code obtained elsewhere is refused.
+    /// </summary>
+    public static string LoginState(Microsoft.Extensions.Configuration.IConfiguration configuration)
+    {
+        var settings = new Services.Settings(configuration) { user = new Model.User { Id = Guid.Empty.ToString() } };
+        var state = settings.Get("login_state");
+        if (string.IsNullOrEmpty(state))
+            settings.Set("login_state", state = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)));
+        return state;
+    }
+
+    /// <summary>
     /// Swaps an authorization code for a refresh and access token pair, and returns null on any
     /// status other than 200.
     /// </summary>

@@ -67,9 +67,8 @@ namespace DraraRa.Service.Services
                 {
                     return null;
                 }
-                // AddHeader runs on the same request a second time, so the retry carries a second
-                // Authorization header next to the rejected one.
-                request.AddHeader("Authorization", $"Bearer {_accessToken}");
+                // The retry carries only the new Authorization header, replacing the rejected one.
+                request.AddOrUpdateHeader("Authorization", $"Bearer {_accessToken}");
                 response = _restClient.Execute(request);
             }
             return response;
@@ -109,9 +108,8 @@ namespace DraraRa.Service.Services
                 {
                     return null;
                 }
-                // As in Execute, the retried request holds both the old and the new Authorization
-                // headers.
-                request.AddHeader("Authorization", $"Bearer {_accessToken}");
+                // As in Execute, the retried request holds only the new Authorization header.
+                request.AddOrUpdateHeader("Authorization", $"Bearer {_accessToken}");
                 response = await _restClient.ExecuteAsync(request, cancellationToken).ConfigureAwait(false);
             }
             return response;

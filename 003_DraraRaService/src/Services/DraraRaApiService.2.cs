@@ -72,7 +72,7 @@ namespace DraraRa.Service.Services
                 // frontImage leaves Origin null when either one is missing.
                 var header = new Model.DraraRa.DraraRaHeader {
                     HeaderId = result["id"],
-                    HeaderName = string.IsNullOrEmpty(result["headerName"].ToString()) ? "Unnamed" : result["headerName"],
+                    HeaderName = string.IsNullOrEmpty(result["headerName"]?.ToString()) ? "Unnamed" : result["headerName"],
                     HeaderNumber = result["headerNumber"],
                     Origin = result["headerData"]?["frontImage"]?["origin"],
                     };

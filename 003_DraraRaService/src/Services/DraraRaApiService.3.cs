@@ -78,9 +78,8 @@ namespace DraraRa.Service.Services
             // Stays DateTime.MinValue when there are no tags or the first tag's date does not
             // parse, since TryParse writes MinValue on failure.
             DateTime updatedAt = DateTime.MinValue;
-            // The cast expects "tags" to be present as an array; the later null fallback in the
-            // loop is not reached for this case.
-            if (((JArray)header["tags"]).Any())
+            // A header without a "tags" array has no date here, as in the loop below.
+            if ((header["tags"] as JArray)?.Any() == true)
             {
                 // Only the first tag's date is used as the update date.
                 DateTime.TryParse(header["tags"]?[0]?["tagDate"]?.ToString(), out updatedAt);

@@ -107,11 +107,10 @@ public class CloTask
 
             var user = new DraraRaApiService(_configuration, _logger).UserInfo(userId);
             var fileId = Guid.NewGuid();
-            var workingPath = Path.Combine(settings.TempDir, ".convert", userId, headerId);
+            var workingPath = Path.Combine(settings.TempDir, ".convert", userId, headerId + "_" + dbrecordId);
 
-            // The working folder is keyed by user and header, so a rerun for the same header
-            // starts from an empty folder. Stale previews or a stale zip would otherwise be picked
-            // up.
+            // The working folder is keyed by user, header and this run's record, so another run
+            // for the same header keeps its own previews and zip.
             if (Directory.Exists(workingPath))
                 Directory.Delete(workingPath, true);
 
@@ -161,10 +160,9 @@ public class CloTask
                             // what carries the colorway into the converted previews.
                             var path = $"{new DirectoryInfo(folder).Name}/{Path.GetFileName(colorway)}";
                             _logger?.LogInformation("Adding {entry} to colorways zip", path);
-                            // FileMode.Open without a FileShare argument opens the image for
-                            // exclusive reading, so a file held open elsewhere makes the whole
-                            // sync fail.
-                            using var fileStreamInput = new FileStream(colorway, FileMode.Open);
+                            // The image is opened for reading only and shared for writing, so a
+                            // file held open elsewhere is still read.
+                            using var fileStreamInput = new FileStream(colorway, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                             using var zipStream = archive.CreateEntry(path).Open();
                             fileStreamInput.CopyTo(zipStream);
                             zipStream.Close();
@@ -228,7 +226,7 @@ public class CloTask
 
                     var ttId = Guid.NewGuid();
                     var ttPreviews = ConvertFile(userId, ttId, companyId, tempZip,
-                        Path.Combine(workingPath, "previews", "turntable"), 1).Item1;
+                        Path.Combine(workingPath, "previews", "turntable"), 1).Item1 ?? new List<FilePreview>();
                     foreach (var ttPreview in ttPreviews)
                     {
                         // All turntable previews point back to the single zip stored under ttId.
@@ -406,7 +404,7 @@ public class CloTask
             var fileMetadata = File.Exists(additionalMeta)
                 ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(additionalMeta))
                 : new Dictionary<string, string>();
-            var workingPath = Path.Combine(settings.TempDir, ".convert", userId, headerId);
+            var workingPath = Path.Combine(settings.TempDir, ".convert", userId, headerId + "_" + dbrecordId);
             var previewId = Guid.NewGuid();
             var ttPath = Path.Combine(workingPath, "turntable", previewId.ToString());
             var previewPath = Path.Combine(ttPath, "preview");

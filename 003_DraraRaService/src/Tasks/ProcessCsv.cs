@@ -415,7 +415,8 @@ public class ProcessCsv(IConfiguration configuration,
             {
                 var (path, isRemote) = File.Exists(image) ? (image, false) : (Path.Combine(basePath, "Images", image), true);
 
-                if (File.Exists(path))
+                // Only a file inside the CSV's own upload folder is read.
+                if (File.Exists(path) && Path.GetFullPath(path).StartsWith(Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
                 {
                     var request = new RestRequest($"{masterFolder}/Header/{headerId}/ColorwayImage/Upload", Method.Post)
                         .AddQueryParameter("colorNumber", colorway.fields.FirstOrDefault(f => f.id == "color_number")?.value as string)

@@ -150,10 +150,10 @@ namespace DraraRa.Service.Tasks
                 }
                 else
                 {
-                    // Archives that aren't materials are copied whole to newFilename, and that
-                    // file's folder is emptied first.
-                    if (Directory.Exists(Path.GetDirectoryName(newFilename)))
-                        Directory.Delete(Path.GetDirectoryName(newFilename), true);
+                    // Archives that aren't materials are copied whole to newFilename, replacing only
+                    // that file; other materials of the tag folder stay.
+                    if (File.Exists(newFilename))
+                        File.Delete(newFilename);
                     Directory.CreateDirectory(Path.GetDirectoryName(newFilename));
 
                     File.Copy(tempFileName, newFilename, true);
@@ -207,8 +207,8 @@ namespace DraraRa.Service.Tasks
                 }
                 else
                 {
-                    if (Directory.Exists(Path.GetDirectoryName(newFilename)))
-                        Directory.Delete(Path.GetDirectoryName(newFilename), true);
+                    if (File.Exists(newFilename))
+                        File.Delete(newFilename);
                     Directory.CreateDirectory(Path.GetDirectoryName(newFilename));
 
                     File.Copy(tempFileName, newFilename, true);
@@ -218,8 +218,8 @@ namespace DraraRa.Service.Tasks
             }
             else
             {
-                if (Directory.Exists(Path.GetDirectoryName(newFilename)))
-                    Directory.Delete(Path.GetDirectoryName(newFilename), true);
+                if (File.Exists(newFilename))
+                    File.Delete(newFilename);
                 Directory.CreateDirectory(Path.GetDirectoryName(newFilename));
 
                 File.Copy(tempFileName, newFilename, true);
@@ -278,8 +278,8 @@ namespace DraraRa.Service.Tasks
         }
 
         /// <summary>
-        /// Removes one tag for every material that carries it. A material is dropped, with its
-        /// folder, only when this tag is its last one.
+        /// Removes one tag for every material that carries it. A material is dropped only when this
+        /// tag is its last one, and its folder with it only when no other record shares the header.
         /// </summary>
         public async Task DeleteTagFiles(string userId, string tagName)
         {
@@ -297,7 +297,8 @@ namespace DraraRa.Service.Tasks
                 {
                     var file = downloadDbService.GetMaterialRecordById(materialId);
                     string dir = null;
-                    if (file?.BrowzwearCompatible == true || file?.IsU3m == true)
+                    // As in DeleteHeaderId, the shared folder goes only with the last record of the header.
+                    if ((file?.BrowzwearCompatible == true || file?.IsU3m == true) && downloadDbService.GetMaterialRecordsByHeaderId(file.HeaderId).Count() == 1)
                     {
                         dir = CombineWithin(settings.WorkDir, file.Company, file.HeaderId);
                         if (Directory.Exists(dir))

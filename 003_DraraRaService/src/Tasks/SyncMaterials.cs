@@ -129,8 +129,8 @@ namespace DraraRa.Service.Tasks
                 {
                     // A zip without material.json is treated as an ordinary file and copied whole
                     // into the tag folder.
-                    if (Directory.Exists(Path.GetDirectoryName(newFilename)))
-                        Directory.Delete(Path.GetDirectoryName(newFilename), true);
+                    if (File.Exists(newFilename))
+                        File.Delete(newFilename);
                     Directory.CreateDirectory(Path.GetDirectoryName(newFilename));
                     File.Copy(tempFileName, newFilename, true);
                 }
@@ -187,8 +187,8 @@ namespace DraraRa.Service.Tasks
                 }
                 else
                 {
-                    if (Directory.Exists(Path.GetDirectoryName(newFilename)))
-                        Directory.Delete(Path.GetDirectoryName(newFilename), true);
+                    if (File.Exists(newFilename))
+                        File.Delete(newFilename);
                     Directory.CreateDirectory(Path.GetDirectoryName(newFilename));
                     File.Copy(tempFileName, newFilename, true);
                 }
@@ -197,9 +197,9 @@ namespace DraraRa.Service.Tasks
             }
             else
             {
-                // The tag folder is wiped before copying, so only the latest file remains in it.
-                if (Directory.Exists(Path.GetDirectoryName(newFilename)))
-                    Directory.Delete(Path.GetDirectoryName(newFilename), true);
+                // Only this file is replaced; the other files of the tag folder stay.
+                if (File.Exists(newFilename))
+                    File.Delete(newFilename);
                 Directory.CreateDirectory(Path.GetDirectoryName(newFilename));
                 File.Copy(tempFileName, newFilename, true);
             }

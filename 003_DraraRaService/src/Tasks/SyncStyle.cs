@@ -62,6 +62,8 @@ namespace DraraRa.Service.Tasks
             }
 
             CurrentStyle = result.style;
+            // The previous style's BOM materials go with it.
+            currentStyleBoms = new List<(String bomName, List<BomMaterial> materials)>();
 
             var syncFolder = Path.Combine(SettingsService.WorkDir, "CurrentStyle");
             try
@@ -92,8 +94,7 @@ namespace DraraRa.Service.Tasks
                 var boms = service.GetStyleBomMaterials(headerId);
                 var boomsSuccess = boms.success;
                 var styleBoms = boms.notMapped;
-                // BOMs are replaced only on success, so a failed call keeps the entries of the
-                // previous style.
+                // BOMs are set only on success; a failed call leaves this style without any.
                 if (boomsSuccess)
                 {
                     currentStyleBoms = styleBoms;
@@ -106,6 +107,9 @@ namespace DraraRa.Service.Tasks
         [AutomaticRetry(Attempts = 1, OnAttemptsExceeded = AttemptsExceededAction.Fail)]
         public async Task SyncCurrentStyleBack()
         {
+            // Without a style opened since the start there is nothing to send back.
+            if (CurrentStyle == null)
+                return;
             var syncFolder = Path.Combine(SettingsService.WorkDir, "CurrentStyle");
             // The file name must match the one used during download, because the upload looks for
             // the same path.

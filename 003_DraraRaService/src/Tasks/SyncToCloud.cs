@@ -52,8 +52,8 @@ namespace DraraRa.Service.Tasks
                 record.Description = description;
                 record.Status = status;
                 record.PercentDone = percent;
+                _uploadDbService.UpdateRecord(record);
             }
-            _uploadDbService.UpdateRecord(record);
             _uploadDbService.RemoveFinished(userId);
         }
 

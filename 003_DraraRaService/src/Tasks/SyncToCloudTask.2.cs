@@ -58,11 +58,11 @@ namespace DraraRa.Service.Tasks
                 var url = $"{settings.PAPIUrl}api/{_configuration.GetValue<string>("CompanyDomain")}/{masterFolder}/{methodName}?headerId={headerId}&c={companyId}&failOnError=true";
                 if (notifyFrontend)
                     url += "&notify=true";
-                // Metadata keys and values are added to the query string as they are, without URL
-                // encoding. A null fileMetadata adds no parameters.
+                // Metadata keys and values are added to the query string URL-encoded. A null
+                // fileMetadata adds no parameters.
                 foreach (var item in fileMetadata ?? new Dictionary<string, string>())
                 {
-                    url += "&" + item.Key + "=" + item.Value;
+                    url += "&" + Uri.EscapeDataString(item.Key) + "=" + Uri.EscapeDataString(item.Value ?? "");
                 }
                 var client = new DraraRaRestClient(url, _logger);
                 client.AddDefaultHeader("Authorization", "Bearer " + accessToken);
@@ -133,7 +133,7 @@ namespace DraraRa.Service.Tasks
                     // The "fileinfo" entry is kept out of the query string. It still reaches the
                     // platform, because the whole dictionary is serialized into Metadata below.
                     if(!new[] { "fileinfo" }.Contains(item.Key))
-                        url += "&" + item.Key + "=" + item.Value;
+                        url += "&" + Uri.EscapeDataString(item.Key) + "=" + Uri.EscapeDataString(item.Value ?? "");
                 }
                 var client = new DraraRaRestClient(url, _logger);
                 client.AddDefaultHeader("Authorization", "Bearer " + accessToken);

@@ -79,11 +79,10 @@ namespace DraraRa.Service.Tasks
                     settings.TempDir,
                     ".convert",
                     userId,
-                    headerId);
+                    headerId + "_" + dbrecordId);
 
-                // The working folder is keyed by user and header id, so a rerun of the same header
-                // reuses the path. Clearing it first keeps leftover images from an earlier run out
-                // of this upload.
+                // The working folder is keyed by user, header id and this run's record, so another
+                // run of the same header keeps its own images.
                 if (Directory.Exists(workingPath))
                 {
                     Directory.Delete(workingPath, true);
@@ -276,7 +275,11 @@ namespace DraraRa.Service.Tasks
                         JobContinuationOptions.OnlyOnSucceededState);
                 }
 
-                BackgroundJob.ContinueJobWith(cJob, () => NamedPipes.SendMessage("SUCCESS! Successfully synced 3D Block " + " with DraraRa."));
+                // With nothing queued the message is sent at once, and the cleanup below chains to it.
+                if (string.IsNullOrEmpty(cJob))
+                    cJob = BackgroundJob.Enqueue(() => NamedPipes.SendMessage("SUCCESS! Successfully synced 3D Block " + " with DraraRa."));
+                else
+                    BackgroundJob.ContinueJobWith(cJob, () => NamedPipes.SendMessage("SUCCESS! Successfully synced 3D Block " + " with DraraRa."));
 
                 // The DELETING status is set only after the upload chain succeeds.
                 BackgroundJob.ContinueJobWith<SyncToCloudTask>(cJob, _ => UpdateStatus(dbrecordId, "DELETING", 100, userId, "Cleaning up temporary files"),

@@ -25,11 +25,10 @@ namespace DraraRa.Service.Tasks {
                             string fileId = cloudSetting.ProcessingFileId;
                             var baseDir = System.IO.Path.GetDirectoryName (downloadPath.ToString ());
                             // The resolved name is the ProcessingFileId, an underscore, then the
-                            // file name with the ".tmp-" plus id suffix length cut from its start.
-                            // For ".tmp-" and id "abc" the first 8 characters are dropped, so
-                            // "<prefix>report.json" becomes "<ProcessingFileId>_report.json" in
-                            // the same directory.
-                            var resolved = System.IO.Path.Combine (baseDir, fileId + "_" +System.IO.Path.GetFileName (downloadPath)[ (".tmp-" + filePath.Split ("id=")[1]).Length..]);
+                            // file name with its ".tmp-" plus id suffix cut from its end. For
+                            // ".tmp-" and id "abc", "report.json.tmp-abc" becomes
+                            // "<ProcessingFileId>_report.json" in the same directory.
+                            var resolved = System.IO.Path.Combine (baseDir, fileId + "_" +System.IO.Path.GetFileName (downloadPath)[ ..^(".tmp-" + filePath.Split ("id=")[1]).Length]);
                             // The list entry is replaced before the download below, so later steps
                             // see the resolved path rather than the temp one.
                             cloudSetting.WebhookDownloadPaths[i] = resolved;
@@ -68,7 +67,8 @@ namespace DraraRa.Service.Tasks {
                             // afterwards.
                             requestedPath.SourcedPath=System.IO.Path.Combine (requestedPath.SourcedPath ,requestedPath.SourcedFileName);
                             var localPath= requestedPath.FullPath  ;
-                            requestedPath.SourcedPath=requestedPath.SourcedPath.Replace (cloudSetting.ProcessingFileId,"").TrimStart ('_');
+                            if (!String.IsNullOrEmpty (cloudSetting.ProcessingFileId))
+                                requestedPath.SourcedPath=requestedPath.SourcedPath.Replace (cloudSetting.ProcessingFileId,"").TrimStart ('_');
                             System.IO.Directory.CreateDirectory (configuredDir!);
                             // An empty placeholder is written so code reading these paths later
                             // finds a file even when the download produced none.
@@ -96,9 +96,9 @@ namespace DraraRa.Service.Tasks {
                         if (additionalMetadata.TryGetValue ("type", out var fileType)) {
                             if (fileType.Equals ("dataset", StringComparison.OrdinalIgnoreCase)) {
                                 var dataset = DraraRaClient.getDatasetById (dbrecordId.ToString ()).Result;
-                                // The Id is cleared before saving. The record is fetched by
-                                // dbrecordId just above.
-                                dataset.Id = "";
+                                // The record fetched by dbrecordId just above keeps that Id, so
+                                // the save updates it.
+                                dataset.Id = dbrecordId.ToString ();
                                 dataset.FileId = uploadUrl;
                                 dataset.ProcessingFileId = cloudSetting.ProcessingFileId;
                                 DraraRaClient.saveDataset (dataset).Wait ();
@@ -204,9 +204,8 @@ namespace DraraRa.Service.Tasks {
                 Log.Here ().Information ("SyncToCloudTask: completed for {filePath}" , filePath);
                 // delete source file directory if requested
                 if (deleteSourceFileDir) {
-                    // A missing "masterFolder" entry gives null, which Path.Combine below treats
-                    // as absent, leaving just "uploads".
-                    string rootPath = additionalMetadata.GetValueOrDefault ("masterFolder");
+                    // Without a "masterFolder" entry the masterFolder parameter is used.
+                    string rootPath = additionalMetadata.GetValueOrDefault ("masterFolder") ?? masterFolder;
                     string dir=Path.GetDirectoryName (filePath);
                     string dirName = new DirectoryInfo (dir).Name;
 
@@ -283,7 +282,7 @@ namespace DraraRa.Service.Tasks {
                 }
                 // delete source file directory if requested
                 if (deleteSourceFileDir) {
-                    string rootPath = additionalMetadata.GetValueOrDefault ("masterFolder");
+                    string rootPath = additionalMetadata.GetValueOrDefault ("masterFolder") ?? masterFolder;
                     string dir=Path.GetDirectoryName (filePath);
                     string dirName = new DirectoryInfo (dir).Name;
 

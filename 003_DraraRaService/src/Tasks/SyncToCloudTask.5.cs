@@ -61,10 +61,9 @@ namespace DraraRa.Service.Tasks
                 var user = new DraraRaApiService(_configuration, _logger).UserInfo(userId);
 
                 var newFileId = Guid.NewGuid();
-                // The working folder is keyed by user and style or material id. It is wiped first
-                // so files from an earlier run of the same item never end up in the zips or
-                // previews.
-                var workingPath = Path.Combine(settings.TempDir, ".convert", userId, exists.Item2);
+                // The working folder is keyed by user, style or material id and this run's record,
+                // so files of another run of the same item never end up in the zips or previews.
+                var workingPath = Path.Combine(settings.TempDir, ".convert", userId, exists.Item2 + "_" + dbrecordId);
 
                 if (Directory.Exists(workingPath))
                     Directory.Delete(workingPath, true);
@@ -143,7 +142,7 @@ namespace DraraRa.Service.Tasks
                                     
                                     // The original garment file goes into the zip root alongside
                                     // the colorway folders.
-                                    using (var fileStream = new FileStream(filePath, FileMode.Open))
+                                    using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                                     {
                                         var oldEntryStream = ttZip
                                             .CreateEntry(Path.GetFileName(filePath)).Open();
@@ -178,7 +177,7 @@ namespace DraraRa.Service.Tasks
                                         {
                                             using var ttFileStream = new FileStream(
                                                 Path.Combine(dataDirPath, colorwayArr[0].ToString(), $"{i}.{ext}"),
-                                                FileMode.Open);
+                                                FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                                             var tEntryStream = ttZip
                                                 .CreateEntry($"{cwName}/{i}.{ext}").Open();
                                             ttFileStream.CopyTo(tEntryStream);
@@ -246,7 +245,7 @@ namespace DraraRa.Service.Tasks
                                         dir = split[0] + Path.AltDirectorySeparatorChar;
                                     }
 
-                                    using (var fileStream = new FileStream(filePath, FileMode.Open))
+                                    using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                                     {
                                         var oldEntryStream = ttZip
                                             .CreateEntry(dir + Path.GetFileName(filePath)).Open();
@@ -345,7 +344,7 @@ namespace DraraRa.Service.Tasks
                             queue.Enqueue(uploadService.UploadOrigin(dbrecordId, userId, metadataPath, newFileId, 1));
                         }
 
-                        foreach (var file in previews.previews)
+                        foreach (var file in previews.previews ?? new List<FilePreview>())
                         {
                             queue.Enqueue(uploadService.UploadPreview(dbrecordId, userId, file));
                         }
@@ -496,10 +495,16 @@ namespace DraraRa.Service.Tasks
                     }
 
                     // The success message is chained to the last callback, not to the uploads, so
-                    // it appears only after metadata is linked.
-                    BackgroundJob.ContinueJobWith(id, () =>
-                        NamedPipes.SendMessage(
-                            "SUCCESS! Successfully synced 3D Development with DraraRa."));
+                    // it appears only after metadata is linked. With nothing queued it is sent at
+                    // once, and the cleanup below chains to it.
+                    if (string.IsNullOrEmpty(id))
+                        id = BackgroundJob.Enqueue(() =>
+                            NamedPipes.SendMessage(
+                                "SUCCESS! Successfully synced 3D Development with DraraRa."));
+                    else
+                        BackgroundJob.ContinueJobWith(id, () =>
+                            NamedPipes.SendMessage(
+                                "SUCCESS! Successfully synced 3D Development with DraraRa."));
                 }
 
                 // Cleanup status and working-folder deletion wait for the same final job. This

@@ -71,9 +71,9 @@ namespace DraraRa.Service.Tasks
                     var user = new DraraRaApiService(_configuration, _logger).UserInfo(userId, null);
                     var fileId = Guid.NewGuid();
 
-                    // The working folder is keyed by user and header id and emptied first, so
-                    // previews left from an earlier run of the same header are not uploaded again.
-                    var workingPath = Path.Combine(settings.TempDir, ".convert", userId, exists.Item2);
+                    // The working folder is keyed by user, header id and this run's record, so a
+                    // run of the same header still pending keeps its own previews.
+                    var workingPath = Path.Combine(settings.TempDir, ".convert", userId, exists.Item2 + "_" + dbrecordId);
                     if (Directory.Exists(workingPath))
                         Directory.Delete(workingPath, true);
                     Directory.CreateDirectory(Path.Combine(workingPath, "previews"));

@@ -104,7 +104,8 @@ namespace DraraRa.Service.Tasks
                     jobId = BackgroundJob.ContinueJobWith<SyncToCloudTask>(jobId, x => this.UpdateStatus(dbrecordId, "UPLOADING", (int)(((float)part.Item1 / (float)totalFileParts) * 100f), userId, string.Format("Uploading file: chunk #{0} of {1}", part.Item1, totalFileParts)));
                 }
 
-                string nextJobIdToQueue = jobId;
+                // An empty file has no part job: its status is set at once and the cleanup follows.
+                string nextJobIdToQueue = jobId ?? BackgroundJob.Enqueue<SyncToCloudTask>(x => this.UpdateStatus(dbrecordId, "UPLOADING", 100, userId, "Uploading file"));
 
                 // The temp folder is cleaned only after the last progress update, so it stays in
                 // place while any upload is still pending.

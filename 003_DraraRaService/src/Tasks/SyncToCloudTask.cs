@@ -302,24 +302,24 @@ namespace DraraRa.Service.Tasks
             {
                 var settings = new Settings(_configuration) { user = new User { Id = userId } };
                 var refreshToken = settings.Get("refresh_token");
-                // Without a stored refresh token the job ends quietly. The record is not marked
-                // FAILED and the job counts as succeeded.
+                // Without a stored refresh token the part is not sent: the catch below marks the
+                // record FAILED and the job fails, so the part file is kept.
                 if (string.IsNullOrEmpty(refreshToken))
                 {
-                    return;
+                    throw new Exception("No refresh token is stored for the user");
                 }
                 var section = _configuration.GetSection("IdentityServer");
                 var accessToken = Auth.RefreshAccessToken(section.GetValue<string>("Authority"),
                                 section.GetValue<string>("ClientId"),
                                 section.GetValue<string>("ClientSecret"),
                                 refreshToken);
-                // A refresh that yields no token clears the stored refresh token. Later jobs for
-                // this user then take the early return above until a new token is stored.
+                // A refresh that yields no token clears the stored refresh token, and the part
+                // fails as above.
                 if (accessToken == null)
                 {
                     settings.Set("refresh_token", string.Empty);
 
-                    return;
+                    throw new Exception("The refresh token was refused");
                 }
                 using (var fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {

@@ -118,11 +118,13 @@ namespace DraraRa.Service.Tasks
                 lastTaskId = BgJob.ulClient.ContinueJobWith<UploadTask>(lastTaskId, _ => UpdateStatus(dbrecordId, "UPLOADING", (int)(((float)part.Item1 / (float)TotalFileParts) * 100.0f)));
 
             }
-            // The continuation deletes the whole folder that held the source file, recursively,
-            // not only the part files.
-            BgJob.ulClient.ContinueJobWith(lastTaskId, () => Directory.Delete(Path.GetDirectoryName(filePath), true));
-            // This and the folder delete both hang off the last job, so they may run in either
-            // order.
+            // An empty file has no part job, so its status is set at once and the rest follows it.
+            lastTaskId ??= BgJob.ulClient.Enqueue<UploadTask>(_ => UpdateStatus(dbrecordId, "UPLOADING", 100));
+            // The continuations delete the part files only; the source file and the rest of its
+            // folder stay.
+            foreach (var part in partFiles)
+                BgJob.ulClient.ContinueJobWith(lastTaskId, () => File.Delete(part.Item2));
+            // This and the part deletes all hang off the last job, so they may run in any order.
             BgJob.ulClient.ContinueJobWith<UploadTask>(lastTaskId, _ => UpdateStatus(dbrecordId, "FINISHED", 100));
         }
 
@@ -161,17 +163,16 @@ namespace DraraRa.Service.Tasks
         public async Task UploadPart(string fileName)
         {
             var refreshToken = SettingsService.Get("refresh_token");
-            // Without a stored refresh token the part is skipped silently, and the job still
-            // counts as succeeded for the chain.
+            // Without a stored refresh token the part fails, so the chain stops before the cleanup
+            // and the FINISHED status.
             if (string.IsNullOrEmpty(refreshToken))
-                return;
+                throw new Exception("No refresh token is stored");
             var accessToken = Auth.RefreshAccessToken(SettingsService.authUrl, SettingsService.clientId, SettingsService.clientSecret, refreshToken);
             if (accessToken == null)
             {
-                // A failed refresh clears the stored token, so this part and every later one
-                // return without uploading until a new token is stored.
+                // A failed refresh clears the stored token, and the part fails as above.
                 SettingsService.Set("refresh_token", string.Empty);
-                return;
+                throw new Exception("The refresh token was refused");
             }
 
             using (var fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read))

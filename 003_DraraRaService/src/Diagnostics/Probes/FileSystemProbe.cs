@@ -315,8 +315,7 @@ namespace DraraRa.Service.Diagnostics.Probes
                     FileInfo fi;
                     // A file that vanishes or cannot be inspected mid-walk is skipped, but it was
                     // already counted in total.
-                    try { fi = new FileInfo(file); } catch { continue; }
-                    bytes += fi.Length;
+                    try { fi = new FileInfo(file); bytes += fi.Length; } catch { continue; }
 
                     // Every file is still counted and sized past the cap, so the totals cover the
                     // whole tree while only the first 5000 lines are listed. For example, 5200

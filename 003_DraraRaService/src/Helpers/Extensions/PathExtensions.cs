@@ -140,8 +140,8 @@ namespace DraraRa.Service.Helpers.Extensions
                 // Matches any path below a Syncs folder named like "Name_123".
                 if (match.Success)
                 {
-                    // get the sync path
-                    var i = pathString.IndexOf(match.Groups[2].Value);
+                    // get the sync path (searched below the working directory, which may hold the same text)
+                    var i = pathString.IndexOf(match.Groups[2].Value, currentWorkingDirectory.Length);
                     parameters = new Dictionary<string, object>
                     {
                         { "basePath", pathString.Substring(0,i + match.Groups[2].Value.Length) } // pass the path for root path to sync

@@ -50,7 +50,7 @@ namespace DraraRa.Service.Helpers.UploadFormats
                                 // when the path is empty.
                                 if (!string.IsNullOrEmpty(ttZipPath))
                                 {
-                                    using (FileStream fileToBundle = new FileStream(sourceFileToIncludeToOutput, FileMode.Open))
+                                    using (FileStream fileToBundle = new FileStream(sourceFileToIncludeToOutput, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                                     {
                                         var entry = ttZipFile.CreateEntry(Path.GetFileName(sourceFileToIncludeToOutput));
                                         Stream stream = entry.Open();
@@ -61,9 +61,10 @@ namespace DraraRa.Service.Helpers.UploadFormats
 
                                 if (!string.IsNullOrEmpty(ttOutPath))
                                 {
-                                    // The source file is copied onto ttOutPath itself, the same
-                                    // path later used as the parent of colorway folders.
-                                    File.Copy(sourceFileToIncludeToOutput, ttOutPath);
+                                    // The source file goes into ttOutPath, the parent of the
+                                    // colorway folders.
+                                    Directory.CreateDirectory(ttOutPath);
+                                    File.Copy(sourceFileToIncludeToOutput, Path.Combine(ttOutPath, Path.GetFileName(sourceFileToIncludeToOutput)));
                                 }
                             }
 
@@ -89,7 +90,7 @@ namespace DraraRa.Service.Helpers.UploadFormats
                                 while (File.Exists(Path.Combine(ttFolder, co[0].ToString(), $"{previews}.{extension}")))
                                 {
                                     if (ttZipFile != null)
-                                        using (FileStream fileToBundle = new FileStream(Path.Combine(ttFolder, co[0].ToString(), $"{previews}.{extension}"), FileMode.Open))
+                                        using (FileStream fileToBundle = new FileStream(Path.Combine(ttFolder, co[0].ToString(), $"{previews}.{extension}"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                                         {
                                             var entry = ttZipFile.CreateEntry($"{name}/{previews}.{extension}");
                                             Stream stream = entry.Open();

@@ -42,7 +42,7 @@ namespace DraraRa.Service.Helpers.UploadFormats
                     {
                         if (!string.IsNullOrEmpty(ttZipPath))
                         {
-                            using (FileStream fileToBundle = new FileStream(sourceFileToIncludeToOutput, FileMode.Open))
+                            using (FileStream fileToBundle = new FileStream(sourceFileToIncludeToOutput, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             {
                                 var entry = ttZipFile.CreateEntry(Path.GetFileName(sourceFileToIncludeToOutput));
                                 Stream stream = entry.Open();
@@ -53,7 +53,8 @@ namespace DraraRa.Service.Helpers.UploadFormats
 
                         if (!string.IsNullOrEmpty(ttOutPath))
                         {
-                            File.Copy(sourceFileToIncludeToOutput, ttOutPath);
+                            Directory.CreateDirectory(ttOutPath);
+                            File.Copy(sourceFileToIncludeToOutput, Path.Combine(ttOutPath, Path.GetFileName(sourceFileToIncludeToOutput)));
                         }
                     }
 
@@ -71,11 +72,10 @@ namespace DraraRa.Service.Helpers.UploadFormats
                         if (logger != null) logger.LogInformation("Adding {entry} to colorways zip", cwPath);
                         colorwaysFound = true;
 
-                        // processedColorwayFile is never filled, so two files mapping to the same
-                        // cwPath both become zip entries with that name.
+                        // Only the first file mapping to a cwPath is taken, in the zip and in ttOutPath.
                         if (ttZipFile != null && !string.IsNullOrEmpty(ttZipPath) && !processedColorwayFile.Contains(cwPath))
                         {
-                            using (FileStream fileToBundle = new FileStream(f, FileMode.Open))
+                            using (FileStream fileToBundle = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             {
                                 var entry = ttZipFile.CreateEntry(cwPath);
                                 Stream cwstream = entry.Open();
@@ -83,14 +83,13 @@ namespace DraraRa.Service.Helpers.UploadFormats
                                 cwstream.Close();
                             }
                         }
-                        if (!string.IsNullOrEmpty(ttOutPath))
+                        if (!string.IsNullOrEmpty(ttOutPath) && !processedColorwayFile.Contains(cwPath))
                         {
                             var path = Path.Combine(ttOutPath, cwfname, index.ToString() + extension);
                             Directory.CreateDirectory(Path.GetDirectoryName(path));
-                            // File.Copy does not overwrite, so a second file mapping to the same
-                            // path throws here.
                             File.Copy(f, path);
                         }
+                        processedColorwayFile.Add(cwPath);
                     }
                 }
 

@@ -36,7 +36,7 @@ namespace DraraRa.Service.Helpers.UploadFormats
                     {
                         if (!string.IsNullOrEmpty(ttZipPath))
                         {
-                            using (FileStream fileToBundle = new FileStream(sourceFileToIncludeToOutput, FileMode.Open))
+                            using (FileStream fileToBundle = new FileStream(sourceFileToIncludeToOutput, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             {
                                 var entry = ttZipFile.CreateEntry(Path.GetFileName(sourceFileToIncludeToOutput));
                                 Stream stream = entry.Open();
@@ -47,7 +47,8 @@ namespace DraraRa.Service.Helpers.UploadFormats
 
                         if (!string.IsNullOrEmpty(ttOutPath))
                         {
-                            File.Copy(sourceFileToIncludeToOutput, ttOutPath);
+                            Directory.CreateDirectory(ttOutPath);
+                            File.Copy(sourceFileToIncludeToOutput, Path.Combine(ttOutPath, Path.GetFileName(sourceFileToIncludeToOutput)));
                         }
                     }
 
@@ -63,7 +64,7 @@ namespace DraraRa.Service.Helpers.UploadFormats
 
                         if (ttZipFile != null && !string.IsNullOrEmpty(ttZipPath) && !processedColorwayFile.Contains(cwPath))
                         {
-                            using (FileStream fileToBundle = new FileStream(f, FileMode.Open))
+                            using (FileStream fileToBundle = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             {
                                 var entry = ttZipFile.CreateEntry(cwPath);
                                 Stream cwstream = entry.Open();

@@ -390,6 +390,9 @@ namespace DraraRa.Service.Services.Communication
 
             var companies = _companyLookup.GetCompanies(userId);
             var company = companies.FirstOrDefault(t => t.Domain == domain);
+            // A domain outside the user's company list leaves the settings as they are.
+            if (company == null)
+                return;
 
             // The domain is taken from the user's own company list rather than from the message.
             settingsJson["CompanyDomain"] = company.Domain;
