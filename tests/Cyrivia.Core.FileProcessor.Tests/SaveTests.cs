@@ -120,6 +120,20 @@ public class SaveTests : IDisposable
         Assert.All(previews, p => Assert.True(File.Exists(p.FileSource)));
     }
 
+    [Theory]
+    [InlineData("{\"value\":null}")]
+    [InlineData("{\"value\":\"{}\"}")]
+    public void Techpack_without_style_colours_in_its_garment_info_still_converts(string info)
+    {
+        var png = Inputs.ImageBytes(MagickFormat.Png);
+        var json = Inputs.TechpackJson.Replace("\"ver\":2", $"\"GarmentInfo\":{{\"drarara\":{info}}},\"ver\":2");
+        var zip = Inputs.Zip(In("Techpack.zip"), ("output.json", Inputs.Bytes(json)), ("images/front.png", png), ("images/cotton.png", png));
+
+        Convert(zip, out var metadata, out _);
+
+        Assert.Equal("Cotton", (string)JObject.Parse(metadata)["fabrics"][0]["Name"]);
+    }
+
     [Fact]
     public void Xtex_material_becomes_a_u3ma_with_its_textures()
     {

@@ -161,8 +161,8 @@ namespace Cyrivia.Core.FileProcessor.Service
                         var metadata = bp_metadata ?? JsonConvert.DeserializeObject<JObject>(
                             browzware.GarmentInfo["drarara"]?["value"]?.ToString() ?? "{}");
 
-                        var material = metadata.SelectToken("styleColors")
-                            .AsEnumerable()
+                        var material = metadata?.SelectToken("styleColors")
+                            .OrEmptyIfNull()
                             .Where(
                                 c => bwColorId is null ||
                                      c["bwColorId"].ToString() == bwColorId)
