@@ -100,6 +100,20 @@ public class SaveTests : IDisposable
         Assert.Equal(MagickFormat.Jpeg, Info(preview).Format);
     }
 
+    [Theory]
+    [InlineData("scene.gltf", "GLTF")]
+    [InlineData("model.mtl", "MTL")]
+    public void Zip_of_a_model_and_pictures_gives_each_file_its_own_index(string model, string type)
+    {
+        var jpg = Inputs.ImageBytes(MagickFormat.Jpeg);
+        var zip = Inputs.Zip(In("Model.zip"), (model, Inputs.Bytes("{}")), ("a.jpg", jpg), ("b.jpg", jpg));
+
+        var previews = Convert(zip, out _, out var fileType);
+
+        Assert.Equal(type, fileType);
+        Assert.Equal(previews.Count, previews.Select(p => p.FileIndex).Distinct().Count());
+    }
+
     [Fact]
     public void Techpack_metadata_points_at_its_images()
     {

@@ -386,6 +386,7 @@ namespace Cyrivia.Core.FileProcessor.Service
                         {
                             f.FileIndex = i;
                         });
+                        i++;
                     }
                     else
                     {
@@ -466,6 +467,7 @@ namespace Cyrivia.Core.FileProcessor.Service
                         {
                             f.FileIndex = i;
                         });
+                        i++;
                     }
                     else
                     {
@@ -490,11 +492,13 @@ namespace Cyrivia.Core.FileProcessor.Service
                 string[] af = Directory.GetFiles(Path.GetDirectoryName(
                                                     new[] { "*.mtl", "*.stl" }
                                                     .Select(fileType =>
-                                                                    Directory.GetFiles(extract_to, fileType, SearchOption.AllDirectories).FirstOrDefault()?.ToLower())
+                                                                    Directory.GetFiles(extract_to, fileType, SearchOption.AllDirectories).FirstOrDefault())
                                                     .First(b => b != null)));
                 foreach (var f in af)
                     localResult.FilesConverted.Add(new FileSourceConverted()
                     {
+                        Id = fileSource.Id,
+                        FileIndex = i++,
                         FileName = Path.GetFileName(f),
                         FilePath = Path.GetDirectoryName(f)
                     });
