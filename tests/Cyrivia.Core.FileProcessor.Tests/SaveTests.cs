@@ -186,6 +186,18 @@ public class SaveTests : IDisposable
     }
 
     [Fact]
+    public void Material_json_may_use_one_image_on_front_and_back()
+    {
+        const string map = "{\"textureMap\":{\"imagePath\":\"d.png\",\"crop\":{\"width\":10,\"height\":10}}}";
+        var json = $"{{\"name\":\"Twill\",\"front\":{{\"diffuse\":{map}}},\"back\":{{\"diffuse\":{map}}}}}";
+        var zip = Inputs.Zip(In("Twill.zip"), ("material.json", Inputs.Bytes(json)), ("d.png", Inputs.ImageBytes(MagickFormat.Png)));
+
+        var previews = Convert(zip, out _, out _);
+
+        Assert.Equal("2", (string)JObject.Parse(previews[0].Metadata["u3m"]).SelectToken("material.back.basecolor.texture.image.path"));
+    }
+
+    [Fact]
     public void U3ma_gives_preview_textures_and_physics()
     {
         var zip = Inputs.Zip(In("Wool.u3ma"), ("wool.u3m", Inputs.Bytes(Inputs.U3m)), ("preview.png", Inputs.ImageBytes(MagickFormat.Png, "gray")),

@@ -59,10 +59,10 @@ namespace Cyrivia.Core.FileProcessor.Converters.BWMaterialJson
 				var convertedFile = ConvertImage(ResolveImagePath(folder, imgPath), 0, Path.Combine(folder, Path.GetFileNameWithoutExtension(imgPath) + ".jpg"));
 
 
-				// File.Copy does not overwrite, so two maps with the same base name (e.g. "a.png"
-				// and "a.tif") make the second copy throw.
+				// The copy overwrites, so maps that share an image (front and back, say) share one
+				// copy, and two maps with the same base name (e.g. "a.png" and "a.tif") keep the last.
 				File.Copy(convertedFile.FullFilePath,
-					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"));
+					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"), true);
 
 				convertedMaterial.Material.Front.Normal = new TextureAndNumber()
 				{
@@ -111,7 +111,7 @@ namespace Cyrivia.Core.FileProcessor.Converters.BWMaterialJson
 
 
 				File.Copy(convertedFile.FullFilePath,
-					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"));
+					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"), true);
 
 				// Normal blend and a missing blend mode both map to Multiply; any other mode is
 				// parsed by name, so it must exist in TextureMode or Enum.Parse throws.
@@ -186,7 +186,7 @@ namespace Cyrivia.Core.FileProcessor.Converters.BWMaterialJson
 
 
 				File.Copy(convertedFile.FullFilePath,
-					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"));
+					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"), true);
 
 				frontSpecTxkValue = new TextureAndNumberTexture()
 				{
@@ -247,7 +247,7 @@ namespace Cyrivia.Core.FileProcessor.Converters.BWMaterialJson
 				var convertedFile = ConvertImage(ResolveImagePath(folder, imgPath), 0, Path.Combine(folder, Path.GetFileNameWithoutExtension(imgPath) + ".jpg"));
 
 				File.Copy(convertedFile.FullFilePath,
-					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"));
+					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"), true);
 
 				convertedMaterial.Material.Back.Normal = new TextureAndNumber()
 				{
@@ -292,7 +292,7 @@ namespace Cyrivia.Core.FileProcessor.Converters.BWMaterialJson
 				var convertedFile = ConvertImage(ResolveImagePath(folder, imgPath), 0, Path.Combine(folder, Path.GetFileNameWithoutExtension(imgPath) + ".jpg"));
 
 				File.Copy(convertedFile.FullFilePath,
-					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"));
+					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"), true);
 
 				TextureMode texMode = TextureMode.Multiply;
 				if (bwMaterial.Back?.Diffuse?.BlendMode != null && bwMaterial.Back.Diffuse.BlendMode != global::BWMaterialJson.DiffuseBlendMode.Normal)
@@ -361,7 +361,7 @@ namespace Cyrivia.Core.FileProcessor.Converters.BWMaterialJson
 
 
 				File.Copy(convertedFile.FullFilePath,
-					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"));
+					Path.Combine(exportFolder, "textures",  Path.GetFileNameWithoutExtension(imgPath) + ".jpg"), true);
 
 				backSpecTxkValue = new TextureAndNumberTexture()
 				{
