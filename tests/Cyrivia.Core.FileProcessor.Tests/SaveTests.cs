@@ -168,6 +168,28 @@ public class SaveTests : IDisposable
     }
 
     [Fact]
+    public void Xtex_keeps_its_diffuse_colour_and_upper_case_texture_names_under_a_comma_culture()
+    {
+        var xtex = Inputs.Xtex.Replace("denim_color", "Denim_Color").Replace("</shading>", "<color_specular>0.9,0.9,0.9</color_specular></shading>");
+        var zip = Inputs.Zip(In("Denim.zip"), ("denim.xtex", Inputs.Bytes(xtex)), ("textures/Denim_Color.jpg", Inputs.ImageBytes(MagickFormat.Jpeg, "navy")),
+            ("textures/denim_normal.png", Inputs.ImageBytes(MagickFormat.Png, "violet")));
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
+        try
+        {
+            var previews = Convert(zip, out _, out _);
+
+            Assert.All(previews, p => Assert.True(File.Exists(p.FileSource), p.FileSource));
+            var front = JObject.Parse(previews[0].Metadata["u3m"])["material"]["front"];
+            Assert.Equal((0.2, 0.5, 1.5), ((double)front["basecolor"]["constant"]["r"], (double)front["basecolor"]["constant"]["b"], (double)front["ior"]["constant"]));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void Material_json_becomes_a_u3ma_previewed_by_its_base_colour()
     {
         var zip = Inputs.Zip(In("Canvas.zip"), ("material.json", Inputs.Bytes(Inputs.MaterialJson)),

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using u3m;
@@ -77,8 +78,9 @@ namespace Cyrivia.Core.FileProcessor.Converters
                             // the lowercase name.
                             File.Copy(ConvertImage(GetTexturePath(Folder_Path, textureFilename), 0, Path.Combine(Folder_Path, "textures", Path.GetFileNameWithoutExtension(temp_String) + ".jpg")).FullFilePath, Path.Combine(outputU3M, "textures", Path.GetFileNameWithoutExtension(temp_String) + ".jpg"));
                             // The DPI comes from the copied JPG's horizontal resolution; the
-                            // loaded image is not disposed, so the file can remain locked.
-                            float dpi = System.Drawing.Image.FromFile(Path.Combine(outputU3M, "textures", Path.GetFileNameWithoutExtension(temp_String) + ".jpg")).HorizontalResolution;
+                            // loaded image is disposed at the end of this texture.
+                            using var textureImage = System.Drawing.Image.FromFile(Path.Combine(outputU3M, "textures", Path.GetFileNameWithoutExtension(temp_String) + ".jpg"));
+                            float dpi = textureImage.HorizontalResolution;
                             switch (key)
                             {
                                 case "color":
@@ -121,36 +123,35 @@ namespace Cyrivia.Core.FileProcessor.Converters
                         {
                             case "disp_height":
                                 u3mMaterial.Material.Front.Displacement = u3mMaterial.Material.Front.Displacement ?? new TextureAndNumber();
-                                // The shading values are parsed with the current culture, so a
-                                // decimal point or comma can be read differently depending on the
-                                // machine.
-                                u3mMaterial.Material.Front.Displacement.Constant = double.Parse(xtex?.material?.parameters?.shading[key]);
+                                // The shading values are parsed with the invariant culture, so a
+                                // decimal point is read the same on every machine.
+                                u3mMaterial.Material.Front.Displacement.Constant = double.Parse(xtex?.material?.parameters?.shading[key], CultureInfo.InvariantCulture);
                                 break;
                             case "color_diffuse":
                                 u3mMaterial.Material.Front.Basecolor = u3mMaterial.Material.Front.Basecolor ?? new TextureAndColor();
                                 // The colour must be three comma-separated numbers, since fewer
                                 // parts make the indexing fail.
                                 string[] color = xtex?.material?.parameters?.shading[key].Split(',');
-                                u3mMaterial.Material.Front.Basecolor.Constant = new ColorRgb() { R = double.Parse(color[0]), G = double.Parse(color[1]), B = double.Parse(color[2]) };
+                                u3mMaterial.Material.Front.Basecolor.Constant = new ColorRgb() { R = double.Parse(color[0], CultureInfo.InvariantCulture), G = double.Parse(color[1], CultureInfo.InvariantCulture), B = double.Parse(color[2], CultureInfo.InvariantCulture) };
                                 break;
                             case "color_specular":
-                                // color_specular writes the base colour constant as well, so
-                                // whichever of the two keys comes last wins.
-                                u3mMaterial.Material.Front.Basecolor = u3mMaterial.Material.Front.Basecolor ?? new TextureAndColor();
+                                // color_specular goes with the specular texture: the specular
+                                // value is a number, so it takes the mean of the three parts.
+                                u3mMaterial.Material.Front.SpecularValue = u3mMaterial.Material.Front.SpecularValue ?? new TextureAndNumber();
                                 color = xtex?.material?.parameters?.shading[key].Split(',');
-                                u3mMaterial.Material.Front.Basecolor.Constant = new ColorRgb() { R = double.Parse(color[0]), G = double.Parse(color[1]), B = double.Parse(color[2]) };
+                                u3mMaterial.Material.Front.SpecularValue.Constant = (double.Parse(color[0], CultureInfo.InvariantCulture) + double.Parse(color[1], CultureInfo.InvariantCulture) + double.Parse(color[2], CultureInfo.InvariantCulture)) / 3;
                                 break;
                             case "refraction":
                                 u3mMaterial.Material.Front.Ior = u3mMaterial.Material.Front.Ior ?? new TextureAndNumber();
-                                u3mMaterial.Material.Front.Ior.Constant = double.Parse(xtex?.material?.parameters?.shading[key]);
+                                u3mMaterial.Material.Front.Ior.Constant = double.Parse(xtex?.material?.parameters?.shading[key], CultureInfo.InvariantCulture);
                                 break;
                             case "anisotropy":
                                 u3mMaterial.Material.Front.AnisotropyValue = u3mMaterial.Material.Front.AnisotropyValue ?? new TextureAndNumber();
-                                u3mMaterial.Material.Front.AnisotropyValue.Constant = double.Parse(xtex?.material?.parameters?.shading[key]);
+                                u3mMaterial.Material.Front.AnisotropyValue.Constant = double.Parse(xtex?.material?.parameters?.shading[key], CultureInfo.InvariantCulture);
                                 break;
                             case "subsurface_scattering":
                                 u3mMaterial.Material.Front.SubsurfaceValue = u3mMaterial.Material.Front.SubsurfaceValue ?? new TextureAndNumber();
-                                u3mMaterial.Material.Front.SubsurfaceValue.Constant = double.Parse(xtex?.material?.parameters?.shading[key]);
+                                u3mMaterial.Material.Front.SubsurfaceValue.Constant = double.Parse(xtex?.material?.parameters?.shading[key], CultureInfo.InvariantCulture);
                                 break;
                             case "fresnel":
                                 // fresnel is accepted but has no effect on the material.
@@ -176,7 +177,7 @@ namespace Cyrivia.Core.FileProcessor.Converters
                 Factor = new ColorRgb() { R = 1, G = 1, B = 1 },
                 Image = new u3m.Image
                 {
-                    Path = "textures\\" + Path.GetFileNameWithoutExtension(path) + ".jpg",
+                    Path = "textures\\" + Path.GetFileNameWithoutExtension(path).ToLower() + ".jpg",
                     Width = width,
                     Height = height,
                     Dpi = dpi,
@@ -196,7 +197,7 @@ namespace Cyrivia.Core.FileProcessor.Converters
                 Factor = 1,
                 Image = new u3m.Image
                 {
-                    Path = "textures\\" + Path.GetFileNameWithoutExtension(path) + ".jpg",
+                    Path = "textures\\" + Path.GetFileNameWithoutExtension(path).ToLower() + ".jpg",
                     Width = width,
                     Height = height,
                     Dpi = dpi,
