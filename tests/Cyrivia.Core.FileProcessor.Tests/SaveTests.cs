@@ -254,6 +254,16 @@ public class SaveTests : IDisposable
     }
 
     [Fact]
+    public void Bw_that_is_no_database_fails_and_leaves_the_file_closed()
+    {
+        var file = Inputs.Text(In("Style.bw"), new string('x', 4096));
+
+        Assert.Throws<System.Data.SQLite.SQLiteException>(() => Convert(file, out _, out _));
+
+        Assert.DoesNotContain(file, Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
+    }
+
+    [Fact]
     public void Unknown_type_gives_no_previews()
     {
         var previews = Convert(Inputs.Text(In("Notes.xyz"), "x"), out var metadata, out var type);

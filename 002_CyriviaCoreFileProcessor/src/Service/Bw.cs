@@ -31,7 +31,7 @@ namespace Cyrivia.Core.FileProcessor.Service
 
             // New=True lets SQLite create an empty database when the path does not exist; the
             // query then fails because file_tree is missing.
-            var m_dbConnection =
+            using var m_dbConnection =
                 new SQLiteConnection($"Data Source={fileSource.FullFileSourcePath};Version=3;New=True;Compress=True;");
             m_dbConnection.Open();
 
