@@ -114,6 +114,7 @@ public class OfficeTests : IDisposable
         var preview = new Service.Office(Source(file, "preview"));
         preview.ToPreview();
         Assert.Equal(new[] { "worksheet_1.jpg", "worksheet_2.jpg", "book.jpg" }, preview.Data().FilesConverted.Select(f => f.FileName));
+        AssertJpeg(preview.Data().FilesConverted.Last().FullFilePath, 1700, 2200, 200);
     }
 
     [Fact]

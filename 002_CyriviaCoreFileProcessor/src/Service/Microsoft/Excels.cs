@@ -63,9 +63,10 @@ namespace Cyrivia.Core.FileProcessor.Service.Microsoft
             // Only the first sheet is rendered; a workbook with no sheets throws here.
             var sheet = workbook.Worksheets[0];
             SheetToJpgExtension(options, sheet);
+            new SheetRender(sheet, options).ToImage(0, fileSource.FullFileTargetPath);
 
             // SheetToJpgExtension has already listed each rendered page as worksheet_N.jpg, so
-            // this adds one more entry with index 0 and FileTargetName for the same preview.
+            // this adds one more entry with index 0 for the first page written as FileTargetName.
             AddConvertedFilesToList(0, fileSource.FileTargetPath, fileSource.FileTargetName);
         }
 
