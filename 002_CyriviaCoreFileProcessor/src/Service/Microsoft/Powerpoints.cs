@@ -32,7 +32,7 @@ namespace Cyrivia.Core.FileProcessor.Service.Microsoft
             {
                 // The scale of 2 by 2 doubles the slide size, so a 960 by 540 slide gives a 1920
                 // by 1080 image.
-                Bitmap bmp = presentation.Slides[i].GetThumbnail(2, 2);
+                using Bitmap bmp = presentation.Slides[i].GetThumbnail(2, 2);
                 // Names start at 1 while FileIndex starts at 0, so Slide_1.jpg has index 0.
                 var name = string.Format("Slide_{0}.jpg", i + 1);
                 var image = $"{fileSource.FileTargetPath}{Path.DirectorySeparatorChar}{name}";
