@@ -37,10 +37,12 @@ public class SaveTests : IDisposable
         Assert.Equal((fileId, companyId, 3, "preview", "storage/c/f/3/x", fileId.ToString()), (first.Id, first.ClientId, first.FileVersion, first.Container, first.Origin, first.FileId));
     }
 
-    [Fact]
-    public void Ai_pages_carry_their_tags()
+    [Theory]
+    [InlineData("Logo.ai")]
+    [InlineData("Sheet.pdf")]
+    public void Ai_and_pdf_pages_carry_their_tags(string name)
     {
-        var previews = Convert(Inputs.Pdf(In("Logo.ai"), "[Size : M] [Colorway : Red]", "[Season : SS25]"), out _, out _);
+        var previews = Convert(Inputs.Pdf(In(name), "[Size : M] [Colorway : Red]", "[Season : SS25]"), out _, out _);
 
         Assert.Equal("M", previews[0].Metadata["Size"]);
         Assert.Equal("Red", previews[0].Metadata["Colorway"]);

@@ -36,18 +36,17 @@ namespace Cyrivia.Core.FileProcessor.Service
         }
 
         /// <summary>
-        /// The method names and converters are crossed: this one uses Illustrators, but ToJpg calls
-        /// it for pdf files.
+        /// PDFs go to Pdfs, whose ToJpg also reads the tags of each page.
         /// </summary>
         private void ConvertPdfToJpeg()
         {
-            var q = new Adobe.Illustrators(fileSource);
+            var q = new Common.Pdfs(fileSource);
             q.ToJpg();
             GetFiles(q.Data().FilesConverted);
         }
 
         /// <summary>
-        /// This one uses Pdfs, but ToJpg calls it for ai files.
+        /// AI files go to Pdfs as well, so their pages carry their tags too.
         /// </summary>
         private void ConvertAiToJpeg()
         {
