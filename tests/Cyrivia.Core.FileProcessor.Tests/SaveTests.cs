@@ -63,6 +63,17 @@ public class SaveTests : IDisposable
     }
 
     [Fact]
+    public void Illustrators_turns_an_upper_case_svg_into_a_pdf_before_rendering_it()
+    {
+        var file = Inputs.Svg(In("Logo.SVG"));
+        var illustrators = new Service.Adobe.Illustrators(new FileSource { FileSourcePath = Path.GetDirectoryName(file), FileSourceName = "Logo.SVG", FileTargetPath = Path.Combine(root, "Previews") });
+
+        illustrators.ToJpg();
+
+        Assert.Equal(MagickFormat.Png, new MagickImageInfo(Assert.Single(illustrators.Data().FilesConverted).FullFilePath).Format);
+    }
+
+    [Fact]
     public void Raster_image_becomes_a_jpeg_named_after_the_source()
     {
         var preview = Assert.Single(Convert(Inputs.Image(In("Pic.png"), 3000, 1500), out _, out var type));

@@ -49,9 +49,8 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
         {
             string pdfPath = fileSource.FullFileSourcePath;
 
-            // The comparison is case-sensitive, so only a lower-case ".svg" extension takes the
-            // SVG path.
-            if (Path.GetExtension(fileSource.FullFileSourcePath) == ".svg")
+            // The comparison ignores case, so ".SVG" takes the SVG path as well.
+            if (Path.GetExtension(fileSource.FullFileSourcePath).Equals(".svg", StringComparison.OrdinalIgnoreCase))
             {
                 var svgLoadOptions = new SvgLoadOptions();
                 svgLoadOptions.ConversionEngine = SvgLoadOptions.ConversionEngines.NewEngine;
@@ -98,7 +97,7 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
         {
             string pdfPath = fileSource.FullFileSourcePath;
 
-            if (Path.GetExtension(fileSource.FullFileSourcePath) == ".svg")
+            if (Path.GetExtension(fileSource.FullFileSourcePath).Equals(".svg", StringComparison.OrdinalIgnoreCase))
             {
                 var svgLoadOptions = new SvgLoadOptions();
                 svgLoadOptions.ConversionEngine = SvgLoadOptions.ConversionEngines.NewEngine;

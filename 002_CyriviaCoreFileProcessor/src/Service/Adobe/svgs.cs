@@ -76,9 +76,8 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
         {
             var curConvfile = fileSource.FullFileSourcePath;
 
-            // Only a lowercase .svg extension takes this route; other casing goes straight to
-            // ImageMagick.
-            if (Path.GetExtension(fileSource.FullFileSourcePath) == ".svg")
+            // A .svg extension in any casing takes this route.
+            if (Path.GetExtension(fileSource.FullFileSourcePath).Equals(".svg", StringComparison.OrdinalIgnoreCase))
             {
                 var options = new SvgLoadOptions();
                 // AdjustPageSize fits the page to the drawing, and the zeroed margins below keep
