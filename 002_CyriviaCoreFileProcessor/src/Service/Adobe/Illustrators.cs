@@ -156,7 +156,9 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
 
         public void ToPdf()
         {
-            new Document(fileSource.FullFileSourcePath).Save(fileSource.FullFileTargetPath, Aspose.Pdf.SaveFormat.Pdf);
+            (Path.GetExtension(fileSource.FullFileSourcePath).Equals(".svg", StringComparison.OrdinalIgnoreCase)
+                ? new Document(fileSource.FullFileSourcePath, new SvgLoadOptions())
+                : new Document(fileSource.FullFileSourcePath)).Save(fileSource.FullFileTargetPath, Aspose.Pdf.SaveFormat.Pdf);
             AddConvertedFilesToList(0, fileSource.FileTargetPath, fileSource.FileTargetName);
         }
 

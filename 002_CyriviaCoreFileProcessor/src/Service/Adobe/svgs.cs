@@ -130,7 +130,7 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
 
         public void ToPdf()
         {
-            var fileSource = new AsposeDocument(this.fileSource.FullFileSourcePath);
+            var fileSource = new AsposeDocument(this.fileSource.FullFileSourcePath, new SvgLoadOptions());
             fileSource.Save(this.fileSource.FullFileTargetPath, SaveFormat.Pdf);
             AddConvertedFilesToList(index: 0, filePath: this.fileSource.FileTargetPath, fileName: this.fileSource.FileTargetName);
         }
