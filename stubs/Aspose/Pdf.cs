@@ -180,6 +180,8 @@ namespace Aspose.Pdf
             this.page = page;
         }
 
+        public int Count => 1;
+
         public XImage this[int index] => index == 1
             ? new XImage(page)
             : throw new IndexOutOfRangeException($"Image {index} does not exist (1..1).");

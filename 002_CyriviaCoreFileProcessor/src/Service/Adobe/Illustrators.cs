@@ -164,12 +164,15 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
 
         public void ToPreview()
         {
-            // Takes the first embedded image on page 1 (Aspose collections are one-based) rather
-            // than rendering the page.
-            var img = new Document(fileSource.FullFileSourcePath).Pages[1].Resources.Images[1];
+            // Takes the first embedded image on page 1 (Aspose collections are one-based); a page
+            // without images is rendered instead.
+            var page = new Document(fileSource.FullFileSourcePath).Pages[1];
             using (var fileStream = new FileStream(fileSource.FullFileTargetPath, FileMode.Create))
             {
-                img.Save(fileStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                if (page.Resources.Images.Count > 0)
+                    page.Resources.Images[1].Save(fileStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                else
+                    new JpegDevice(new Aspose.Pdf.Devices.Resolution(150), 100).Process(page, fileStream);
                 fileStream.Close();
             }
 

@@ -137,14 +137,17 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
 
         public void ToPreview()
         {
-            var doc = new Document(fileSource.FullFileSourcePath);
-            // Aspose.Pdf collections are one-based, so this is the first image on the first page,
-            // and a page without images makes this line fail.
-            var image = doc.Pages[1].Resources.Images[1];
+            var doc = new Document(fileSource.FullFileSourcePath, new SvgLoadOptions());
+            // Aspose.Pdf collections are one-based, so this is the first image on the first page;
+            // a page without images is rendered instead.
+            var page = doc.Pages[1];
             {
                 using (FileStream imageStream = new FileStream(fileSource.FullFileTargetPath, FileMode.Create))
                 {
-                    image.Save(imageStream, ImageFormat.Jpeg);
+                    if (page.Resources.Images.Count > 0)
+                        page.Resources.Images[1].Save(imageStream, ImageFormat.Jpeg);
+                    else
+                        new Aspose.Pdf.Devices.JpegDevice(new Aspose.Pdf.Devices.Resolution(150), 100).Process(page, imageStream);
                     // The explicit Close is redundant inside the using block but causes no harm.
                     imageStream.Close();
                 }
