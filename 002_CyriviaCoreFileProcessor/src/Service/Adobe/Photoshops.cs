@@ -64,8 +64,8 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
         {
             // The local name shadows the field, so the field is reached through this.fileSource in
             // the next lines.
-            var fileSource = new AsposeDocument(this.fileSource.FullFileSourcePath);
-            fileSource.Save(this.fileSource.FullFileTargetPath, SaveFormat.Pdf);
+            using var fileSource = new ImageMagick.MagickImage(this.fileSource.FullFileSourcePath);
+            fileSource.Write(this.fileSource.FullFileTargetPath, ImageMagick.MagickFormat.Pdf);
 
             AddConvertedFilesToList(index: 0, filePath: this.fileSource.FileTargetPath, fileName: this.fileSource.FileTargetName);
         }
