@@ -149,7 +149,8 @@ namespace Cyrivia.Core.FileProcessor.Service.Common
 
         public void ToPdf()
         {
-            new Document(fileSource.FullFileSourcePath).Save(fileSource.FullFileTargetPath, Aspose.Pdf.SaveFormat.Pdf);
+            using var document = new Document(fileSource.FullFileSourcePath);
+            document.Save(fileSource.FullFileTargetPath, Aspose.Pdf.SaveFormat.Pdf);
             AddConvertedFilesToList(0, fileSource.FileTargetPath, fileSource.FileTargetName);
         }
 
