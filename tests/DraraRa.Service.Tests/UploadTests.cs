@@ -333,5 +333,11 @@ public class UploadTests
         Assert.Contains("Colorway image not found", File.ReadAllText(Path.Combine(upload, "Style", "other.failed.csv")));
         Assert.Null(Company(s)["headers"]!["Style"]!.AsArray().Single(h => (string)h!["headerNumber"]! == "ST-10")!["colorways"]![0]!["image"]);
         Assert.True(File.Exists(outside));
+
+        // signed out (the refresh token cleared): a dropped file's part is not sent, its upload fails and the file stays
+        Assert.Equal(HttpStatusCode.Redirect, (await s.Client.GetAsync("Logout")).StatusCode);
+        var late = Text(Path.Combine(upload, "late.txt"), "late");
+        await DoneAsync(s, "late.txt", "FAILED");
+        Assert.True(File.Exists(late));
     }
 }
