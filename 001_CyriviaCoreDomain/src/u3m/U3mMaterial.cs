@@ -44,9 +44,9 @@ namespace u3m
     /// <summary>
     /// Vendor entry of "custom" that names the material's preview image.
     /// </summary>
-    public class a<T>
+    public class CustomPreview<T>
     {
-        public a(T preview)
+        public CustomPreview(T preview)
         {
             Preview = preview;
         }

@@ -55,7 +55,7 @@ namespace Cyrivia.Core.FileProcessor.Converters
                     // throws once the image is already there.
                     File.Copy(Path.Combine(Folder_Path, baseImagePath), Path.Combine(outputU3M, baseImagePath));
                     u3mMaterial.Custom = new Dictionary<string, object> {
-                        { "Browzwear", new a<string>(baseImagePath) }
+                        { "Browzwear", new CustomPreview<string>(baseImagePath) }
                     };
                 }
 
