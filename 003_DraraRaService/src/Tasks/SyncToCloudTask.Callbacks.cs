@@ -189,7 +189,7 @@ namespace DraraRa.Service.Tasks
         /// folder. Token problems return (false, null, null) rather than throwing, so callers
         /// cannot tell them apart from "header not found".
         /// </summary>
-        private async Task<(bool headerFound, string bpHeaderId, string bpMasterFolder)> SyncFtp(Guid dbrecordId, 
+        private async Task<(bool headerFound, string bpHeaderId, string bpMasterFolder)> CheckHeaderExists(Guid dbrecordId, 
             string userId, string filePath, string name, string masterFolder)
         {
             var settings = new Settings(_configuration)

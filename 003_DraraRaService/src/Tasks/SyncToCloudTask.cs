@@ -190,7 +190,7 @@ namespace DraraRa.Service.Tasks
                 else
                 {
                     await UpdateStatus(dbrecordId, "ONE_PART_UPLOAD", 10, userId, $"resending {Path.GetFileName(filePath)}");
-                    await UpDateFile(fileName, dbrecordId, userId, filePath);
+                    await UploadWholeFile(fileName, dbrecordId, userId, filePath);
                 }
 
                 if (deleteFile)
@@ -216,7 +216,7 @@ namespace DraraRa.Service.Tasks
         /// <summary>
         /// Sends a file small enough for one part as it is.
         /// </summary>
-        private async Task UpDateFile(string fileName, Guid dbrecordId, string userId, string filePath)
+        private async Task UploadWholeFile(string fileName, Guid dbrecordId, string userId, string filePath)
         {
             await UploadPart(dbrecordId, userId, filePath);
             await UpdateStatus(dbrecordId, "UPLOADING", 100, userId, $"Sent {Path.GetFileName(fileName)}");
@@ -237,26 +237,26 @@ namespace DraraRa.Service.Tasks
 
         public async Task UpdateStatus(Guid uploadId, string status, int percent, string userId, string description)
         {
-            var uploads = _uploadDbService.GetRecord(uploadId);
-            if (uploads != null)
+            var record = _uploadDbService.GetRecord(uploadId);
+            if (record != null)
             {
                 // FAILED is final. Once a record has failed, later progress or success updates
                 // leave it as it is.
-                if (uploads.Status == "FAILED")
+                if (record.Status == "FAILED")
                 {
                     return;
                 }
                 else
                 {
 
-                    uploads.CompletedOn = DateTime.UtcNow;
-                    uploads.Description = description;
-                    uploads.Status = status;
-                    uploads.PercentDone = percent;
+                    record.CompletedOn = DateTime.UtcNow;
+                    record.Description = description;
+                    record.Status = status;
+                    record.PercentDone = percent;
                 }
             }
 
-            _uploadDbService.UpdateRecord(uploads);
+            _uploadDbService.UpdateRecord(record);
             // Runs on every status update, whether or not a record was found.
             _uploadDbService.RemoveFinished(userId);
         }
@@ -287,7 +287,7 @@ namespace DraraRa.Service.Tasks
         public async Task<(bool, string, string)> CheckIfMaterialOrStyleExists(string name, string userId, string masterFolder)
         {
             // The header lookup of this product: GET Sync/Header/CheckIfExists by name.
-            return await SyncFtp(Guid.Empty, userId, null, name, masterFolder);
+            return await CheckHeaderExists(Guid.Empty, userId, null, name, masterFolder);
         }
 
         /// <summary>
