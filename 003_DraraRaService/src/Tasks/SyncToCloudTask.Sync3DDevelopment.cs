@@ -74,7 +74,7 @@ namespace DraraRa.Service.Tasks
 
                 // A ".dontupdatehdr" marker in the source folder's .config turns off conversion
                 // and upload of the original file and its previews. The turntable is still built.
-                var updateTrunTable = !System.IO.File.Exists(Path.Combine(Path.GetDirectoryName(filePath),
+                var updateHeader = !System.IO.File.Exists(Path.Combine(Path.GetDirectoryName(filePath),
                     ".config", ".dontupdatehdr"));
 
                 var fileAdditionalMetadataFilePath = Path.Combine(Path.GetDirectoryName(filePath), ".config",
@@ -138,7 +138,7 @@ namespace DraraRa.Service.Tasks
                                         FileAccess.ReadWrite), ZipArchiveMode.Create);
                                 {
                                     
-                                    shouldAppendTT = updateTrunTable;
+                                    shouldAppendTT = updateHeader;
                                     
                                     // The original garment file goes into the zip root alongside
                                     // the colorway folders.
@@ -217,7 +217,7 @@ namespace DraraRa.Service.Tasks
                                 "Found ZIP archinve {file} in turntable folder. Trying to use it as a turntable. For {ctx}",
                                 ttZipFile, ctx);
                             System.IO.File.Copy(ttZipFile, ttZipPath);
-                            shouldAppendTT = updateTrunTable;
+                            shouldAppendTT = updateHeader;
                             
                             using var ttZip = new ZipArchive(
                                 System.IO.File.Open(
@@ -263,14 +263,14 @@ namespace DraraRa.Service.Tasks
                 else _logger.LogInformation("Turntable is not found.For {ctx}",
                     ctx);
 
-                if (updateTrunTable &&
+                if (updateHeader &&
                     !System.IO.File.Exists(ttZipPath)
                    )
                     _logger.LogInformation(
                         "Trying to convert the original file. For {ctx}",
                         ctx);
 
-                (List<FilePreview> previews, string header) previews = updateTrunTable &&
+                (List<FilePreview> previews, string header) previews = updateHeader &&
                                          !System.IO.File.Exists(ttZipPath)
                     ? ConvertFile(userId, newFileId, companyId, filePath,
                         Path.Combine(workingPath, "previews"), 1)
@@ -281,13 +281,13 @@ namespace DraraRa.Service.Tasks
                 // generating TP
                 if (Directory.Exists(Path.Combine(Path.GetDirectoryName(filePath), "Techpack")))
                 {
-                    var ttJsonPath = Directory
+                    var techpackJsonPath = Directory
                         .GetFiles(Path.Combine(Path.GetDirectoryName(filePath), "Techpack"),
                             "output.json", SearchOption.AllDirectories).FirstOrDefault();
 
-                    if (ttJsonPath != null)
+                    if (techpackJsonPath != null)
                     {
-                        var dirPath = Path.GetDirectoryName(ttJsonPath);
+                        var dirPath = Path.GetDirectoryName(techpackJsonPath);
                         techpackZipPath = Path.Combine(workingPath, "Techpack.zip");
                         // Zips the folder that holds output.json without its own folder name, so
                         // output.json sits at the archive root.
@@ -330,7 +330,7 @@ namespace DraraRa.Service.Tasks
                 string id = null;
                 var queue = new Queue<FileUploadParams>();
 
-                if (updateTrunTable)
+                if (updateHeader)
                 {
                     // queue original and preview images for upload
                     if (!System.IO.File.Exists(ttZipPath) || !string.IsNullOrEmpty(techpackZipPath))
@@ -475,7 +475,7 @@ namespace DraraRa.Service.Tasks
                         id = uploadService.UploadAll(queue);
 
                         //  this means that we have both turntable and techpack, we should add original file to header
-                        if (updateTrunTable && !string.IsNullOrEmpty(techpackZipPath))
+                        if (updateHeader && !string.IsNullOrEmpty(techpackZipPath))
                         {
                             id = BackgroundJob.ContinueJobWith<SyncToCloudTask>(id, _ => _.Callback(dbrecordId,
                                 masterFolder, companyId.ToString(), previews.previews, previews.header, exists.Item2, user, false,
