@@ -154,15 +154,15 @@ public class CloTask
                     {
                         var files = Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly).Where(file =>
                             file.ToLower().EndsWith(".jpg") || file.ToLower().EndsWith(".png"));
-                        foreach (var colorway in files)
+                        foreach (var image in files)
                         {
                             // Zip entries are named "colorway-folder/image". The folder name is
                             // what carries the colorway into the converted previews.
-                            var path = $"{new DirectoryInfo(folder).Name}/{Path.GetFileName(colorway)}";
+                            var path = $"{new DirectoryInfo(folder).Name}/{Path.GetFileName(image)}";
                             _logger?.LogInformation("Adding {entry} to colorways zip", path);
                             // The image is opened for reading only and shared for writing, so a
                             // file held open elsewhere is still read.
-                            using var fileStreamInput = new FileStream(colorway, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                            using var fileStreamInput = new FileStream(image, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                             using var zipStream = archive.CreateEntry(path).Open();
                             fileStreamInput.CopyTo(zipStream);
                             zipStream.Close();
@@ -177,24 +177,24 @@ public class CloTask
                     {
                         var files = Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly).Where(file =>
                             file.ToLower().EndsWith(".glb"));
-                        foreach (var golden in files)
+                        foreach (var glbFile in files)
                         {
-                            var fileId2 = Guid.NewGuid();
+                            var glbFileId = Guid.NewGuid();
                             glbPreviews.Add(new FilePreview
                             {
-                                Id = fileId2,
+                                Id = glbFileId,
                                 ClientId = companyId,
                                 Container = "preview",
-                                FileName = Path.GetFileName(golden),
-                                FileSource = golden,
+                                FileName = Path.GetFileName(glbFile),
+                                FileSource = glbFile,
                                 FileVersion = 1,
-                                Origin = $"storage/{companyId}/{fileId2}/1/{ToStorageFilename(Path.GetFileName(golden))}",
+                                Origin = $"storage/{companyId}/{glbFileId}/1/{ToStorageFilename(Path.GetFileName(glbFile))}",
                                 Metadata = new Dictionary<string, string>
                                 {
                                     { "colorway", new DirectoryInfo(folder).Name },
                                     { "turntable", "glb" }
                                 },
-                                FileLength = (int)new FileInfo(golden).Length,
+                                FileLength = (int)new FileInfo(glbFile).Length,
                                 Total = 1,
                                 FileIndex = 0
                             });
@@ -205,13 +205,13 @@ public class CloTask
             else
                 _logger.LogInformation("Turntable is not found.For {ctx}", context);
 
-            string firstTask = null;
+            string jobId = null;
             var taskList = new Queue<FileUploadParams>();
             // An existing tempZip means at least one png or jpg was packed. When there are neither
             // images nor GLBs, nothing is uploaded and only the error message job runs.
             if (!File.Exists(tempZip) && glbPreviews.Count == 0)
             {
-                firstTask = BackgroundJob.Enqueue(() => NamedPipes.SendMessage(
+                jobId = BackgroundJob.Enqueue(() => NamedPipes.SendMessage(
                     "ERROR! Turntable files or GLBs are not found in the folder."));
             }
             else
@@ -250,9 +250,9 @@ public class CloTask
 
                     taskList.Enqueue(uploadService.UploadOrigin(dbrecordId, userId,
                         tempZip, ttId, 1));
-                    foreach (var colorways in payload.Keys)
+                    foreach (var colorway in payload.Keys)
                     {
-                        foreach (var ttPreview in payload[colorways])
+                        foreach (var ttPreview in payload[colorway])
                         {
                             taskList.Enqueue(uploadService.UploadPreview(dbrecordId, userId,
                                 ttPreview));
@@ -273,30 +273,30 @@ public class CloTask
 
                         // This indexes Metadata["colorway"] directly, so every preview from the
                         // zip conversion must carry a colorway key here or this throws. The
-                        // matches keep ttPreviews order, and idx1/idx2 below index into this
+                        // matches keep ttPreviews order, and sideIndex/backIndex below index into this
                         // array, not into FileIndex values.
-                        var colorways = ttPreviews.Where(a => a.Metadata["colorway"]==ttPreview.Metadata["colorway"]).ToArray();
+                        var colorwayPreviews = ttPreviews.Where(a => a.Metadata["colorway"]==ttPreview.Metadata["colorway"]).ToArray();
                         // The lowest FileIndex within a colorway is tagged "Front". Side and Back
                         // below may overwrite it only when an index coincides.
-                        if (ttPreview.FileIndex == colorways.Min(a=>a.FileIndex))
+                        if (ttPreview.FileIndex == colorwayPreviews.Min(a=>a.FileIndex))
                         {
                             ttPreview.Metadata["side"] = "Front";
                         }
 
-                        if (colorways.Count() >= 4)
+                        if (colorwayPreviews.Count() >= 4)
                         {
                             // The division is done on integers before the cast, so Math.Ceiling
-                            // receives a whole number. With 10 images in a colorway, idx1 is 10/4
-                            // = 2 and idx2 is 10/2 = 5, both positions within that colorway's
+                            // receives a whole number. With 10 images in a colorway, sideIndex is 10/4
+                            // = 2 and backIndex is 10/2 = 5, both positions within that colorway's
                             // preview array.
-                            var idx1 = (int) Math.Ceiling((double) (colorways.Count() / 4));
-                            var idx2 = (int) Math.Ceiling((double) (colorways.Count() / 2));
-                            if (ttPreview.FileIndex == colorways[idx1].FileIndex)
+                            var sideIndex = (int) Math.Ceiling((double) (colorwayPreviews.Count() / 4));
+                            var backIndex = (int) Math.Ceiling((double) (colorwayPreviews.Count() / 2));
+                            if (ttPreview.FileIndex == colorwayPreviews[sideIndex].FileIndex)
                             {
                                 ttPreview.Metadata["side"] = "Side";
                             }
 
-                            if (ttPreview.FileIndex == colorways[idx2].FileIndex)
+                            if (ttPreview.FileIndex == colorwayPreviews[backIndex].FileIndex)
                             {
                                 ttPreview.Metadata["side"] = "Back";
                             }
@@ -334,27 +334,27 @@ public class CloTask
                 // The queue order is the upload order: the origin file first, then the turntable
                 // zip and its previews, then each GLB's origin and preview. The returned job id is
                 // the tail that the callback chain hangs off.
-                firstTask = uploadService.UploadAll(taskList);
+                jobId = uploadService.UploadAll(taskList);
 
                 // The render callback runs only after every queued upload job succeeds. The
                 // payload groups previews by colorway, with turntable images first and then GLBs.
-                firstTask = BackgroundJob.ContinueJobWith<SyncToCloudTask>(firstTask,
+                jobId = BackgroundJob.ContinueJobWith<SyncToCloudTask>(jobId,
                     x => x.CallbackTurntable(dbrecordId, masterFolder, companyId.ToString(), payload,
                         headerId, user, true, fileMetadata));
-                BackgroundJob.ContinueJobWith(firstTask, () =>
+                BackgroundJob.ContinueJobWith(jobId, () =>
                     NamedPipes.SendMessage("SUCCESS! Successfully synced 3D Development with DraraRa."));
             }
 
-            // Cleanup and the status update hang off firstTask. On the no-turntable path that is
+            // Cleanup and the status update hang off jobId. On the no-turntable path that is
             // the error message job, so the working folder is still removed.
-            BackgroundJob.ContinueJobWith<CloTask>(firstTask, _ => UpdateStatus(dbrecordId, "DELETING", 100, userId, "Cleaning up temporary files"));
+            BackgroundJob.ContinueJobWith<CloTask>(jobId, _ => UpdateStatus(dbrecordId, "DELETING", 100, userId, "Cleaning up temporary files"));
             // Deletion goes through the janitor because files in workingPath may still be locked.
             // It can retry later rather than fail this job.
-            BackgroundJob.ContinueJobWith<JanitorTask>(firstTask, _ => _.TryToDeleteOrQueueForLaterIfFailed(workingPath, userId));
+            BackgroundJob.ContinueJobWith<JanitorTask>(jobId, _ => _.TryToDeleteOrQueueForLaterIfFailed(workingPath, userId));
             // When deleteSourceFileDir is true, the whole folder containing the source file is
             // scheduled for deletion, including its Turntable and .config subfolders.
             if(deleteIn != null)
-                BackgroundJob.ContinueJobWith<SyncToCloudTask>(firstTask, _ => _.DeleteIn(deleteSourceFileDir ? Path.GetDirectoryName(filePath) : filePath, deleteIn.Value, userId));
+                BackgroundJob.ContinueJobWith<SyncToCloudTask>(jobId, _ => _.DeleteIn(deleteSourceFileDir ? Path.GetDirectoryName(filePath) : filePath, deleteIn.Value, userId));
 
         }
         catch (Exception e)
