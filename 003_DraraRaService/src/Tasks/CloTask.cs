@@ -440,16 +440,16 @@ public class CloTask
                         string viewableFile = (string)colorway["3dViewableFile"];
                         
                         //we have the turntables, now add the preview files, along with the metadata files
-                        for (var cpt = 0; cpt < images.Count; cpt++)
+                        for (var imageIndex = 0; imageIndex < images.Count; imageIndex++)
                         {
-                            var originFile = Path.Combine(Path.GetDirectoryName(filePath), "Turntable", folderpath, images[cpt]);
+                            var originFile = Path.Combine(Path.GetDirectoryName(filePath), "Turntable", folderpath, images[imageIndex]);
                             // The zero-padded index, such as "0003_", keeps images ordered when
                             // sorted by name.
-                            var previewFile = $"{cpt.ToString().PadLeft(4, '0')}_{ToStorageFilename(folderpath)}{Path.GetExtension(originFile)}";
+                            var previewFile = $"{imageIndex.ToString().PadLeft(4, '0')}_{ToStorageFilename(folderpath)}{Path.GetExtension(originFile)}";
                             var outputFile = Path.Combine(previewPath, folderpath, previewFile);
                             // Both paths must stay inside their base folders, so names from
                             // cloMetadata containing ".." or absolute paths are skipped rather
-                            // than read or written. Missing images are skipped too, but cpt still
+                            // than read or written. Missing images are skipped too, but imageIndex still
                             // advances, so side indexes follow the image list.
                             if (IsWithin(Path.Combine(Path.GetDirectoryName(filePath), "Turntable"), originFile) &&
                                 IsWithin(previewPath, outputFile) && File.Exists(originFile))
@@ -467,7 +467,7 @@ public class CloTask
                                     {"turntable", "generic"},
                                     {"colorway", name}
                                 };
-                                if (cpt == 0)
+                                if (imageIndex == 0)
                                 {
                                     //front image, index 0
                                     metadata["side"] = "Front";
@@ -475,17 +475,17 @@ public class CloTask
                                 else if (images.Count >= 4)
                                 {
                                     // The division is done on integers before the cast, so
-                                    // Math.Ceiling receives a whole number. With 10 images, idx1
-                                    // is 2 and idx2 is 5, so image 2 is tagged "Side" and image 5
+                                    // Math.Ceiling receives a whole number. With 10 images, sideIndex
+                                    // is 2 and backIndex is 5, so image 2 is tagged "Side" and image 5
                                     // "Back". With fewer than 4 images, only index 0 gets a side.
-                                    int idx1 = (int)(Math.Ceiling((double)(images.Count / 4)));
-                                    int idx2 = (int)(Math.Ceiling((double)(images.Count / 2)));
-                                    if (cpt == idx1)
+                                    int sideIndex = (int)(Math.Ceiling((double)(images.Count / 4)));
+                                    int backIndex = (int)(Math.Ceiling((double)(images.Count / 2)));
+                                    if (imageIndex == sideIndex)
                                     {
                                         metadata["side"] = "Side";
                                     }
 
-                                    if (cpt == idx2)
+                                    if (imageIndex == backIndex)
                                     {
                                         metadata["side"] = "Back";
                                     }
@@ -553,34 +553,33 @@ public class CloTask
                         }).ToList();
                     
                     //turntable colorways and metadata are now setup, so initiate the callback vars 
-                    var metadata2 = new Dictionary<string, string>();
-                    metadata2.Add("CompanyId", companyId.ToString());
-                    metadata2.Add("UserId", userId);
-                    metadata2.Add("User", Newtonsoft.Json.JsonConvert.SerializeObject(user));
-                    metadata2.Add("FileSource", $"storage/{companyId}/{previewId}/1/{fileName}");
-                    metadata2.Add("Callback", settings.PAPIUrl + "api/" + _configuration.GetValue<string>("CompanyDomain") + "/style/RenderVstitcherCallback?notify=true&failOnError=true");       
-                    metadata2.Add("createNewVersion", cloJson.newVersion.ToString());
-                    metadata2.Add("wizardParams", Newtonsoft.Json.JsonConvert.SerializeObject(new
+                    var parameters = new Dictionary<string, string>();
+                    parameters.Add("CompanyId", companyId.ToString());
+                    parameters.Add("UserId", userId);
+                    parameters.Add("User", Newtonsoft.Json.JsonConvert.SerializeObject(user));
+                    parameters.Add("FileSource", $"storage/{companyId}/{previewId}/1/{fileName}");
+                    parameters.Add("Callback", settings.PAPIUrl + "api/" + _configuration.GetValue<string>("CompanyDomain") + "/style/RenderVstitcherCallback?notify=true&failOnError=true");       
+                    parameters.Add("createNewVersion", cloJson.newVersion.ToString());
+                    parameters.Add("wizardParams", Newtonsoft.Json.JsonConvert.SerializeObject(new
                     {
                         versionName= cloJson.versionName.ToString(), 
                         colorways= colorways
                     }));
-                    var mergedDictionary = metadata2;
                     // Generated keys win: inputJson only adds keys not already set here, such as
                     // headerId.
                     foreach (var kvp in inputJson)
                     {
-                        if (!mergedDictionary.ContainsKey(kvp.Key))
+                        if (!parameters.ContainsKey(kvp.Key))
                         {
-                            mergedDictionary[kvp.Key] = kvp.Value;
+                            parameters[kvp.Key] = kvp.Value;
                         }
                     }
-                    File.WriteAllText(Path.Combine(workingPath, "params.json"), JsonConvert.SerializeObject(mergedDictionary));
+                    File.WriteAllText(Path.Combine(workingPath, "params.json"), JsonConvert.SerializeObject(parameters));
                     // params.json is added last, after every file it describes.
                     fileUploads
                         .Add((Path.Combine(workingPath, "params.json"), $"tmp/headless/{unixTimestamp}/params.json"));
 
-                    var firstTask = uploadService.UploadAll(fileUploads.Select(f => new FileUploadParams
+                    var jobId = uploadService.UploadAll(fileUploads.Select(f => new FileUploadParams
                     {
                         DBRecordId = dbrecordId,
                         UserId = userId,
@@ -590,17 +589,17 @@ public class CloTask
 
                     // The headless render starts only after all uploads finish and receives the
                     // shared prefix with a trailing slash.
-                    firstTask = BackgroundJob.ContinueJobWith<Services.OffloadService>(firstTask,
+                    jobId = BackgroundJob.ContinueJobWith<Services.OffloadService>(jobId,
                         x => x.CallHeadlessCyrivia(string.Format("tmp/headless/{0}/", unixTimestamp), "render", "CLO VISE 3D style render", userId));
 
-                    BackgroundJob.ContinueJobWith(firstTask, () =>
+                    BackgroundJob.ContinueJobWith(jobId, () =>
                         NamedPipes.SendMessage("SUCCESS! Successfully synced CLO VISE 3D Development with DraraRa."));
 
 
-                    BackgroundJob.ContinueJobWith<CloTask>(firstTask, _ => UpdateStatus(dbrecordId, "DELETING", 100, userId, "Cleaning up temporary files"));
-                    BackgroundJob.ContinueJobWith<JanitorTask>(firstTask, _ => _.TryToDeleteOrQueueForLaterIfFailed(workingPath, userId));
+                    BackgroundJob.ContinueJobWith<CloTask>(jobId, _ => UpdateStatus(dbrecordId, "DELETING", 100, userId, "Cleaning up temporary files"));
+                    BackgroundJob.ContinueJobWith<JanitorTask>(jobId, _ => _.TryToDeleteOrQueueForLaterIfFailed(workingPath, userId));
                     if(deleteIn != null)
-                        BackgroundJob.ContinueJobWith<SyncToCloudTask>(firstTask, _ => _.DeleteIn(deleteSourceFileDir ? Path.GetDirectoryName(filePath) : filePath, deleteIn.Value, userId));
+                        BackgroundJob.ContinueJobWith<SyncToCloudTask>(jobId, _ => _.DeleteIn(deleteSourceFileDir ? Path.GetDirectoryName(filePath) : filePath, deleteIn.Value, userId));
                 }
                 catch (Exception e)
                 {
