@@ -13,14 +13,14 @@ namespace DraraRa.Service.Tasks
 {
     public class JanitorTask
     {
-        private readonly JanitorDbService myDbService;
+        private readonly JanitorDbService janitorDbService;
         private readonly UploadDbService uploadDbService;
 
         public JanitorTask(  IConfiguration configuration
-                           , JanitorDbService myDbService
+                           , JanitorDbService janitorDbService
                            , UploadDbService uploadDbService)
         {
-            this.myDbService = myDbService;
+            this.janitorDbService = janitorDbService;
             this.uploadDbService = uploadDbService;
         }
 
@@ -41,7 +41,7 @@ namespace DraraRa.Service.Tasks
             {
                 // A locked or access-denied path is queued with a fresh id, so the same path can
                 // be queued more than once.
-                myDbService.AddFileToDeleteQueue(new File
+                janitorDbService.AddFileToDeleteQueue(new File
                 {
                     Id = Guid.NewGuid(),
                     Path = path,
@@ -70,7 +70,7 @@ namespace DraraRa.Service.Tasks
             }
             catch
             {
-                myDbService.AddFileToDeleteQueue(new File
+                janitorDbService.AddFileToDeleteQueue(new File
                 {
                     Id = Guid.NewGuid(),
                     Path = path,
@@ -88,7 +88,7 @@ namespace DraraRa.Service.Tasks
         [SetExpirationTime(10)]
         public async Task ProcessDeleteQueue()
         {
-            List<File> rows = myDbService.GetFilesToCleanup().ToList();
+            List<File> rows = janitorDbService.GetFilesToCleanup().ToList();
             foreach (File file in rows)
             {
                 FileAttributes attr;
@@ -98,21 +98,21 @@ namespace DraraRa.Service.Tasks
                 }
                 catch (Exception ex) when (ex is DirectoryNotFoundException || ex is FileNotFoundException)
                 {
-                    myDbService.RemoveRecord(null, file.Id);
+                    janitorDbService.RemoveRecord(null, file.Id);
                     continue;
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     // Locked or access-denied paths stay queued with a higher failed count and are
                     // tried again on a later run.
-                    myDbService.IncrementFailedAttempt(null, file.Id);
+                    janitorDbService.IncrementFailedAttempt(null, file.Id);
                     continue;
                 }
                 catch (Exception)
                 {
                     // Any other error while reading attributes drops the row, so it is never
                     // retried.
-                    myDbService.RemoveRecord(null, file.Id);
+                    janitorDbService.RemoveRecord(null, file.Id);
                     continue;
                 }
 
@@ -130,11 +130,11 @@ namespace DraraRa.Service.Tasks
                     // The row is removed only after the delete succeeds. If the status update
                     // throws after the file is gone, the attempt count rises instead, and the next
                     // run finds the file missing and drops the row through the not-found branch.
-                    myDbService.RemoveRecord(null, file.Id);
+                    janitorDbService.RemoveRecord(null, file.Id);
                 }
                 catch 
                 {
-                    myDbService.IncrementFailedAttempt(null, file.Id);
+                    janitorDbService.IncrementFailedAttempt(null, file.Id);
                 }
             }
         }
