@@ -58,7 +58,7 @@ namespace DraraRa.Service.Tasks
         /// Copies header fields onto the record and marks it DOWNLOADING; callers decide whether it
         /// later becomes COMPLETED.
         /// </summary>
-        private void CreateRecord(MaterialRecord file, DraraRaMaterial materialItem)
+        private void FillRecord(MaterialRecord file, DraraRaMaterial materialItem)
         {
             file.HeaderId = materialItem.HeaderId;
             file.HeaderName = materialItem.HeaderName;
@@ -351,13 +351,13 @@ namespace DraraRa.Service.Tasks
             if (file == null)
             {
                 file = new MaterialRecord { Company = company, Id = Guid.NewGuid() };
-                CreateRecord(file, header);
+                FillRecord(file, header);
                 downloadDbService.AddDownload(userId, file);
                 download = true;
             }
             else
             {
-                CreateRecord(file, header);
+                FillRecord(file, header);
                 // Existing tags are dropped and rebuilt from the header below, so renamed or
                 // removed tags don't linger.
                 foreach (var tag in downloadDbService.GetTagsByMaterialId(file.Id, userId))
@@ -367,7 +367,7 @@ namespace DraraRa.Service.Tasks
 
                 if (changeType == "UPDATE_FILE")
                 {
-                    // ModifiedDate was already set to the new UpdatedAt by CreateRecord. A
+                    // ModifiedDate was already set to the new UpdatedAt by FillRecord. A
                     // download is needed only when no record for the header across users is at
                     // least that recent; otherwise the files on disk are reused.
                     if (downloadDbService.GetMaterialRecordsByHeaderId(header.HeaderId)?.FirstOrDefault(a => a.ModifiedDate >= file.ModifiedDate) == null)
@@ -412,7 +412,7 @@ namespace DraraRa.Service.Tasks
                 // The chain runs download, then one placement per tag in order, then temp file
                 // deletion, each only after the previous step succeeds; any failure stops the
                 // rest, including cleanup.
-                var ctJobid = BackgroundJob.Enqueue<DownloadFile>(_ => _.Download(header.Origin, tmpFileName));
+                var jobId = BackgroundJob.Enqueue<DownloadFile>(_ => _.Download(header.Origin, tmpFileName));
                 foreach (var tag in header.Tags)
                 {
                     // Characters other than letters, digits, underscore, space, hyphen and dot
@@ -422,8 +422,8 @@ namespace DraraRa.Service.Tasks
                         Regex.Replace(header.HeaderName, "[^a-zA-Z0-9_ \\-\\.]", "-")
                             + Path.GetExtension(header.Origin)
                     );
-                    ctJobid = BackgroundJob.ContinueJobWith<Sync3DMaterials>(
-                        ctJobid,
+                    jobId = BackgroundJob.ContinueJobWith<Sync3DMaterials>(
+                        jobId,
                         _ =>
                             _.DownloadCompleted(
                                 userId,
@@ -437,7 +437,7 @@ namespace DraraRa.Service.Tasks
                     );
                 }
                 BackgroundJob.ContinueJobWith<Sync3DMaterials>(
-                    ctJobid,
+                    jobId,
                     _ => _.DeleteFile(tmpFileName),
                     JobContinuationOptions.OnlyOnSucceededState
                 );
