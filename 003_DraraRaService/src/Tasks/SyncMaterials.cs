@@ -32,7 +32,7 @@ namespace DraraRa.Service.Tasks
             service = new DraraRaApiService();
         }
 
-        private void CreateRecord(Model.SyncFiles.SyncFile file, DraraRaMaterial materialItem)
+        private void FillRecord(Model.SyncFiles.SyncFile file, DraraRaMaterial materialItem)
         {
             file.HeaderId = materialItem.HeaderId;
             file.HeaderName = materialItem.HeaderName;
@@ -153,13 +153,13 @@ namespace DraraRa.Service.Tasks
                     != null
                 )
                 {
-                    var jsonFile = Directory
+                    var u3mFile = Directory
                         .GetFiles(sPath, "*.u3m", SearchOption.AllDirectories)
                         .FirstOrDefault();
 
                     IsU3m = true;
 
-                    var sourcePath = Path.GetDirectoryName(jsonFile);
+                    var sourcePath = Path.GetDirectoryName(u3mFile);
                     var targetPath = Path.Combine(WorkDirectory, headerId);
                     if (Directory.Exists(targetPath))
                         Directory.Delete(targetPath, true);
@@ -329,13 +329,13 @@ namespace DraraRa.Service.Tasks
                         file = new Model.SyncFiles.SyncFile();
                         file.Company = company;
                         file.Id = Guid.NewGuid();
-                        CreateRecord(file, header);
+                        FillRecord(file, header);
                         db.Files.Add(file);
                         updateFile = true;
                     }
                     else
                     {
-                        CreateRecord(file, header);
+                        FillRecord(file, header);
                         foreach (var tag1 in db.Tags.Where(t => t.MaterialId == file.Id))
                         {
                             db.Remove(tag1);
@@ -370,7 +370,7 @@ namespace DraraRa.Service.Tasks
                         var tmpFileName = Path.Combine(SettingsService.WorkDir, "Sync", Path.GetFileName(header.HeaderId) + "." + DateTime.Now.ToString("MMddyyyy.HHmmss") + ".download");
 
                         //Download the full file
-                        var fileName = BgJob.dlClient.Enqueue<DownloadFile>(
+                        var jobId = BgJob.dlClient.Enqueue<DownloadFile>(
                             (dl) =>
                             dl.Download(
                                 header.Origin,
@@ -385,8 +385,8 @@ namespace DraraRa.Service.Tasks
                         {
                             string completedFilename = Path.Combine(SettingsService.WorkDir, tag.TagName, header.HeaderName + Path.GetExtension(header.Origin));
                             //move the file to the new folder
-                            fileName = BgJob.dlClient.ContinueJobWith<SyncMaterials>(
-                                fileName,
+                            jobId = BgJob.dlClient.ContinueJobWith<SyncMaterials>(
+                                jobId,
                                 (job) =>
                                 job.DownloadCompleted(
                                     tmpFileName,
@@ -401,7 +401,7 @@ namespace DraraRa.Service.Tasks
                         }
 
                         BgJob.dlClient.ContinueJobWith<SyncMaterials>(
-                            fileName,
+                            jobId,
                             (job) =>
                             job.DeleteFile(
                                 tmpFileName
@@ -470,8 +470,7 @@ namespace DraraRa.Service.Tasks
             )
             {
                 //Downloads all the files, probably it's the first sync
-                var dataTask = await service.GetItemsToSyncAsync();
-                var items = dataTask;
+                var items = await service.GetItemsToSyncAsync();
                 try
                 {
                     string job = null;
