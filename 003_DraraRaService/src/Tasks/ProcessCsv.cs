@@ -155,11 +155,11 @@ public class ProcessCsv(IConfiguration configuration,
             foreach (var (colorway, headerId, uploadImage) in colorwayParams)
             {
                 var e = (await uploadImage(client)).Match<Exception>(
-                    _ =>
+                    uploaded =>
                     {
-                        if (!string.IsNullOrEmpty(_.Item2))
+                        if (!string.IsNullOrEmpty(uploaded.Item2))
                         {
-                            BackgroundJob.Enqueue<JanitorTask>(job => job.TryToDeleteOrQueueForLaterIfFailed(_.Item2!, userId));
+                            BackgroundJob.Enqueue<JanitorTask>(job => job.TryToDeleteOrQueueForLaterIfFailed(uploaded.Item2!, userId));
                         }
 
                         return null!;
@@ -276,13 +276,13 @@ public class ProcessCsv(IConfiguration configuration,
                 
                 if (hasRecord)
                 {
-                    var m = hasId ? headerId == csv.GetField(idField) : header == csv.GetField("header_number") && folderName == csv.GetField("[folder]");
-                    if (m)
+                    var sameHeader = hasId ? headerId == csv.GetField(idField) : header == csv.GetField("header_number") && folderName == csv.GetField("[folder]");
+                    if (sameHeader)
                     {
                         csvRows.Add(csv.Context.Record);
                     }
 
-                    return m;
+                    return sameHeader;
                 }
 
                 return false;
@@ -424,10 +424,7 @@ public class ProcessCsv(IConfiguration configuration,
                         .AddFile("file", path);
 
                     var restResponse = await client.ExecuteAsync(request);
-                    var r = CheckForError(restResponse);
-                    var result = r.Map(r => (r, isRemote ? Path.GetFullPath(path) : null));
-
-                    return result;
+                    return CheckForError(restResponse).Map(r => (r, isRemote ? Path.GetFullPath(path) : null));
                 }
                 else if (Uri.TryCreate(image, UriKind.Absolute, out var imageUrl) && !imageUrl.IsFile)
                 {
@@ -450,10 +447,7 @@ public class ProcessCsv(IConfiguration configuration,
 
                             request.AddFile("file", File.ReadAllBytes(tempFile), Path.GetFileName(imageUrl.LocalPath));
                             var restResponse = await client.ExecuteAsync(request);
-                            var r = CheckForError(restResponse);
-                            var result = r.Map(r => (r, (string?)null));
-
-                            return result;
+                            return CheckForError(restResponse).Map(r => (r, (string?)null));
                         }
                         finally
                         {
@@ -498,12 +492,12 @@ public class ProcessCsv(IConfiguration configuration,
     {
         if (!response.IsSuccessful || response.StatusCode != HttpStatusCode.OK)
         {
-            return (true, GetOrderMessage().Message ?? response.StatusDescription ?? response.ErrorMessage);
+            return (true, ReadContentError().Message ?? response.StatusDescription ?? response.ErrorMessage);
         }
 
-        return GetOrderMessage();
+        return ReadContentError();
 
-        (bool error, string? Message) GetOrderMessage()
+        (bool error, string? Message) ReadContentError()
         {
             try
             {
