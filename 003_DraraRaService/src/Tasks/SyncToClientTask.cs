@@ -86,16 +86,16 @@ namespace DraraRa.Service.Tasks
 
             Directory.CreateDirectory(path);
 
-            var dirInfo = Path.Combine(path, ".config");
+            var configDir = Path.Combine(path, ".config");
 
-            if (!Directory.Exists(dirInfo))
+            if (!Directory.Exists(configDir))
             {
-                DirectoryInfo di = Directory.CreateDirectory(dirInfo);
+                DirectoryInfo di = Directory.CreateDirectory(configDir);
                 di.Attributes |= FileAttributes.Hidden;
             }
 
             header.MasterFolder = masterFolder;
-            File.WriteAllText(Path.Combine(dirInfo, $"{header.HeaderId}.header"), JsonConvert.SerializeObject(header));
+            File.WriteAllText(Path.Combine(configDir, $"{header.HeaderId}.header"), JsonConvert.SerializeObject(header));
 
             if (!System.String.IsNullOrEmpty(header.Origin) || !System.String.IsNullOrEmpty(useDifferentOrigin))
                 await _download.Download(!String.IsNullOrEmpty(useDifferentOrigin) ? useDifferentOrigin : header.Origin, Path.Combine(path, Path.GetFileName(useDifferentOrigin ?? header.Origin)), downloadId);
@@ -181,35 +181,35 @@ namespace DraraRa.Service.Tasks
                 await _download.Download(useDifferentOrigin ?? header.Origin, Path.Combine(path, Path.GetFileName(useDifferentOrigin ?? header.Origin)), downloadId);
             }
 
-            var dirInfo = Path.Combine(path, ".config");
+            var configDir = Path.Combine(path, ".config");
 
-            if (!Directory.Exists(dirInfo))
+            if (!Directory.Exists(configDir))
             {
-                DirectoryInfo di = Directory.CreateDirectory(dirInfo);
+                DirectoryInfo di = Directory.CreateDirectory(configDir);
                 di.Attributes |= FileAttributes.Hidden;
             }
 
             if (!updateHeader)
             {
-                File.Create(Path.Combine(dirInfo, ".dontupdatehdr")).Dispose();
+                File.Create(Path.Combine(configDir, ".dontupdatehdr")).Dispose();
             }
 
             if (!System.String.IsNullOrEmpty(versionId))
             {
-                File.Create(Path.Combine(dirInfo, $"{versionId}.version")).Dispose();
+                File.Create(Path.Combine(configDir, $"{versionId}.version")).Dispose();
             }
 
             if (additionalParams != null)
             {
-                File.WriteAllText(Path.Combine(dirInfo, "additional.meta"), JsonConvert.SerializeObject(additionalParams));
+                File.WriteAllText(Path.Combine(configDir, "additional.meta"), JsonConvert.SerializeObject(additionalParams));
             }
 
             if (allParams != null)
             {
-                File.WriteAllText(Path.Combine(dirInfo, "input.json"), JsonConvert.SerializeObject(allParams));
+                File.WriteAllText(Path.Combine(configDir, "input.json"), JsonConvert.SerializeObject(allParams));
             }
 
-            File.WriteAllText(Path.Combine(dirInfo, $"{header.HeaderId}.header"), JsonConvert.SerializeObject(header));
+            File.WriteAllText(Path.Combine(configDir, $"{header.HeaderId}.header"), JsonConvert.SerializeObject(header));
 
             string jobId = null;
 
@@ -304,20 +304,20 @@ namespace DraraRa.Service.Tasks
             }
 
 
-            var dirInfo = Path.Combine(path, ".config");
+            var configDir = Path.Combine(path, ".config");
 
-            if (!Directory.Exists(dirInfo))
+            if (!Directory.Exists(configDir))
             {
-                DirectoryInfo di = Directory.CreateDirectory(dirInfo);
+                DirectoryInfo di = Directory.CreateDirectory(configDir);
                 di.Attributes |= FileAttributes.Hidden;
             }
 
             if (additionalParams != null)
             {
-                File.WriteAllText(Path.Combine(dirInfo, "additional.meta"), JsonConvert.SerializeObject(additionalParams));
+                File.WriteAllText(Path.Combine(configDir, "additional.meta"), JsonConvert.SerializeObject(additionalParams));
             }
 
-            File.WriteAllText(Path.Combine(dirInfo, $"{header.HeaderId}.header"), JsonConvert.SerializeObject(header));
+            File.WriteAllText(Path.Combine(configDir, $"{header.HeaderId}.header"), JsonConvert.SerializeObject(header));
 
             var jobId = Hangfire.BackgroundJob.Enqueue<SyncToClientTask>(
                 _ => _.OpenFolder(pathComponents));
@@ -387,15 +387,15 @@ namespace DraraRa.Service.Tasks
 
                 Directory.CreateDirectory(path);
 
-                var dirInfo = Path.Combine(path, ".config");
+                var configDir = Path.Combine(path, ".config");
 
-                if (!Directory.Exists(dirInfo))
+                if (!Directory.Exists(configDir))
                 {
-                    DirectoryInfo di = Directory.CreateDirectory(dirInfo);
+                    DirectoryInfo di = Directory.CreateDirectory(configDir);
                     di.Attributes |= FileAttributes.Hidden;
                 }
 
-                File.WriteAllText(Path.Combine(dirInfo, "options.json"), JsonConvert.SerializeObject(syncOptions));
+                File.WriteAllText(Path.Combine(configDir, "options.json"), JsonConvert.SerializeObject(syncOptions));
 
                 syncOptions.Directories.ForEach(d =>
                 {
