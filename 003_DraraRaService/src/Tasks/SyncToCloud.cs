@@ -236,10 +236,10 @@ namespace DraraRa.Service.Tasks
                             string techpackPath = null;
                             var tpFileId = Guid.NewGuid();
                             Directory.CreateDirectory(Path.Combine(workingPath, tpFileId.ToString()));
-                            var openProject = Directory.GetFiles(dirPath, "output.json", SearchOption.TopDirectoryOnly).FirstOrDefault();
-                            if (openProject is not null) //Processing bw files folder
+                            var outputJsonPath = Directory.GetFiles(dirPath, "output.json", SearchOption.TopDirectoryOnly).FirstOrDefault();
+                            if (outputJsonPath is not null) //Processing bw files folder
                             {
-                                var tpFolder = Path.GetDirectoryName(openProject);
+                                var tpFolder = Path.GetDirectoryName(outputJsonPath);
                                 techpackPath = Path.Combine(workingPath, tpFileId.ToString(), "Techpack.zip");
                                 ZipFile.CreateFromDirectory(tpFolder, techpackPath, CompressionLevel.Fastest, false);
 
