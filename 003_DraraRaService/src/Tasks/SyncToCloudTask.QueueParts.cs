@@ -50,7 +50,7 @@ namespace DraraRa.Service.Tasks
 
                         // The float division can round for very large files, so this count may
                         // differ from the number of parts the loop below actually writes.
-                        float partCount = (float)input.Length / (float)chunkSizeInBytes;
+                        float partCount = (float)input.Length / chunkSizeInBytes;
                         totalFileParts = (int)Math.Ceiling(partCount);
                     }
 
@@ -101,7 +101,7 @@ namespace DraraRa.Service.Tasks
 
                     // Percent is part index over total. Part 2 of 3 gives (int)(66.67) = 66, and
                     // the last part gives 100.
-                    jobId = BackgroundJob.ContinueJobWith<SyncToCloudTask>(jobId, x => this.UpdateStatus(dbrecordId, "UPLOADING", (int)(((float)part.Item1 / (float)totalFileParts) * 100f), userId, string.Format("Uploading file: chunk #{0} of {1}", part.Item1, totalFileParts)));
+                    jobId = BackgroundJob.ContinueJobWith<SyncToCloudTask>(jobId, x => this.UpdateStatus(dbrecordId, "UPLOADING", (int)(((float)part.Item1 / totalFileParts) * 100f), userId, string.Format("Uploading file: chunk #{0} of {1}", part.Item1, totalFileParts)));
                 }
 
                 // An empty file has no part job: its status is set at once and the cleanup follows.
