@@ -92,12 +92,10 @@ namespace DraraRa.Service.Tasks
                 Directory.CreateDirectory(syncFolder);
                 await downloader.Download(result.style.Origin, Path.Combine(syncFolder, Path.GetFileName(result.style.Origin)));
                 var boms = service.GetStyleBomMaterials(headerId);
-                var boomsSuccess = boms.success;
-                var styleBoms = boms.notMapped;
                 // BOMs are set only on success; a failed call leaves this style without any.
-                if (boomsSuccess)
+                if (boms.success)
                 {
-                    currentStyleBoms = styleBoms;
+                    currentStyleBoms = boms.notMapped;
                 }
             }
 
