@@ -115,7 +115,7 @@ namespace DraraRa.Service.Tasks
                 lastTaskId = BgJob.ulClient.Enqueue<UploadTask>(_ => _.UploadPart(part.Item2));
 
                 // Progress is the share of parts done: part 2 of 3 gives (int)(2 / 3 * 100) = 66.
-                lastTaskId = BgJob.ulClient.ContinueJobWith<UploadTask>(lastTaskId, _ => UpdateStatus(dbrecordId, "UPLOADING", (int)(((float)part.Item1 / (float)TotalFileParts) * 100.0f)));
+                lastTaskId = BgJob.ulClient.ContinueJobWith<UploadTask>(lastTaskId, _ => UpdateStatus(dbrecordId, "UPLOADING", (int)(((float)part.Item1 / TotalFileParts) * 100.0f)));
 
             }
             // An empty file has no part job, so its status is set at once and the rest follows it.
