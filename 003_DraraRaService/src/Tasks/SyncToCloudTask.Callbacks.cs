@@ -175,13 +175,13 @@ namespace DraraRa.Service.Tasks
 
 
         /// <summary>
-        /// This returns true when at least one direct subfolder of s holds a .jpg or .png file at
+        /// This returns true when at least one direct subfolder of folder holds a .jpg or .png file at
         /// its top level. The extension check ignores case, so "A.JPG" counts. Deeper files and
-        /// files directly in s are not checked. An s that is missing or unreadable throws.
+        /// files directly in folder are not checked. A folder that is missing or unreadable throws.
         /// </summary>
-        internal static bool HasImageSubfolders(string s)
+        internal static bool HasImageSubfolders(string folder)
         {
-            return Directory.GetDirectories(s).Any(a => Directory.GetFiles(a, "*.*", SearchOption.TopDirectoryOnly).Any(file => file.ToLower().EndsWith(".jpg") || file.ToLower().EndsWith(".png")));
+            return Directory.GetDirectories(folder).Any(subfolder => Directory.GetFiles(subfolder, "*.*", SearchOption.TopDirectoryOnly).Any(file => file.ToLower().EndsWith(".jpg") || file.ToLower().EndsWith(".png")));
         }
 
         /// <summary>
