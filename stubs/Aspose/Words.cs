@@ -1,4 +1,4 @@
-// Stands in for Aspose.Words (not to be used here): the members Microsoft/Worlds.cs calls. The
+// Stands in for Aspose.Words (not to be used here): the members Microsoft/Words.cs calls. The
 // document is turned into PDF by LibreOffice Writer, its pages are rendered by the
 // pdfium-converter and written as JPEG by Magick.NET (see OfficeRenderer).
 using ImageMagick;

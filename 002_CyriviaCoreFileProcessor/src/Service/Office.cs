@@ -48,9 +48,9 @@ namespace Cyrivia.Core.FileProcessor.Service
 
         private void ConvertDocToJpeg()
         {
-            var worlds = new Microsoft.Worlds(fileSource);
-            worlds.ToJpg();
-            GetFiles(worlds.Data().FilesConverted);
+            var words = new Microsoft.Words(fileSource);
+            words.ToJpg();
+            GetFiles(words.Data().FilesConverted);
         }
 
         private void ConvertXlsToJpeg()
@@ -73,9 +73,9 @@ namespace Cyrivia.Core.FileProcessor.Service
         /// </summary>
         private void ConvertDocToJpg()
         {
-            var worlds = new Microsoft.Worlds(fileSource);
-            worlds.ToPdf();
-            GetFiles(worlds.Data().FilesConverted);
+            var words = new Microsoft.Words(fileSource);
+            words.ToPdf();
+            GetFiles(words.Data().FilesConverted);
         }
 
         private void ConvertXlsToPdf()
@@ -94,9 +94,9 @@ namespace Cyrivia.Core.FileProcessor.Service
 
         private void ConvertDocToPreview()
         {
-            var worlds = new Microsoft.Worlds(fileSource);
-            worlds.ToPreview();
-            GetFiles(worlds.Data().FilesConverted);
+            var words = new Microsoft.Words(fileSource);
+            words.ToPreview();
+            GetFiles(words.Data().FilesConverted);
         }
 
         private void ConvertXlsToPreview()

@@ -13,12 +13,12 @@ namespace Cyrivia.Core.FileProcessor.Service.Microsoft
     /// Converts one word-processing document through Aspose.Words; every output is recorded in
     /// filesConverted and returned by Data().
     /// </summary>
-    public class Worlds : IFileConvertor
+    public class Words : IFileConvertor
     {
         private readonly FileSource fileSource;
         private readonly List<FileSourceConverted> filesConverted;
 
-        public Worlds(FileSource fileSource)
+        public Words(FileSource fileSource)
         {
             this.fileSource = fileSource;
             filesConverted = new List<FileSourceConverted>();
