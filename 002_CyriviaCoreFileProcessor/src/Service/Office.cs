@@ -68,10 +68,7 @@ namespace Cyrivia.Core.FileProcessor.Service
             GetFiles(powerpoints.Data().FilesConverted);
         }
 
-        /// <summary>
-        /// Despite the name, this produces the PDF for word documents.
-        /// </summary>
-        private void ConvertDocToJpg()
+        private void ConvertDocToPdf()
         {
             var words = new Microsoft.Words(fileSource);
             words.ToPdf();
@@ -165,7 +162,7 @@ namespace Cyrivia.Core.FileProcessor.Service
                 case "doc":
                 case "one":
                 case "docx":
-                    ConvertDocToJpg();
+                    ConvertDocToPdf();
                     break;
                 case "ppt":
                 case "pptx":
