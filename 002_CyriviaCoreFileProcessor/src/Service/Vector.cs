@@ -106,7 +106,7 @@ namespace Cyrivia.Core.FileProcessor.Service
             GetFiles(q.Data().FilesConverted);
         }
 
-        private void ConvertAiToPreivew()
+        private void ConvertAiToPreview()
         {
             var q = new Adobe.Illustrators(fileSource);
             q.ToPreview();
@@ -190,7 +190,7 @@ namespace Cyrivia.Core.FileProcessor.Service
             switch (fileType)
             {
                 case "ai":
-                    ConvertAiToPreivew();
+                    ConvertAiToPreview();
                     break;
                 case "eps":
                 case "ps":
