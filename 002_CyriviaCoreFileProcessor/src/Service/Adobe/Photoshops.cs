@@ -62,10 +62,8 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
 
         public void ToPdf()
         {
-            // The local name shadows the field, so the field is reached through this.fileSource in
-            // the next lines.
-            using var fileSource = new ImageMagick.MagickImage(this.fileSource.FullFileSourcePath);
-            fileSource.Write(this.fileSource.FullFileTargetPath, ImageMagick.MagickFormat.Pdf);
+            using var image = new ImageMagick.MagickImage(this.fileSource.FullFileSourcePath);
+            image.Write(this.fileSource.FullFileTargetPath, ImageMagick.MagickFormat.Pdf);
 
             AddConvertedFilesToList(index: 0, filePath: this.fileSource.FileTargetPath, fileName: this.fileSource.FileTargetName);
         }

@@ -130,8 +130,8 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
 
         public void ToPdf()
         {
-            var fileSource = new AsposeDocument(this.fileSource.FullFileSourcePath, new SvgLoadOptions());
-            fileSource.Save(this.fileSource.FullFileTargetPath, SaveFormat.Pdf);
+            var document = new AsposeDocument(this.fileSource.FullFileSourcePath, new SvgLoadOptions());
+            document.Save(this.fileSource.FullFileTargetPath, SaveFormat.Pdf);
             AddConvertedFilesToList(index: 0, filePath: this.fileSource.FileTargetPath, fileName: this.fileSource.FileTargetName);
         }
 
