@@ -37,67 +37,67 @@ namespace Cyrivia.Core.FileProcessor.Service
 
         private void ConvertPsdToJpeg()
         {
-            var q = new Adobe.Photoshops(fileSource);
-            q.ToJpg();
-            GetFiles(q.Data().FilesConverted);
+            var photoshops = new Adobe.Photoshops(fileSource);
+            photoshops.ToJpg();
+            GetFiles(photoshops.Data().FilesConverted);
         }
 
         private void ConvertTiffToJpeg()
         {
-            var q = new Common.Tiffs(fileSource);
-            q.ToJpg();
-            GetFiles(q.Data().FilesConverted);
+            var tiffs = new Common.Tiffs(fileSource);
+            tiffs.ToJpg();
+            GetFiles(tiffs.Data().FilesConverted);
         }
 
         private void ConvertJpegToJpeg()
         {
-            var q = new Common.Jpegs(fileSource);
-            q.ToJpg();
-            GetFiles(q.Data().FilesConverted);
+            var jpegs = new Common.Jpegs(fileSource);
+            jpegs.ToJpg();
+            GetFiles(jpegs.Data().FilesConverted);
         }
 
 
         private void ConvertPsdToPdf()
         {
-            var q = new Adobe.Photoshops(fileSource);
-            q.ToPdf();
-            GetFiles(q.Data().FilesConverted);
+            var photoshops = new Adobe.Photoshops(fileSource);
+            photoshops.ToPdf();
+            GetFiles(photoshops.Data().FilesConverted);
         }
 
         private void ConvertTiffToPdf()
         {
-            var q = new Common.Tiffs(fileSource);
-            q.ToPdf();
-            GetFiles(q.Data().FilesConverted);
+            var tiffs = new Common.Tiffs(fileSource);
+            tiffs.ToPdf();
+            GetFiles(tiffs.Data().FilesConverted);
         }
 
         private void ConvertJpegToPdf()
         {
-            var q = new Common.Jpegs(fileSource);
-            q.ToPdf();
-            GetFiles(q.Data().FilesConverted);
+            var jpegs = new Common.Jpegs(fileSource);
+            jpegs.ToPdf();
+            GetFiles(jpegs.Data().FilesConverted);
         }
 
 
         private void ConvertPsdToPreview()
         {
-            var q = new Adobe.Photoshops(fileSource);
-            q.ToPreview();
-            GetFiles(q.Data().FilesConverted);
+            var photoshops = new Adobe.Photoshops(fileSource);
+            photoshops.ToPreview();
+            GetFiles(photoshops.Data().FilesConverted);
         }
 
         private void ConvertTiffToPreview()
         {
-            var q = new Common.Tiffs(fileSource);
-            q.ToPreview();
-            GetFiles(q.Data().FilesConverted);
+            var tiffs = new Common.Tiffs(fileSource);
+            tiffs.ToPreview();
+            GetFiles(tiffs.Data().FilesConverted);
         }
 
         private void ConvertJpegToPreview()
         {
-            var q = new Common.Jpegs(fileSource);
-            q.ToPreview();
-            GetFiles(q.Data().FilesConverted);
+            var jpegs = new Common.Jpegs(fileSource);
+            jpegs.ToPreview();
+            GetFiles(jpegs.Data().FilesConverted);
         }
 
         public FileSource Data()

@@ -40,9 +40,9 @@ namespace Cyrivia.Core.FileProcessor.Service
         /// </summary>
         private void ConvertPdfToJpeg()
         {
-            var q = new Common.Pdfs(fileSource);
-            q.ToJpg();
-            GetFiles(q.Data().FilesConverted);
+            var pdfs = new Common.Pdfs(fileSource);
+            pdfs.ToJpg();
+            GetFiles(pdfs.Data().FilesConverted);
         }
 
         /// <summary>
@@ -50,81 +50,81 @@ namespace Cyrivia.Core.FileProcessor.Service
         /// </summary>
         private void ConvertAiToJpeg()
         {
-            var q = new Common.Pdfs(fileSource);
-            q.ToJpg();
-            GetFiles(q.Data().FilesConverted);
+            var pdfs = new Common.Pdfs(fileSource);
+            pdfs.ToJpg();
+            GetFiles(pdfs.Data().FilesConverted);
         }
 
         private void ConvertEpsToJpeg()
         {
-            var q = new Common.Epss(fileSource);
-            q.ToJpg();
-            GetFiles(q.Data().FilesConverted);
+            var epss = new Common.Epss(fileSource);
+            epss.ToJpg();
+            GetFiles(epss.Data().FilesConverted);
         }
 
         private void ConvertSvgToJpeg()
         {
-            var q = new Adobe.Svgs(fileSource);
-            q.ToJpg();
-            GetFiles(q.Data().FilesConverted);
+            var svgs = new Adobe.Svgs(fileSource);
+            svgs.ToJpg();
+            GetFiles(svgs.Data().FilesConverted);
         }
 
 
         private void ConvertPdfToPdf()
         {
-            var q = new Common.Pdfs(fileSource);
-            q.ToPdf();
-            GetFiles(q.Data().FilesConverted);
+            var pdfs = new Common.Pdfs(fileSource);
+            pdfs.ToPdf();
+            GetFiles(pdfs.Data().FilesConverted);
         }
 
         private void ConvertAiToPdf()
         {
-            var q = new Adobe.Illustrators(fileSource);
-            q.ToPdf();
-            GetFiles(q.Data().FilesConverted);
+            var illustrators = new Adobe.Illustrators(fileSource);
+            illustrators.ToPdf();
+            GetFiles(illustrators.Data().FilesConverted);
         }
 
         private void ConvertEpsToPdf()
         {
-            var q = new Common.Epss(fileSource);
-            q.ToPdf();
-            GetFiles(q.Data().FilesConverted);
+            var epss = new Common.Epss(fileSource);
+            epss.ToPdf();
+            GetFiles(epss.Data().FilesConverted);
         }
 
         private void ConvertSvgToPdf()
         {
-            var q = new Adobe.Svgs(fileSource);
-            q.ToPdf();
-            GetFiles(q.Data().FilesConverted);
+            var svgs = new Adobe.Svgs(fileSource);
+            svgs.ToPdf();
+            GetFiles(svgs.Data().FilesConverted);
         }
 
 
         private void ConvertPdfToPreview()
         {
-            var q = new Common.Pdfs(fileSource);
-            q.ToPreview();
-            GetFiles(q.Data().FilesConverted);
+            var pdfs = new Common.Pdfs(fileSource);
+            pdfs.ToPreview();
+            GetFiles(pdfs.Data().FilesConverted);
         }
 
         private void ConvertAiToPreview()
         {
-            var q = new Adobe.Illustrators(fileSource);
-            q.ToPreview();
-            GetFiles(q.Data().FilesConverted);
+            var illustrators = new Adobe.Illustrators(fileSource);
+            illustrators.ToPreview();
+            GetFiles(illustrators.Data().FilesConverted);
         }
 
         private void ConvertEpsToPreview()
         {
-            var q = new Common.Epss(fileSource);
-            q.ToPreview();
-            GetFiles(q.Data().FilesConverted);
+            var epss = new Common.Epss(fileSource);
+            epss.ToPreview();
+            GetFiles(epss.Data().FilesConverted);
         }
 
         private void ConvertSvgToPreview()
         {
-            var q = new Adobe.Svgs(fileSource);
-            q.ToPreview();
-            GetFiles(q.Data().FilesConverted);
+            var svgs = new Adobe.Svgs(fileSource);
+            svgs.ToPreview();
+            GetFiles(svgs.Data().FilesConverted);
         }
 
         public FileSource Data()
