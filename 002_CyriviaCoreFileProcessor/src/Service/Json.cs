@@ -11,7 +11,6 @@ namespace Cyrivia.Core.FileProcessor.Service
     public class Json
     {
         private readonly FileSource fileSource;
-        private readonly List<FileSourceConverted> filesConverted;
 
         public Json(FileSource fs)
         {

@@ -2,7 +2,6 @@ using System.Drawing.Imaging;
 using Cyrivia.Core.FileProcessor.Interface;
 using Cyrivia.Core.FileProcessor.Helper;
 using System.IO;
-using System.Reflection;
 using Cyrivia.Core.Domain.Storage;
 using ImageMagick;
 using System.Collections.Generic;
@@ -21,7 +20,6 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
     {
         private readonly List<FileSourceConverted> filesConverted;
         private readonly FileSource fileSource;
-        private int pageIndex;
 
         public Illustrators(FileSource fileSource)
         {
@@ -70,7 +68,6 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
                 document.Save(pdfPath);
             }
 
-            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty;
             var readSettings = new MagickReadSettings();
 
             // 指定为打印设置密度

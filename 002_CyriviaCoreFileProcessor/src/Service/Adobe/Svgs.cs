@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Drawing.Imaging;
-using System.Reflection;
 using Aspose.Pdf;
 using Aspose.Imaging.ImageOptions;
 using ImageMagick;
@@ -54,7 +53,6 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
             // Construct the output file name and output file path
             var newFileName = $"Frame_{fileIndex}.jpg";
             var newFileout = $"{fileSource.FileTargetPath}{Path.DirectorySeparatorChar}{newFileName}";
-            var currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
             using (ImageMagick.MagickImage image = new ImageMagick.MagickImage(fileSource.FullFileSourcePath))
             {

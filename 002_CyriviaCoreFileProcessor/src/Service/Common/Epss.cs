@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using Aspose.Imaging;
 using Aspose.Imaging.ImageOptions;
 using ImageMagick;
@@ -36,8 +35,6 @@ namespace Cyrivia.Core.FileProcessor.Service.Common
             // EPS is treated as a single frame, so the output is always Frame_0.jpg with index 0.
             string fileName = $"Frame_{index}.jpg";
             string filePath = $"{fileSource.FileTargetPath}{Path.DirectorySeparatorChar}{fileName}";
-
-            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty;
 
             using (var image = new MagickImage(fileSource.FullFileSourcePath))
             {

@@ -24,7 +24,6 @@ namespace Cyrivia.Core.FileProcessor.Service.Common
     {
         private readonly List<FileSourceConverted> filesConverted;
         private readonly FileSource fileSource;
-        private int pageIndex;
 
         public Pdfs(FileSource fileSource)
         {
