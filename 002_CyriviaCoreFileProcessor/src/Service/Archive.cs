@@ -174,8 +174,8 @@ namespace Cyrivia.Core.FileProcessor.Service
                             return (material["materialId"].ToString(), material["materialColorId"].ToString());
                     }
 
-                    if (Guid.TryParse(assetRemoteId?.Split('_')?[0], out Guid yy))
-                        return (yy.ToString(), null);
+                    if (Guid.TryParse(assetRemoteId?.Split('_')?[0], out Guid assetId))
+                        return (assetId.ToString(), null);
 
                     return (null, null);
                 }
@@ -368,15 +368,15 @@ namespace Cyrivia.Core.FileProcessor.Service
 
                 FileSource result_image = null;
                 int i = 1;
-                foreach (string localfileindex in localFilesPath)
+                foreach (string localFile in localFilesPath)
                 {
                     var raster = new Raster(new FileSource
                     {
                         Id = Guid.NewGuid(),
-                        FileSourcePath = Path.GetDirectoryName(localfileindex),
-                        FileSourceName = Path.GetFileName(localfileindex),
+                        FileSourcePath = Path.GetDirectoryName(localFile),
+                        FileSourceName = Path.GetFileName(localFile),
                         FileTargetPath = fileSource.FileTargetPath,
-                        FileTargetName = Path.GetFileName(localfileindex) + (Path.GetExtension(localfileindex).ToLower() == ".jpg" ? "" : ".jpg")
+                        FileTargetName = Path.GetFileName(localFile) + (Path.GetExtension(localFile).ToLower() == ".jpg" ? "" : ".jpg")
                     });
                     raster.ToJpg();
                     if (result_image is null)
@@ -449,15 +449,15 @@ namespace Cyrivia.Core.FileProcessor.Service
                 List<string> localFilesPath = Directory.GetFiles(extract_to, "*.jpg", SearchOption.TopDirectoryOnly).ToList();
                 FileSource localResult = null;
                 int i = 1;
-                foreach (string localfileindex in localFilesPath)
+                foreach (string localFile in localFilesPath)
                 {
                     var raster = new Raster(new FileSource
                     {
                         Id = Guid.NewGuid(),
-                        FileSourcePath = Path.GetDirectoryName(localfileindex),
-                        FileSourceName = Path.GetFileName(localfileindex),
+                        FileSourcePath = Path.GetDirectoryName(localFile),
+                        FileSourceName = Path.GetFileName(localFile),
                         FileTargetPath = fileSource.FileTargetPath,
-                        FileTargetName = Path.GetFileName(localfileindex) + (Path.GetExtension(localfileindex).ToLower() == ".jpg" ? "" : ".jpg")
+                        FileTargetName = Path.GetFileName(localFile) + (Path.GetExtension(localFile).ToLower() == ".jpg" ? "" : ".jpg")
                     });
                     raster.ToJpg();
                     if (localResult is null)
@@ -489,12 +489,12 @@ namespace Cyrivia.Core.FileProcessor.Service
                 };
 
                 // Convert all the file ->
-                string[] af = Directory.GetFiles(Path.GetDirectoryName(
+                string[] mtlFolderFiles = Directory.GetFiles(Path.GetDirectoryName(
                                                     new[] { "*.mtl", "*.stl" }
                                                     .Select(fileType =>
                                                                     Directory.GetFiles(extract_to, fileType, SearchOption.AllDirectories).FirstOrDefault())
                                                     .First(b => b != null)));
-                foreach (var f in af)
+                foreach (var f in mtlFolderFiles)
                     localResult.FilesConverted.Add(new FileSourceConverted()
                     {
                         Id = fileSource.Id,
@@ -617,10 +617,10 @@ namespace Cyrivia.Core.FileProcessor.Service
                     FileType = "u3m",
                 };
                 var jsonString = r.ReadToEnd();
-                JObject bo = JsonConvert.DeserializeObject<JObject>(jsonString);
+                JObject u3mObject = JsonConvert.DeserializeObject<JObject>(jsonString);
                 u3m.U3mMaterial mat = null;
 
-                if (bo["schema"].ToString() == "1.0")
+                if (u3mObject["schema"].ToString() == "1.0")
                 {
                     mat = u3m.U3mMaterial.FromJson(jsonString);
                     
@@ -703,7 +703,7 @@ namespace Cyrivia.Core.FileProcessor.Service
                 FileSourceConverted file = null;
                 try
                 {
-                    var jContainer = bo?["material"]?["front"]?["preview"]?["path"]?.ToString();
+                    var jContainer = u3mObject?["material"]?["front"]?["preview"]?["path"]?.ToString();
                     if (!string.IsNullOrEmpty(jContainer))
                     {
                         var preview = Path.Combine(u3mFolder, String.Join(Path.DirectorySeparatorChar.ToString(), jContainer.TrimStart('/', '\\').Split('/', '\\')));
@@ -718,7 +718,7 @@ namespace Cyrivia.Core.FileProcessor.Service
 
                     if (file is null)
                     {
-                        var jContainerPath = bo?["material"]?["front"]?["basecolor"]?["texture"]?["image"]?["path"]?.ToString();
+                        var jContainerPath = u3mObject?["material"]?["front"]?["basecolor"]?["texture"]?["image"]?["path"]?.ToString();
 
                         if (!string.IsNullOrEmpty(jContainerPath))
                         {
@@ -878,14 +878,14 @@ namespace Cyrivia.Core.FileProcessor.Service
             #region Zip file picture
             else if (Directory.GetFiles(extract_to, "*.jpg", SearchOption.AllDirectories).FirstOrDefault() is not null)
             {
-                var tif = Directory.GetFiles(extract_to, "*.jpg", SearchOption.AllDirectories).FirstOrDefault();
-                if (tif is not null)
+                var jpg = Directory.GetFiles(extract_to, "*.jpg", SearchOption.AllDirectories).FirstOrDefault();
+                if (jpg is not null)
                 {
                     var raster = new Raster(new FileSource
                     {
                         Id = fileSource.Id,
-                        FileSourcePath = Path.GetDirectoryName(tif),
-                        FileSourceName = Path.GetFileName(tif),
+                        FileSourcePath = Path.GetDirectoryName(jpg),
+                        FileSourceName = Path.GetFileName(jpg),
                         FileTargetPath = Directory.GetParent(fileSource.FileTargetPath).ToString(),
                         FileTargetName = fileSource.FileTargetName
                     });
