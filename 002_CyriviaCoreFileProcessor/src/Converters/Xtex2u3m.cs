@@ -68,7 +68,7 @@ namespace Cyrivia.Core.FileProcessor.Converters
                         string textureFilename = xtex?.material?.parameters?.textures[key];
                         if (!string.IsNullOrWhiteSpace(textureFilename))
                         {
-                            string temp_String = textureFilename.ToLower();
+                            string lowerTextureFilename = textureFilename.ToLower();
                             if (!Directory.Exists(Path.Combine(outputU3M, "textures")))
                             {
                                 Directory.CreateDirectory(Path.Combine(outputU3M, "textures"));
@@ -76,10 +76,10 @@ namespace Cyrivia.Core.FileProcessor.Converters
                             // Non-JPG textures are first converted to a JPG inside the source
                             // textures folder, then copied into the output textures folder under
                             // the lowercase name.
-                            File.Copy(ConvertImage(GetTexturePath(Folder_Path, textureFilename), 0, Path.Combine(Folder_Path, "textures", Path.GetFileNameWithoutExtension(temp_String) + ".jpg")).FullFilePath, Path.Combine(outputU3M, "textures", Path.GetFileNameWithoutExtension(temp_String) + ".jpg"));
+                            File.Copy(ConvertImage(GetTexturePath(Folder_Path, textureFilename), 0, Path.Combine(Folder_Path, "textures", Path.GetFileNameWithoutExtension(lowerTextureFilename) + ".jpg")).FullFilePath, Path.Combine(outputU3M, "textures", Path.GetFileNameWithoutExtension(lowerTextureFilename) + ".jpg"));
                             // The DPI comes from the copied JPG's horizontal resolution; the
                             // loaded image is disposed at the end of this texture.
-                            using var textureImage = System.Drawing.Image.FromFile(Path.Combine(outputU3M, "textures", Path.GetFileNameWithoutExtension(temp_String) + ".jpg"));
+                            using var textureImage = System.Drawing.Image.FromFile(Path.Combine(outputU3M, "textures", Path.GetFileNameWithoutExtension(lowerTextureFilename) + ".jpg"));
                             float dpi = textureImage.HorizontalResolution;
                             switch (key)
                             {

@@ -48,8 +48,8 @@ namespace Cyrivia.Core.FileProcessor.Service
                         while (reader.Read())
                             if (reader["content"] != null && !Convert.IsDBNull(reader["content"]))
                             {
-                                byte[] doledata = (byte[])reader["content"];
-                                File.WriteAllBytes(Path.Combine(outputPath, $"preview.jpg"), doledata);
+                                byte[] thumbnail = (byte[])reader["content"];
+                                File.WriteAllBytes(Path.Combine(outputPath, $"preview.jpg"), thumbnail);
 
                                 var fileSourcePreview = new FileSource
                                 {

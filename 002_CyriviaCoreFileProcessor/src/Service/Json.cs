@@ -25,7 +25,7 @@ namespace Cyrivia.Core.FileProcessor.Service
             };
 
             using var sr = new StreamReader(fileSource.FullFileSourcePath);
-            var i = sr.ReadToEnd();
+            var json = sr.ReadToEnd();
             fileSourceOutput.FilesConverted.Add(new FileSourceConverted
             {
                 Id = fileSource.Id,
@@ -34,7 +34,7 @@ namespace Cyrivia.Core.FileProcessor.Service
                 FilePath = Path.GetDirectoryName(fileSource.FullFileSourcePath),
                 Metadata = new Dictionary<string, string>()
                 {
-                    {"Json" ,i}
+                    {"Json" ,json}
                 }
             });
             return fileSourceOutput;

@@ -488,11 +488,11 @@ namespace Cyrivia.Core.FileProcessor.Converters.BWMaterialJson
 					FileTargetName = Path.GetFileName(convertedFileName),
 				};
 
-				var w = new Processor(fileSource);
+				var processor = new Processor(fileSource);
 
 				// Returns null when the processor reports no converted file; callers then fail on
 				// FullFilePath.
-				var convertedFile = w?.Convert()?.FilesConverted?.FirstOrDefault();
+				var convertedFile = processor?.Convert()?.FilesConverted?.FirstOrDefault();
 				if(convertedFile != null)
 				{
 					convertedFile.FileIndex = fileIndex;
