@@ -408,8 +408,7 @@ namespace Cyrivia.Core.FileProcessor.Converters.BWMaterialJson
 			#endregion
 
 			#endregion
-			var exportMaterial = u3m.Serialize.ToJson(convertedMaterial);
-			return exportMaterial;
+			return u3m.Serialize.ToJson(convertedMaterial);
 
 		}
 

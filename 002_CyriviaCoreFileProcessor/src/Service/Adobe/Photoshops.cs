@@ -86,7 +86,7 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
         /// </summary>
         public FileSource Data()
         {
-            var result = new FileSource
+            return new FileSource
             {
                 Id = fileSource.Id,
                 FileSourcePath = fileSource.FileSourcePath,
@@ -95,7 +95,6 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
                 FileTargetName = fileSource.FileTargetName,
                 FilesConverted = filesConverted
             };
-            return result;
         }
 
         private void AddConvertedFilesToList(int index, string filePath, string fileName)

@@ -34,7 +34,7 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
 
         public FileSource Data()
         {
-            var result = new FileSource
+            return new FileSource
             {
                 Id = fileSource.Id,
                 FileSourcePath = fileSource.FileSourcePath,
@@ -43,7 +43,6 @@ namespace Cyrivia.Core.FileProcessor.Service.Adobe
                 FileTargetName = fileSource.FileTargetName,
                 FilesConverted = filesConverted
             };
-            return result;
         }
 
         public void ToJpg()
