@@ -20,8 +20,8 @@ namespace DraraRa.Service.Controllers
         [Route("libraries")]
         public IActionResult Libraries()
         {
-            List<object> rez = new List<object>();
-            var _name = DraraRa.Service.Services.SettingsService.companyName;
+            List<object> libraries = new List<object>();
+            var companyName = DraraRa.Service.Services.SettingsService.companyName;
             // Every database access in this controller holds the shared PersistentDBContext lock
             // for the whole query and enumeration, so these requests run one at a time.
             lock (Helpers.PersistentDBContext.Lock)
@@ -38,7 +38,7 @@ namespace DraraRa.Service.Controllers
                     // check for.
                     if (!string.IsNullOrEmpty(Tasks.SyncStyle.CurrentStyle?.HeaderName))
                     {
-                        rez.Add(new
+                        libraries.Add(new
                         {
                             id = $"{Tasks.SyncStyle.CurrentStyle.HeaderNumber}",
                             thumbnail = "favicon.png",
@@ -46,7 +46,7 @@ namespace DraraRa.Service.Controllers
                             {
                                 version = "1.0.1",
                                 id = "__LIVE__",
-                                name = _name
+                                name = companyName
                             },
                             library = new
                             {
@@ -89,7 +89,7 @@ namespace DraraRa.Service.Controllers
 
                     foreach (var tag in tags)
                     {
-                        rez.Add(new
+                        libraries.Add(new
                         {
                             id = $"{tag}",
                             thumbnail = "favicon.png",
@@ -97,7 +97,7 @@ namespace DraraRa.Service.Controllers
                             {
                                 version = "1.0.1",
                                 id = tag,
-                                name = _name
+                                name = companyName
                             },
                             library = new
                             {
@@ -139,7 +139,7 @@ namespace DraraRa.Service.Controllers
                     }
                 }
             }
-            return new JsonResult(rez);
+            return new JsonResult(libraries);
         }
 
         [HttpGet]
@@ -311,12 +311,12 @@ namespace DraraRa.Service.Controllers
                 {
                     // Strips the prefix so the bare hash text can be compared. Ids without the
                     // prefix are compared as they are.
-                    string _id = id.Replace("__LIVE__", "");
+                    string hash = id.Replace("__LIVE__", "");
                     // The id is matched against the decimal text of MaterialNumber.GetHashCode(),
                     // the same form built by Collections and Assets. String hash codes in .NET
                     // Core differ between process runs, so a live id only resolves while this
                     // process is running.
-                    if (m.MaterialNumber.GetHashCode().ToString() == _id)
+                    if (m.MaterialNumber.GetHashCode().ToString() == hash)
                     {
                         using (WebClient wc = new WebClient())
                         {
@@ -355,8 +355,8 @@ namespace DraraRa.Service.Controllers
             {
                 foreach (var m in mats.Item2)
                 {
-                    string _id = id.Replace("__LIVE__", "");
-                    if (m.MaterialNumber.GetHashCode().ToString() == _id)
+                    string hash = id.Replace("__LIVE__", "");
+                    if (m.MaterialNumber.GetHashCode().ToString() == hash)
                     {
                         using (WebClient wc = new WebClient())
                         {
