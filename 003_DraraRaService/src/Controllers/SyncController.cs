@@ -857,13 +857,13 @@ namespace DraraRa.Service.Controllers
             {
                 additionalMetadata [ "fileinfo" ] = info.ToString ();
             }
-            if ( info.TryGetProperty ( "createNewVersion", out JsonElement versionNameElement ) )
+            if ( info.TryGetProperty ( "createNewVersion", out JsonElement versionAddElement ) )
             {
-                additionalMetadata [ "addVersion" ] = versionNameElement.ToString ();
+                additionalMetadata [ "addVersion" ] = versionAddElement.ToString ();
             }
-            if ( info.TryGetProperty ( "versionName", out JsonElement versionAddElement ) )
+            if ( info.TryGetProperty ( "versionName", out JsonElement versionNameElement ) )
             {
-                additionalMetadata [ "versionName" ] = versionAddElement.ToString ();
+                additionalMetadata [ "versionName" ] = versionNameElement.ToString ();
             }
             BackgroundJob.Enqueue<Tasks.CloTask> ( @_ => @_.UploadCloTurntable ( dbrecordId, UserId, filePath, "Style", uploadId, notifyFrontend: true, TimeSpan.FromDays(1), deleteSourceFileDir: true, additionalMetadata: additionalMetadata ) );
 
