@@ -14,19 +14,19 @@ namespace DraraRa.Service.Controllers
         private readonly IConfiguration configuration;
         private readonly ILogger<Program> _logger;
 
-        private readonly Services.Settings companySettigns;
+        private readonly Services.Settings companySettings;
         private string userId
         {
             get
             {
-                return companySettigns.Get("currentUserId") ?? Guid.Empty.ToString();
+                return companySettings.Get("currentUserId") ?? Guid.Empty.ToString();
             }
         }
         public NotificationController(IConfiguration configuration, ILogger<Program> logger)
         {
             this.configuration = configuration;
             this._logger = logger;
-            companySettigns = new Services.Settings(configuration) { user = new User() { Id = Guid.Empty.ToString() } };
+            companySettings = new Services.Settings(configuration) { user = new User() { Id = Guid.Empty.ToString() } };
         }
 
         [HttpPost("msg")]

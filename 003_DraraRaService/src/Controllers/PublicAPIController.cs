@@ -32,12 +32,12 @@ namespace DraraRa.Service.Controllers
     {
         private readonly IConfiguration configuration;
 
-        private readonly Services.Settings companySettigns;
+        private readonly Services.Settings companySettings;
         private string userId
         {
             get
             {
-                return companySettigns.Get("currentUserId") ?? Guid.Empty.ToString();
+                return companySettings.Get("currentUserId") ?? Guid.Empty.ToString();
             }
         }
 
@@ -46,14 +46,14 @@ namespace DraraRa.Service.Controllers
         public PublicAPIController(IConfiguration configuration)
         {
             this.configuration = configuration;
-            companySettigns = new Services.Settings(configuration) { user = new User() { Id = Guid.Empty.ToString() } };
+            companySettings = new Services.Settings(configuration) { user = new User() { Id = Guid.Empty.ToString() } };
             _client = new HttpClient(new HttpClientHandler() { AllowAutoRedirect = false });
         }
 
         [HttpGet]
         public async Task<IActionResult> Index()
         {
-            HttpResponseMessage response = await _client.GetAsync($"{companySettigns.PAPIUrl.TrimEnd('/')}/swagger/v1/swagger.json");
+            HttpResponseMessage response = await _client.GetAsync($"{companySettings.PAPIUrl.TrimEnd('/')}/swagger/v1/swagger.json");
             response.EnsureSuccessStatusCode();
             string json = await response.Content.ReadAsStringAsync();
 

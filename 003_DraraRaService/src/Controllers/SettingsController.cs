@@ -11,18 +11,18 @@ namespace DraraRa.Service.Controllers
     {
         private readonly IConfiguration configuration;
 
-        private readonly Services.Settings companySettigns;
+        private readonly Services.Settings companySettings;
         private string userId
         {
             get
             {
-                return companySettigns.Get("currentUserId") ?? Guid.Empty.ToString();
+                return companySettings.Get("currentUserId") ?? Guid.Empty.ToString();
             }
         }
         public SettingsController(IConfiguration configuration)
         {
             this.configuration = configuration;
-            companySettigns = new Services.Settings(configuration) { user = new User() { Id = Guid.Empty.ToString() } };
+            companySettings = new Services.Settings(configuration) { user = new User() { Id = Guid.Empty.ToString() } };
         }
         [HttpGet("GetSettings")]
         public ActionResult GetSettings()

@@ -38,18 +38,18 @@ namespace DraraRa.Service.Controllers
         private readonly IConfiguration _configuration;
         private readonly IMemoryCache _cache;
         private readonly UploadDbService _uploadDbService;
-        private readonly Settings _companySettigns;
+        private readonly Settings _companySettings;
         private readonly Lazy<Settings> _userSettings;
         private readonly ILogger _logger;
         private readonly Download.DownloadProgressStorage _downloadProgress;
         private readonly DraraRaApiService _apiService;
-        private string UserId => _companySettigns.Get ( "currentUserId" ) ?? Guid.Empty.ToString ();
+        private string UserId => _companySettings.Get ( "currentUserId" ) ?? Guid.Empty.ToString ();
 
         public SyncController ( IConfiguration configuration, UploadDbService uploadDbService, IMemoryCache cache, ILogger<Program> logger, Download.DownloadProgressStorage downloadProgress, DraraRaApiService drararaApiService )
         {
             _configuration = configuration;
             _uploadDbService = uploadDbService;
-            _companySettigns = new Settings ( configuration ) { user = new Model.User () { Id = Guid.Empty.ToString () } };
+            _companySettings = new Settings ( configuration ) { user = new Model.User () { Id = Guid.Empty.ToString () } };
             _logger = logger;
             _downloadProgress = downloadProgress;
             _cache = cache;
