@@ -269,11 +269,7 @@ namespace DraraRa.Service.Controllers
                 Id = UserId,
             } };
 
-            DraraRaHeader header;
-
-            (bool success, DraraRaHeader header) tuple = _apiService.GetHeader ( headerId, "Style", UserId );
-            var success = tuple.success;
-            header = tuple.header;
+            var ( success, header ) = _apiService.GetHeader ( headerId, "Style", UserId );
 
             if ( !success )
             {
@@ -353,14 +349,12 @@ namespace DraraRa.Service.Controllers
         {
             if ( _cache.TryGetValue ( "env_settings", out string result ) )
             {
-                var res = new ContentResult ()
+                return new ContentResult ()
                 {
                     Content = result,
                     ContentType = "application/json",
                     StatusCode = 200
                 };
-
-                return res;
             }
 
             return NotFound ();
@@ -375,14 +369,12 @@ namespace DraraRa.Service.Controllers
         {
             if ( _cache.TryGetValue ( wizard, out string result ) )
             {
-                var res = new ContentResult ()
+                return new ContentResult ()
                 {
                     Content = result,
                     ContentType = "application/json",
                     StatusCode = 200
                 };
-
-                return res;
             }
 
             return NotFound ();
@@ -432,7 +424,7 @@ namespace DraraRa.Service.Controllers
             var jsonWizardResult = JsonConvert.DeserializeObject<JObject> ( wizardResult.GetRawText () );
 
             // check if the file is in right location
-            var filePath = ( ( JObject ) jsonWizardResult ) [ "filePath" ].ToString ().CheckIfFileExistsAndReturnAbsolutePath ();
+            var filePath = jsonWizardResult [ "filePath" ].ToString ().CheckIfFileExistsAndReturnAbsolutePath ();
 
             if ( filePath == null )
             {
