@@ -252,7 +252,7 @@ public class BwPluginController : ControllerBase
                         id = GetMaterialId(material),
                         name = $"{material["materialColorwayName"]}",
                         version = "1.0",
-                        type = ((JObject)material)["browzwearType"].ToString(),
+                        type = material["browzwearType"].ToString(),
                         isGroupMaterial = material?["isGroupMaterial"]?.ToString()?.Equals("true", StringComparison.OrdinalIgnoreCase) == true,
                         resource = new { root = $"__PROXY_ASSET_3DAPP_{GuidToBase64UrlString(headerId)}${GuidToBase64UrlString(versionId)}${GetMaterialId(material)}/" },
                         thumbnail = $"__PROXY_ASSET_3DAPP_{GuidToBase64UrlString(headerId)}${GuidToBase64UrlString(versionId)}${GetMaterialId(material)}/preview.jpg"
@@ -278,27 +278,27 @@ public class BwPluginController : ControllerBase
                     {
                         try
                         {
-                            var permanentLink = false;
+                            var isGroupMaterial = false;
                             var type = "fabric";
                             using (var archive = ZipFile.Open(u3maFile, ZipArchiveMode.Read))
                             {
-                                var i = archive.Entries.FirstOrDefault(f => f.FullName == f.Name && f.Name.StartsWith("group") && Path.GetExtension(f.Name) == ".json");
-                                if (i != null)
+                                var entry = archive.Entries.FirstOrDefault(f => f.FullName == f.Name && f.Name.StartsWith("group") && Path.GetExtension(f.Name) == ".json");
+                                if (entry != null)
                                 {
-                                    using (Stream stream = i.Open())
+                                    using (Stream stream = entry.Open())
                                     using (StreamReader reader = new StreamReader(stream))
                                     {
                                         dynamic group = JsonConvert.DeserializeObject(reader.ReadToEnd());
                                         type = group["custom"]["Browzwear"]["type"];
-                                        permanentLink = true;
+                                        isGroupMaterial = true;
                                     }
                                 }
                                 else
                                 {
-                                    i = archive.Entries.FirstOrDefault(f => f.FullName == f.Name && Path.GetExtension(f.Name) == ".u3m");
-                                    if (i != null)
+                                    entry = archive.Entries.FirstOrDefault(f => f.FullName == f.Name && Path.GetExtension(f.Name) == ".u3m");
+                                    if (entry != null)
                                     {
-                                        using Stream stream = i.Open();
+                                        using Stream stream = entry.Open();
                                         using StreamReader reader = new StreamReader(stream);
                                         dynamic material = JsonConvert.DeserializeObject(reader.ReadToEnd());
                                         type = material["custom"]["Browzwear"]["material"]["type"] ?? "fabric";
@@ -312,7 +312,7 @@ public class BwPluginController : ControllerBase
                                 id3d = data.HeaderNumber,
                                 version = "1.0",
                                 type = type,
-                                isGroupMaterial = permanentLink,
+                                isGroupMaterial = isGroupMaterial,
                                 name = data.HeaderId,
                                 thumbnail = data.HeaderId + "/preview.jpg"
                             };
@@ -349,7 +349,7 @@ public class BwPluginController : ControllerBase
                     {
                         using (var wc = new System.Net.WebClient())
                         {
-                            var bytes = wc.DownloadData(((JObject)material)["preview"].ToString());
+                            var bytes = wc.DownloadData(material["preview"].ToString());
                             return File(bytes , "image/jpeg");
                         }
                     }
@@ -386,7 +386,7 @@ public class BwPluginController : ControllerBase
                     {
                         try
                         {
-                            return RedirectPermanent(((JObject)material)["origin"].ToString());
+                            return RedirectPermanent(material["origin"].ToString());
                         }
                         catch (Exception e)
                         {
@@ -649,8 +649,8 @@ public class BwPluginController : ControllerBase
         var inputFile = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(filePath), ".config"), "input.json", SearchOption.TopDirectoryOnly).FirstOrDefault();
         dynamic input = inputFile != null ? JsonConvert.DeserializeObject<ExpandoObject>(System.IO.File.ReadAllText(inputFile)) : null;
 
-        var versionFile = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(filePath), ".config"), "additional.meta", SearchOption.TopDirectoryOnly).FirstOrDefault();
-        dynamic meta = versionFile != null ? JsonConvert.DeserializeObject<ExpandoObject>(System.IO.File.ReadAllText(versionFile)) : null;
+        var metaFile = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(filePath), ".config"), "additional.meta", SearchOption.TopDirectoryOnly).FirstOrDefault();
+        dynamic meta = metaFile != null ? JsonConvert.DeserializeObject<ExpandoObject>(System.IO.File.ReadAllText(metaFile)) : null;
 
         return new JsonResult(new { input = input, meta = meta, enable = true });
     }
@@ -693,7 +693,7 @@ public class BwPluginController : ControllerBase
 
     private static string GetMaterialId(JObject material)
     {
-        return GuidToBase64UrlString(((JObject)material)["id"].ToString()) + "$" + GuidToBase64UrlString(((JObject)material)["materialColorwayId"].ToString());
+        return GuidToBase64UrlString(material["id"].ToString()) + "$" + GuidToBase64UrlString(material["materialColorwayId"].ToString());
     }
 
     private static string GuidToBase64UrlString(string s)
