@@ -35,7 +35,7 @@ namespace DraraRa.Service.Controllers
             if (string.IsNullOrEmpty(state) || state != currentUserSettings.Get("login_state")) return new ForbidResult();
 
             var identity = _configuration.GetSection("IdentityServer");
-            var responce = Auth.GetRefreshToken(
+            var refreshToken = Auth.GetRefreshToken(
                 code,
                 identity.GetValue<string>("Authority"),
                 identity.GetValue<string>("ClientId"),
@@ -43,7 +43,7 @@ namespace DraraRa.Service.Controllers
                 _configuration.GetValue<string>("SelfAddress") + "/Auth/Callback")
                 ?.RefreshToken;
 
-            if (string.IsNullOrEmpty(responce))
+            if (string.IsNullOrEmpty(refreshToken))
             {
                 _logger.LogError("Autrorization callback error. Could not exchange code for refresh token.");
                 return StatusCode(403, Json("Error happened during authorization process while receiving refresh token. Please contact support."));
@@ -51,7 +51,7 @@ namespace DraraRa.Service.Controllers
 
             var api = new DraraRaApiService(_configuration, _logger);
 
-            var user = api.UserInfo(null, responce);
+            var user = api.UserInfo(null, refreshToken);
 
             if (user is null)
             {
@@ -60,7 +60,7 @@ namespace DraraRa.Service.Controllers
             }
 
             var settings = new Services.Settings(_configuration) { user = new User { Id = user.Id } };
-            settings.Set("refresh_token", responce);
+            settings.Set("refresh_token", refreshToken);
             currentUserSettings.Set("currentUserId", user.Id);
             currentUserSettings.Set("login_state", "");
             AddCompaniesToSettingsFile(user.Id);
@@ -114,16 +114,16 @@ namespace DraraRa.Service.Controllers
 
         private class JsonTextWriterWithPropertyComments : JsonTextWriter
         {
-            private readonly IReadOnlyDictionary<string, string> PropertyCommnets;
+            private readonly IReadOnlyDictionary<string, string> _propertyComments;
 
             public JsonTextWriterWithPropertyComments(TextWriter textWriter, IReadOnlyDictionary<string, string> propertyComments)
                 : base(textWriter)
             {
-                this.PropertyCommnets = propertyComments ?? throw new ArgumentNullException(nameof(propertyComments));
+                _propertyComments = propertyComments ?? throw new ArgumentNullException(nameof(propertyComments));
             }
             public override void WriteValue(string value)
             {
-                if (this.WriteState == WriteState.Property && PropertyCommnets.TryGetValue(Path, out var commentString))
+                if (this.WriteState == WriteState.Property && _propertyComments.TryGetValue(Path, out var commentString))
                 {
                     base.WriteValue(value);
                     this.WriteComment(commentString);

@@ -428,12 +428,12 @@ namespace DraraRa.Service.Services.Communication
         /// </summary>
         private class JsonTextWriterWithPropertyComments : JsonTextWriter
         {
-            private readonly IReadOnlyDictionary<string, string> PropertyCommnets;
+            private readonly IReadOnlyDictionary<string, string> _propertyComments;
 
             public JsonTextWriterWithPropertyComments(TextWriter textWriter, IReadOnlyDictionary<string, string> propertyComments) : base(textWriter)
             {
                 // A null map is rejected at once rather than failing later during writing.
-                PropertyCommnets = propertyComments ?? throw new ArgumentNullException(nameof(propertyComments));
+                _propertyComments = propertyComments ?? throw new ArgumentNullException(nameof(propertyComments));
             }
 
             public override void WriteValue(string value)
@@ -442,7 +442,7 @@ namespace DraraRa.Service.Services.Communication
                 // Only values written as a property value are annotated; array items and the root
                 // never match, because WriteState is Property only between a property name and its
                 // value.
-                if (WriteState == WriteState.Property && PropertyCommnets.TryGetValue(this.Path, out comment))
+                if (WriteState == WriteState.Property && _propertyComments.TryGetValue(this.Path, out comment))
                 {
                     // The value must be written before the comment, otherwise the comment would
                     // sit between the property name and its value.
