@@ -25,8 +25,8 @@ namespace DraraRa.Service.Services
         /// </summary>
         private DbConnection GetConnection => new SQLiteConnection(SqliteHelper.GetConnectionString());
 
-        // The snake_case columns reach File only through TagMap, registered once.
-        static JanitorDbService() => FluentMapper.Initialize(config => config.AddMap(new TagMap()));
+        // The snake_case columns reach File only through FileMap, registered once.
+        static JanitorDbService() => FluentMapper.Initialize(config => config.AddMap(new FileMap()));
 
         /// <summary>
         /// Creates the queue table on first use, so every other method can assume it exists.
@@ -125,9 +125,9 @@ namespace DraraRa.Service.Services
         /// <summary>
         /// Maps the snake_case columns onto File so that SELECT * fills Id, UserId and Path.
         /// </summary>
-        internal class TagMap : EntityMap<Model.JanitorService.File>
+        internal class FileMap : EntityMap<Model.JanitorService.File>
         {
-            public TagMap()
+            public FileMap()
             {
                 Map(s => s.Id).ToColumn("id", true);
                 Map(s => s.UserId).ToColumn("user_id", true);
