@@ -24,16 +24,16 @@ public class ServerUpload
     private readonly IConfiguration configuration;
     private readonly ProfileLookupService profileLookup;
     private readonly UploadDbService uploadDbService;
-    private readonly ServerUploadStoreService serverUpload;
+    private readonly ServerUploadStoreService uploadStore;
     private readonly IHttpClientFactory httpClientFactory;
 
-    public ServerUpload(ILogger<Program> logger, IConfiguration configuration, ProfileLookupService profileLookup, UploadDbService uploadDbService, ServerUploadStoreService serverUpload, IHttpClientFactory httpClientFactory)
+    public ServerUpload(ILogger<Program> logger, IConfiguration configuration, ProfileLookupService profileLookup, UploadDbService uploadDbService, ServerUploadStoreService uploadStore, IHttpClientFactory httpClientFactory)
     {
         this.logger = logger;
         this.configuration = configuration;
         this.profileLookup = profileLookup;
         this.uploadDbService = uploadDbService;
-        this.serverUpload = serverUpload;
+        this.uploadStore = uploadStore;
         this.httpClientFactory = httpClientFactory;
 
         UseLegacyUpload = configuration.GetValue<bool>("UseLegacyUpload", true);
@@ -206,7 +206,7 @@ public class ServerUpload
 
             // A saved URL means an earlier attempt created the upload, so the transfer resumes
             // there instead of starting over.
-            var uploadUrl = serverUpload.GetUploadUrl(uploadParams.FileName);
+            var uploadUrl = uploadStore.GetUploadUrl(uploadParams.FileName);
             if (string.IsNullOrEmpty(uploadUrl))
             {
                 var uploadResult = await withProgress(client.CreateWithUploadAsync($"{new Uri(new Uri(settings.CyriviaUploadUrl), configuration["CompanyDomain"] + "/files")}", fileInfo, UploadChunkSizeInMB,
@@ -219,7 +219,7 @@ public class ServerUpload
                 if (!uploadResult.IsComplete)
                 {
                     uploadUrl = uploadResult.Url;
-                    serverUpload.SaveUpload(uploadParams.FileName, uploadResult.Url, uploadParams.UserId);
+                    uploadStore.SaveUpload(uploadParams.FileName, uploadResult.Url, uploadParams.UserId);
 
                     await withProgress(client.UploadAsync(uploadResult));
                 }
@@ -235,14 +235,14 @@ public class ServerUpload
                     logger.LogWarning("Upload url {Url} not found", uploadUrl);
                     // When the server no longer knows the URL, the saved entry is dropped, so the
                     // automatic retry creates a new upload instead of failing the same way again.
-                    serverUpload.RemoveUpload(uploadUrl, uploadParams.UserId);
+                    uploadStore.RemoveUpload(uploadUrl, uploadParams.UserId);
                     throw;
                 }
             }
 
             // This runs after a fresh upload and after a resumed one. When the create call already
             // finished the file, uploadUrl is still empty here.
-            serverUpload.RemoveUpload(uploadUrl, uploadParams.UserId);
+            uploadStore.RemoveUpload(uploadUrl, uploadParams.UserId);
             logger.LogInformation("Upload completed");
         }
         catch (Exception ex)
