@@ -67,7 +67,6 @@ namespace DraraRa.Service.Services
             {
                 result = JsonConvert.DeserializeObject(response.Content);
                 _logger.LogInformation("Successfully received style info: {style}", response.Content);
-                var success = true;
                 // A missing or empty headerName becomes "Unnamed". The ?. on headerData and
                 // frontImage leaves Origin null when either one is missing.
                 var header = new Model.DraraRa.DraraRaHeader {
@@ -77,7 +76,7 @@ namespace DraraRa.Service.Services
                     Origin = result["headerData"]?["frontImage"]?["origin"],
                     };
 
-                return (success, header);
+                return (true, header);
             }
         }
     }

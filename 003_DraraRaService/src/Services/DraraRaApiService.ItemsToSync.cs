@@ -26,7 +26,7 @@ namespace DraraRa.Service.Services
 		/// </summary>
 		public async Task<IEnumerable<DraraRaMaterial>> GetItemsToSyncAsync(string userId)
 		{
-			var lastFileDownload = DateTime.MinValue;
+			var updatedAt = DateTime.MinValue;
 			var settings = new Settings(_configuration)
 			{
 				user = new Model.User
@@ -62,21 +62,21 @@ namespace DraraRa.Service.Services
 			{
 				// A malformed body or a missing "result" ends the loop, keeping the items already
 				// added.
-				foreach (var d in body["result"])
+				foreach (var entry in body["result"])
 				{
 					try
 					{
-						var header = d["header"];
-						var origin = d["origin"]?.ToString();
+						var header = entry["header"];
+						var origin = entry["origin"]?.ToString();
 						// Entries whose first tag has no parseable tagDate are skipped; that date
 						// becomes UpdatedAt.
-						if (!DateTime.TryParse(header["tags"]?[0]?["tagDate"]?.ToString(), out lastFileDownload))
+						if (!DateTime.TryParse(header["tags"]?[0]?["tagDate"]?.ToString(), out updatedAt))
 							continue;
 						// A missing folder, id, name or number throws and drops only this entry.
 						var bpMaterial = new DraraRaMaterial
 						{
 							Origin = !String.IsNullOrEmpty(origin) ? origin : header["headerData"]["mainImage"]["origin"].ToString(),
-							UpdatedAt = lastFileDownload,
+							UpdatedAt = updatedAt,
 							FolderId = header["folder"]["id"].ToString(),
 							FolderName = header["folder"]["name"].ToString(),
 							HeaderId = header["id"].ToString(),

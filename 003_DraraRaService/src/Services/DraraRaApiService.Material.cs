@@ -74,7 +74,7 @@ namespace DraraRa.Service.Services
 
             // A top-level "origin" takes precedence; the main image origin in the header data is
             // used only when this is null or empty.
-            dynamic material = jObject["origin"]?.ToString();
+            dynamic origin = jObject["origin"]?.ToString();
             // Stays DateTime.MinValue when there are no tags or the first tag's date does not
             // parse, since TryParse writes MinValue on failure.
             DateTime updatedAt = DateTime.MinValue;
@@ -86,7 +86,7 @@ namespace DraraRa.Service.Services
             }
             DraraRaMaterial draraRaMaterial = new DraraRaMaterial()
             {
-                Origin = !string.IsNullOrEmpty(material) ? material : header["headerData"]["mainImage"]["origin"].ToString(),
+                Origin = !string.IsNullOrEmpty(origin) ? origin : header["headerData"]["mainImage"]["origin"].ToString(),
                 UpdatedAt = updatedAt,
                 FolderId = header["folder"]["id"].ToString(),
                 FolderName = header["folder"]["name"].ToString(),

@@ -39,8 +39,7 @@ namespace DraraRa.Service.Services
 
             // A body of "null" deserializes to null, so a successful call can still return null
             // here.
-            var lights = JsonConvert.DeserializeObject<List<RenderLight>>(result.Content);
-            return lights;
+            return JsonConvert.DeserializeObject<List<RenderLight>>(result.Content);
         }
 
         /// <summary>
@@ -81,8 +80,7 @@ namespace DraraRa.Service.Services
                 return null;
 
             // As with lights, a "null" body yields a null result despite success.
-            var views = JsonConvert.DeserializeObject<List<RenderCameraView>>(result.Content);
-            return views;
+            return JsonConvert.DeserializeObject<List<RenderCameraView>>(result.Content);
         }
         public bool Sync3DRender3DCameraViews(string userId, IEnumerable<RenderCameraView> cameraViews)
         {

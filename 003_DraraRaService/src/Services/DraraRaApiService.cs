@@ -151,8 +151,7 @@ namespace DraraRa.Service.Services
 
             // The OK body is returned exactly as it deserialises. An empty body gives null here
             // rather than the empty default.
-            var changes1 = JsonConvert.DeserializeObject<Changes>(response.Content);
-            return changes1;
+            return JsonConvert.DeserializeObject<Changes>(response.Content);
         }
 
         /// <summary>
