@@ -136,7 +136,7 @@ namespace DraraRa.Service
         }
         public void Configure(IApplicationBuilder app,
             IWebHostEnvironment env,
-            Services.Communication.SignalRClient signlarClient,
+            Services.Communication.SignalRClient signalRClient,
             Services.Communication.NamedPipes pipes,
             ILogger<Program> logger,
             IMigrationRunner migrationRunner
@@ -173,7 +173,7 @@ namespace DraraRa.Service
                 options.Run(
                     async context =>
                     {
-                        var error = (context.Features.Get<IExceptionHandlerFeature>());
+                        var error = context.Features.Get<IExceptionHandlerFeature>();
                         var message = "Unspecified error: $" + error.Error.Message + error;
                         context.Response.StatusCode = StatusCodes.Status500InternalServerError;
                         
@@ -247,7 +247,7 @@ namespace DraraRa.Service
 
             _ = Task.Run(async () =>
             {
-                await signlarClient.ReConnect();
+                await signalRClient.ReConnect();
             });
 
             BackgroundJob.Enqueue<CheckForUpdateTask>(upd => upd.CheckForUpdateAndNotify());

@@ -90,7 +90,7 @@ namespace DraraRa.Service.Controllers
                     foreach (var allParams in _params.Select(p => p.Value<JArray>()).ToList())
                     for (int i = 0; i < allParams.Count; i++)
                     {
-                        var name = allParams[(i)]["name"].Value<string>();
+                        var name = allParams[i]["name"].Value<string>();
                         if (name == "company")
                         {
                             allParams.RemoveAt(i);

@@ -17,10 +17,10 @@ namespace DraraRa.Service.Helpers
             connStr ?? EnsureDbExists();
         public static string EnsureDbExists()
         {
-            var appDataPath = Path.Combine(Program.appDataPath, ".config", "db.sqlite");
+            var dbPath = Path.Combine(Program.appDataPath, ".config", "db.sqlite");
             // Max Pool Size=1 keeps a single pooled connection, and BusyTimeout waits up to 5000
             // ms on a locked database before failing.
-            connStr = $"Data Source={appDataPath};Version=3;Pooling=True;Max Pool Size=1;BusyTimeout=5000;";
+            connStr = $"Data Source={dbPath};Version=3;Pooling=True;Max Pool Size=1;BusyTimeout=5000;";
 
             using (var conn = new SQLiteConnection(connStr))
             {

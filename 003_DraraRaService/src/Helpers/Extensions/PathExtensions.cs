@@ -87,9 +87,9 @@ namespace DraraRa.Service.Helpers.Extensions
             var lastSlashIndex = currentWorkingDirectoryWithoutTrailingSlash.LastIndexOf(Path.AltDirectorySeparatorChar);
             // The last folder of the working directory, e.g. "Syncs" for "C:/x/Syncs/", may
             // optionally lead the relative path, so the patterns match with or without it.
-            var index = lastSlashIndex >= 0 ? currentWorkingDirectoryWithoutTrailingSlash.Substring(lastSlashIndex + 1) : currentWorkingDirectoryWithoutTrailingSlash;
+            var workDirFolderName = lastSlashIndex >= 0 ? currentWorkingDirectoryWithoutTrailingSlash.Substring(lastSlashIndex + 1) : currentWorkingDirectoryWithoutTrailingSlash;
             // optional syncsPath construct
-            var syncsPathSymLinkRelRegex = $"^({Regex.Escape(index)})?\\/?";
+            var syncsPathSymLinkRelRegex = $"^({Regex.Escape(workDirFolderName)})?\\/?";
 
 
 

@@ -246,7 +246,7 @@ namespace DraraRa.Service.Services.Communication
                                             return;
                                     }
                                 } else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
-                                    folder = folder = Path.GetFullPath(Path.Combine(sharedStoragePath, msg.Data["relativePath"]));
+                                    folder = Path.GetFullPath(Path.Combine(sharedStoragePath, msg.Data["relativePath"]));
                                     if (!IsUnderFolder(sharedStoragePath, folder))
                                         return;
                                 } else {
