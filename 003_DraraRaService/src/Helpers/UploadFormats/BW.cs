@@ -34,8 +34,8 @@ namespace DraraRa.Service.Helpers.UploadFormats
                 {
                     var ttFolder = Path.GetDirectoryName(ttDataJs);
                     turntableColorways = new Dictionary<string, List<string>>();
-                    var o = JsonConvert.DeserializeObject<JObject>(groups[1].Value);
-                    var colorways = o["colorways"] as JArray;
+                    var data = JsonConvert.DeserializeObject<JObject>(groups[1].Value);
+                    var colorways = data["colorways"] as JArray;
                     if (colorways?.Count > 0)
                     {
                         // Passing null as ttZipPath skips zip creation; FileMode.Create overwrites
@@ -70,27 +70,27 @@ namespace DraraRa.Service.Helpers.UploadFormats
 
                             // Each colorway entry is an array whose first element is the folder
                             // name under the data.js folder and whose second is the display name.
-                            foreach (JArray co in colorways)
+                            foreach (JArray colorway in colorways)
                             {
                                 // The cleaned display name becomes the zip folder; two colorways
                                 // that clean to the same name overwrite each other's list entry
                                 // and add duplicate zip entries.
-                                var name = co[1].ToString().ReplaceNonAsciiPathCharacters();
+                                var name = colorway[1].ToString().ReplaceNonAsciiPathCharacters();
                                 turntableColorways[name] = new List<string>();
                                 int previews = 1;
                                 string extension = "png";
                                 // A 1.jpg selects jpg for the whole colorway; otherwise png is
                                 // assumed.
-                                if (File.Exists(Path.Combine(ttFolder, co[0].ToString(), $"{previews}.jpg")))
+                                if (File.Exists(Path.Combine(ttFolder, colorway[0].ToString(), $"{previews}.jpg")))
                                 {
                                     extension = "jpg";
                                 }
                                 // Previews are numbered from 1 with no gaps; the first missing
                                 // number ends the scan, so files 1, 2 and 4 add only 1 and 2.
-                                while (File.Exists(Path.Combine(ttFolder, co[0].ToString(), $"{previews}.{extension}")))
+                                while (File.Exists(Path.Combine(ttFolder, colorway[0].ToString(), $"{previews}.{extension}")))
                                 {
                                     if (ttZipFile != null)
-                                        using (FileStream fileToBundle = new FileStream(Path.Combine(ttFolder, co[0].ToString(), $"{previews}.{extension}"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                                        using (FileStream fileToBundle = new FileStream(Path.Combine(ttFolder, colorway[0].ToString(), $"{previews}.{extension}"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                                         {
                                             var entry = ttZipFile.CreateEntry($"{name}/{previews}.{extension}");
                                             Stream stream = entry.Open();
@@ -101,7 +101,7 @@ namespace DraraRa.Service.Helpers.UploadFormats
                                     {
                                         var outpath = Path.Combine(ttOutPath, Path.Combine(ttOutPath, name, $"{previews}.{extension}"));
                                         Directory.CreateDirectory(Path.GetDirectoryName(outpath));
-                                        File.Copy(Path.Combine(ttFolder, co[0].ToString(), $"{previews}.{extension}"), outpath);
+                                        File.Copy(Path.Combine(ttFolder, colorway[0].ToString(), $"{previews}.{extension}"), outpath);
                                     }
                                     previews++;
                                 }
