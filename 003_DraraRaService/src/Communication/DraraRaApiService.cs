@@ -273,14 +273,14 @@ namespace DraraRa.Service.Communication
             {
                 // The outer catch makes a missing or non-iterable "result" produce an empty list
                 // rather than an exception.
-                foreach (var res1 in result["result"])
+                foreach (var entry in result["result"])
                 {
                     // Each item is parsed on its own, so one malformed entry is skipped and the
                     // rest are still returned.
                     try
                     {
-                        var header = res1["header"];
-                        var origin = res1["origin"]?.ToString();
+                        var header = entry["header"];
+                        var origin = entry["origin"]?.ToString();
 
                         DateTime updatedAt = DateTime.MinValue;
                         // Unlike GetOne, any item whose first tag has no parseable date is left
