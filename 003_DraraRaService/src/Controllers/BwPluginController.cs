@@ -179,7 +179,7 @@ public class BwPluginController : ControllerBase
                     m => (JObject)m,
                     (id, m) => new
                     {
-                        name = ((JObject)m.First())["headerName"].ToString(),
+                        name = m.First()["headerName"].ToString(),
                         description = $"{m.First()["headerNumber"]} - {m.First()["headerName"]}",
                         assetIds = m.Select(a => "__PROXY_ASSET_3DAPP_" + GetMaterialId(a)).Distinct()
                     });

@@ -31,7 +31,7 @@ namespace DraraRa.Service.Model.Profile
                 foreach (var name in names) {
                     initials += name.Length>0? name.Substring(0,1) : "";
                 }
-                return initials.ToUpper().ToString(); 
+                return initials.ToUpper(); 
             } 
         }
         public DateTime CreatedAt { get; set; }
